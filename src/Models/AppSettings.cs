@@ -1,0 +1,109 @@
+using System.IO;
+using System.Text.Json;
+
+namespace NeuroGit.Models;
+
+public class AppSettings
+{
+    private static readonly string Path = System.IO.Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NeuroGit", "settings.json");
+
+    public string? GitUser { get; set; }
+    public string? GitToken { get; set; }
+    public string? GitEmail { get; set; }
+    public string? SshKeyPath { get; set; }
+    public string Theme { get; set; } = "MidnightEmber";
+    public string? GoogleEmail { get; set; }
+    public string? GoogleAccessToken { get; set; }
+    public string? GitHubUser { get; set; }
+    public string? GitHubToken { get; set; }
+    public string? GitHubClientId { get; set; }
+    public string? GitHubClientSecret { get; set; }
+    public string? GoogleClientId { get; set; }
+    public string? GoogleClientSecret { get; set; }
+    public string? ActiveWorkspaceId { get; set; }
+    public string? ActiveTabPath { get; set; }
+
+    public bool WindowMaximized { get; set; }
+    public bool AutoFetch { get; set; }
+    public bool OnboardingDone { get; set; }
+    public bool AutoStageBeforeCommit { get; set; }
+    public int TotalCommits { get; set; }
+    public int TotalPushes { get; set; }
+    public int TotalMerges { get; set; }
+    public int ConflictsResolved { get; set; }
+    public int CurrentStreak { get; set; }
+    public int LongestStreak { get; set; }
+    public bool ShallowCloneDefault { get; set; }
+    public string? JiraBaseUrl { get; set; }
+    public string? JiraApiToken { get; set; }
+    public string? SlackWebhookUrl { get; set; }
+    public string? DiscordWebhookUrl { get; set; }
+    public string? TeamsWebhookUrl { get; set; }
+    public bool FocusMode { get; set; }
+
+    public string AuthMethod { get; set; } = "none";
+    public bool RememberCredentials { get; set; } = true;
+    public List<string> RecentRepos { get; set; } = new();
+    public List<Workspace> Workspaces { get; set; } = new();
+    public List<string> OpenTabs { get; set; } = new();
+    public double WindowLeft { get; set; } = double.NaN;
+    public double WindowTop { get; set; } = double.NaN;
+    public double WindowWidth { get; set; } = 1200;
+    public double WindowHeight { get; set; } = 750;
+    public int AutoFetchMinutes { get; set; } = 5;
+    public int MaxCommits { get; set; } = 300;
+    public double SidebarWidth { get; set; } = 200;
+    public double DetailWidth { get; set; } = 340;
+    public bool AutoPush { get; set; } = true;
+    public string ExternalDiffTool { get; set; } = "";
+    public string AiProvider { get; set; } = "anthropic";
+    public string AiApiKey { get; set; } = "";
+    public string ExternalEditor { get; set; } = "code";
+    public List<string> CommitTemplates { get; set; } = new() { "feat: ", "fix: ", "docs: ", "refactor: ", "test: ", "chore: " };
+    public string DefaultBranch { get; set; } = "main";
+    public bool ShowRemoteBranches { get; set; } = true;
+    public bool SoundEffects { get; set; } = true;
+    public string Language { get; set; } = "en";
+    public List<string> Achievements { get; set; } = new();
+    public string LastCommitDate { get; set; } = "";
+    public bool AutoRefreshOnFileChange { get; set; } = true;
+    public int ShallowCloneDepth { get; set; } = 1;
+    public bool SpellCheckCommitMsg { get; set; } = true;
+    public List<string> SavedSnippets { get; set; } = new() {
+        "git log --oneline -20", "git status -sb", "git diff --stat", "git remote -v"
+    };
+    public List<string> BookmarkedCommits { get; set; } = new();
+    public Dictionary<string, string> CustomBranchColors { get; set; } = new();
+    public List<string> PinnedTabs { get; set; } = new();
+
+    public static AppSettings Load()
+    {
+        try
+        {
+            if (File.Exists(Path))
+                return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(Path)) ?? new AppSettings();
+        }
+        catch { }
+        return new AppSettings();
+    }
+
+    public void Save()
+    {
+        try
+        {
+            var dir = System.IO.Path.GetDirectoryName(Path)!;
+            if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
+            File.WriteAllText(Path, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+        }
+        catch { }
+    }
+
+    public void AddRecentRepo(string path)
+    {
+        RecentRepos.Remove(path);
+        RecentRepos.Insert(0, path);
+        if (RecentRepos.Count > 10) RecentRepos.RemoveRange(10, RecentRepos.Count - 10);
+        Save();
+    }
+}

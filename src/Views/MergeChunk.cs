@@ -1,0 +1,31 @@
+/*
+ * Pairs each merge side's start and end indexes with that side's lines. The three line arrays
+ * start empty rather than null, while Resolution alone may be null.
+ */
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using LGRepo = LibGit2Sharp.Repository;
+using NeuroGit.Services;
+
+namespace NeuroGit.Views
+{
+    public class MergeChunk
+    {
+        public ChunkType Type { get; set; }
+        public int BaseStart  { get; set; }
+        public int BaseEnd    { get; set; }
+        public int OursStart  { get; set; }
+        public int OursEnd    { get; set; }
+        public int TheirsStart { get; set; }
+        public int TheirsEnd  { get; set; }
+        /// <summary>
+        /// Defaulting to Array.Empty keeps Length and foreach usable on a fresh chunk without null
+        /// checks.
+        /// </summary>
+        public string[] BaseLines   { get; set; } = Array.Empty<string>();
+        public string[] OursLines   { get; set; } = Array.Empty<string>();
+        public string[] TheirsLines { get; set; } = Array.Empty<string>();
+        public string[]? Resolution { get; set; }
+    }
+}
