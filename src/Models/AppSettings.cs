@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace NeuroGit.Models;
 
@@ -7,6 +8,8 @@ public class AppSettings
 {
     private static readonly string Path = System.IO.Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NeuroGit", "settings.json");
+    // WindowLeft/WindowTop stay NaN until a position is stored, and JSON has no NaN by default.
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
 
     public string? GitUser { get; set; }
     public string? GitToken { get; set; }
@@ -82,7 +85,7 @@ public class AppSettings
         try
         {
             if (File.Exists(Path))
-                return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(Path)) ?? new AppSettings();
+                return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(Path), JsonOptions) ?? new AppSettings();
         }
         catch { }
         return new AppSettings();
@@ -94,7 +97,7 @@ public class AppSettings
         {
             var dir = System.IO.Path.GetDirectoryName(Path)!;
             if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-            File.WriteAllText(Path, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(Path, JsonSerializer.Serialize(this, JsonOptions));
         }
         catch { }
     }

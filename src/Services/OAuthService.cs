@@ -231,3 +231,27 @@ public class OAuthTokenResponse
     [JsonPropertyName("scope")] public string? Scope { get; set; }
     [JsonPropertyName("refresh_token")] public string? RefreshToken { get; set; }
 }
+
+/// <summary>
+/// The user endpoints' answers, reduced to the one field each Login method reads. Like
+/// OAuthTokenResponse, the attributes map the JSON names, since System.Text.Json matches case.
+/// </summary>
+public class GitHubUserResponse
+{
+    [JsonPropertyName("login")] public string? Login { get; set; }
+}
+
+public class GoogleUserResponse
+{
+    [JsonPropertyName("email")] public string? Email { get; set; }
+}
+
+public class GitLabUserResponse
+{
+    [JsonPropertyName("username")] public string? Username { get; set; }
+}
+
+public class BitbucketUserResponse
+{
+    [JsonPropertyName("username")] public string? Username { get; set; }
+}
