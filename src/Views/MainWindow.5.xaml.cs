@@ -323,7 +323,7 @@ public partial class MainWindow : Window
         var token = _savedPass ?? _settings.GitToken ?? "";
         // The head is the current branch's name, or "main" when no branch is marked current.
         var head = _git.GetBranches().FirstOrDefault(b => b.IsCurrent)?.FriendlyName ?? "main";
-        new PullRequestWindow(parsed.Value.owner, parsed.Value.repo, token, head, _settings.DefaultBranch) { Owner = this }.ShowDialog();
+        new PullRequestWindow(parsed.Value.Owner, parsed.Value.Repo, token, head, _settings.DefaultBranch) { Owner = this }.ShowDialog();
     }
 
     /// <summary>
@@ -341,8 +341,8 @@ public partial class MainWindow : Window
         txtStatus.Text = "Checking CI/CD...";
         // The Actions status for _sel.Sha is tried first; the commit-status lookup runs only when
         // that returns null.
-        var status = await CiCdService.GetActionsStatus(parsed.Value.owner, parsed.Value.repo, _sel.Sha, token);
-        status ??= await CiCdService.GetCommitStatus(parsed.Value.owner, parsed.Value.repo, _sel.Sha, token);
+        var status = await CiCdService.GetActionsStatus(parsed.Value.Owner, parsed.Value.Repo, _sel.Sha, token);
+        status ??= await CiCdService.GetCommitStatus(parsed.Value.Owner, parsed.Value.Repo, _sel.Sha, token);
         if (status != null)
         {
             // "success" or "completed" map to ✅, "failure" to ❌, and "pending", "in_progress" or

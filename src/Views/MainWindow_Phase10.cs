@@ -136,7 +136,7 @@ public partial class MainWindow
             var origin = _git.GetGitHubOrigin();
             if (origin == null) { ToastService.Show("Not a GitHub repository", ToastType.Warning, 3500); return; }
 
-            var popup = MakePopup($"Issues — {origin.Value.owner}/{origin.Value.repo}", 650, 500);
+            var popup = MakePopup($"Issues — {origin.Value.Owner}/{origin.Value.Repo}", 650, 500);
             var sp = new StackPanel { Margin = new Thickness(16) };
             var loading = new TextBlock { Text = "Loading issues...", FontSize = 12 };
             loading.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondary");
@@ -160,7 +160,7 @@ public partial class MainWindow
 
                     // One page of at most 30 open issues is requested, and no further pages are
                     // fetched.
-                    var url = $"https://api.github.com/repos/{origin.Value.owner}/{origin.Value.repo}/issues?state=open&per_page=30";
+                    var url = $"https://api.github.com/repos/{origin.Value.Owner}/{origin.Value.Repo}/issues?state=open&per_page=30";
                     var json = await http.GetStringAsync(url);
                     var doc = JsonSerializer.Deserialize<JsonElement>(json);
 
