@@ -349,7 +349,7 @@ public partial class GitService
     // ── Bisect ───────────────────────────────────────────────────────────
 
     /// <summary>Starts a bisect between a bad (first) and a good commit and checks out the first to test.</summary>
-    public (bool Success, string Message) BisectStart(string badSha, string goodSha) => Bisect("start", badSha, goodSha);
+    public (bool Success, string Message) BisectStart(string badSha, string goodSha) => Bisect("start", badSha, goodSha, "--");
     public (bool Success, string Message) BisectGood() => Bisect("good");
     public (bool Success, string Message) BisectBad() => Bisect("bad");
 

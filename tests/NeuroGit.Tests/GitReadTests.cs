@@ -145,7 +145,7 @@ public class GitReadTests
         r.Sh("remote", "add", "origin", bare);
         r.Sh("push", "-q", "-u", "origin", "main");
         r.Commit("ahead", ("a.txt", "b\n"));
-        r.Sh("-c", "protocol.file.allow=always", "submodule", "add", "-q", lib.Path, "libs/core");
+        r.Sh("submodule", "add", "-q", lib.Path, "libs/core");
         r.Sh("commit", "-q", "-m", "add submodule");
         r.Put("a.txt", "stash me\n");
         r.Sh("stash", "push", "-q", "-m", "wip");

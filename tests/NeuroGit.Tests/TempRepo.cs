@@ -39,7 +39,7 @@ sealed class TempRepo : IDisposable
         var output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
         if (p.ExitCode != 0) throw new Exception($"git {string.Join(' ', args)}: {err.Result}");
-        return output.Trim();
+        return output.TrimEnd();
     }
 
     public string Sh(params string[] args) => GitIn(Path, args);

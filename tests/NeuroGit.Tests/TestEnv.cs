@@ -4,7 +4,7 @@ namespace NeuroGit.Tests;
 
 /// <summary>
 /// Points %AppData% (XDG_CONFIG_HOME on Linux) at a fresh temporary folder before any test runs,
-/// so settings, logs and licence state never touch the user's own.
+/// so settings, logs and licence state never touch the user's own; git reads its config there too.
 /// </summary>
 static class TestEnv
 {
@@ -13,7 +13,9 @@ static class TestEnv
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(AppData);
+        Directory.CreateDirectory(Path.Combine(AppData, "git"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
+        // The submodule tests clone from local folders, which git allows only when asked.
+        File.WriteAllText(Path.Combine(AppData, "git", "config"), "[protocol \"file\"]\n\tallow = always\n");
     }
 }
