@@ -52,9 +52,9 @@ public partial class MainWindow : Window
                     // repository without doing anything, and it still counts as a success.
                     switch (operation)
                     {
-                        case "Fetch": g.Fetch(creds.username, creds.password); break;
-                        case "Pull": g.Pull(creds.username, creds.password); break;
-                        case "Push": g.Push(creds.username, creds.password); break;
+                        case "Fetch": g.Fetch(creds.user, creds.pass); break;
+                        case "Pull": g.Pull(creds.user, creds.pass); break;
+                        case "Push": g.Push(creds.user, creds.pass); break;
                     }
                     g.Dispose();
                 });
