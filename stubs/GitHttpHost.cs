@@ -7,49 +7,22 @@
  */
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 
 namespace NeuroGit.Stubs;
 
-public sealed class GitHttpHost : IDisposable
+/// <summary>A repository root/x.git is served at BaseUrl + "x.git".</summary>
+public sealed class GitHttpHost : StubServer
 {
-    private readonly HttpListener _listener = new();
     private readonly string _root, _expectedAuth;
-
-    /// <summary>http://127.0.0.1:port/ — a repository root/x.git is at BaseUrl + "x.git".</summary>
-    public string BaseUrl { get; }
 
     public GitHttpHost(string root, string user, string token)
     {
         _root = root;
         _expectedAuth = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{user}:{token}"));
-        BaseUrl = $"http://127.0.0.1:{FreePort()}/";
-        _listener.Prefixes.Add(BaseUrl);
-        _listener.Start();
-        _ = Serve();
     }
 
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    private async Task Serve()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); } catch { return; }
-            _ = Task.Run(() => { try { Handle(ctx); } catch { try { ctx.Response.Abort(); } catch { } } });
-        }
-    }
-
-    private void Handle(HttpListenerContext ctx)
+    protected override void Handle(HttpListenerContext ctx)
     {
         var req = ctx.Request;
         var res = ctx.Response;
@@ -113,6 +86,4 @@ public sealed class GitHttpHost : IDisposable
     }
 
     private static int IndexOf(byte[] data, ReadOnlySpan<byte> pattern) => data.AsSpan().IndexOf(pattern);
-
-    public void Dispose() { try { _listener.Stop(); _listener.Close(); } catch { } }
 }
