@@ -264,7 +264,7 @@ public partial class GitService : IDisposable
     }
 
     /// <summary>Reads the hunks of one file's unified diff; file headers before the first @@ are skipped.</summary>
-    private static DiffModel ParseDiff(string filePath, string patch)
+    internal static DiffModel ParseDiff(string filePath, string patch)
     {
         var d = new DiffModel { FilePath = filePath };
         DiffHunkModel? h = null;

@@ -532,7 +532,7 @@ namespace NeuroGit.Services
         /// <summary>
         /// "feature/x" passes, while "-x", "my branch" and a name containing a quote fail.
         /// </summary>
-        private static bool IsSafeRef(string name)
+        internal static bool IsSafeRef(string name)
             => !string.IsNullOrEmpty(name) && !name.StartsWith("-") && !name.Any(ch => char.IsWhiteSpace(ch) || ch == '"' || ch == '\'');
 
         /// <summary>

@@ -10,7 +10,6 @@
 using Microsoft.Win32;
 using NeuroGit.Models;
 using NeuroGit.Services;
-using NeuroGit.ViewModels;
 using NeuroGit.Views.Controls;
 using System.Diagnostics;
 using System.IO;

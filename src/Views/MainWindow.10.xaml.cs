@@ -12,7 +12,6 @@ using LibGit2Sharp;
 using Microsoft.Win32;
 using NeuroGit.Models;
 using NeuroGit.Services;
-using NeuroGit.ViewModels;
 using NeuroGit.Views.Controls;
 using System;
 using System.Collections.Generic;

@@ -136,7 +136,7 @@ namespace NeuroGit.Views
             grid.Children.Add(panel);
         }
 
-        private static void AddReviewCard(string val, string label, StackPanel cards)
+        private static void AddReviewCard(string val, string label, Panel cards)
         {
             // MinWidth keeps cards with short values the same width, so a row of them lines up.
             var card = new Border { Padding = new Thickness(14, 8, 14, 8), Margin = new Thickness(3), MinWidth = 90 };

@@ -18,7 +18,6 @@ using Microsoft.Win32;
 using MessageBox = System.Windows.MessageBox;
 using NeuroGit.Models;
 using NeuroGit.Services;
-using NeuroGit.Commands;
 using NeuroGit.Views.Controls;
 
 namespace NeuroGit.Views

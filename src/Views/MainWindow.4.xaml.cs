@@ -13,6 +13,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using LibGit2Sharp;
 using NeuroGit.Services;
 
 namespace NeuroGit.Views;
@@ -155,6 +156,7 @@ public partial class MainWindow
                     // the same value in these closures.
                     var mod = m;
                     var row = MakeLeafRow($"{m.Name} @{m.Sha[..Math.Min(7, m.Sha.Length)]}", FindBrush("Cyan"), 20);
+                    _refUpdater?.Register($"sub-{m.Name}", row);
                     // Sound and flash failures are swallowed separately so one cannot stop the
                     // other.
                     row.MouseLeftButtonDown += (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); } catch {} try { _refUpdater?.FlashNode($"sub-{m.Name}", 8); } catch {} };
@@ -415,14 +417,21 @@ public partial class MainWindow
     }
     
     /// <summary>
-    /// Adds one indented text line with a "▸" marker straight to the sidebar, with no hover or
-    /// click handling.
+    /// Adds one indented text line with a "▸" marker straight to the sidebar, with no hover
+    /// handling. With onClick, a left click on the row (hit-testable through its transparent
+    /// background) runs it.
     /// </summary>
-    private void AddSubRow(string text, bool isCurrent, double indent)
+    private void AddSubRow(string text, bool isCurrent, double indent, Action? onClick = null)
     {
         var s = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(indent, 2, 6, 2) };
         s.Children.Add(new TextBlock { Text = "▸ ", FontSize = NR, Foreground = FindBrush("TextDim") });
         s.Children.Add(new TextBlock { Text = text, FontSize = 11, Foreground = FindBrush("TextPrimary") });
+        if (onClick != null)
+        {
+            s.Cursor = Cursors.Hand;
+            s.Background = System.Windows.Media.Brushes.Transparent;
+            s.MouseLeftButtonDown += (_, _) => onClick();
+        }
         pnlSidebar.Children.Add(s);
     }
     

@@ -147,17 +147,17 @@ public partial class MainWindow : Window
             ("Push", "Command", () => { w.Close(); Push_Click(this, new RoutedEventArgs()); }),
             ("Pull", "Command", () => { w.Close(); Pull_Click(this, new RoutedEventArgs()); }),
             ("Fetch", "Command", () => { w.Close(); Fetch_Click(this, new RoutedEventArgs()); }),
-            ("New Branch", "Command", () => { w.Close(); NewBranch_Click(this, new RoutedEventArgs()); }),
+            ("New Branch", "Command", () => { w.Close(); Branch_Click(this, new RoutedEventArgs()); }),
             ("Stash", "Command", () => { w.Close(); Stash_Click(this, new RoutedEventArgs()); }),
-            ("Pop Stash", "Command", () => { w.Close(); StashPop_Click(this, new RoutedEventArgs()); }),
-            ("Squash Commits...", "Command", () => { w.Close(); Squash_Click(this, new RoutedEventArgs()); }),
-            ("Manage Worktrees...", "Command", () => { w.Close(); ManageWorktrees_Click(this, new RoutedEventArgs()); }),
-            ("LFS Status", "Command", () => { w.Close(); LfsStatus_Click(this, new RoutedEventArgs()); }),
-            ("Toggle GPG Signing", "Command", () => { _settings.EnableGpgSigning = !_settings.EnableGpgSigning; DataService.SaveSettings(_settings); txtGpg.Text = _settings.EnableGpgSigning ? "🔐" : ""; }),
-            ("Open in Terminal", "Command", () => { w.Close(); OpenTerm_Click(this, new RoutedEventArgs()); }),
-            ("Open in Editor", "Command", () => { w.Close(); OpenEditor_Click(this, new RoutedEventArgs()); }),
+            ("Pop Stash", "Command", () => { w.Close(); Pop_Click(this, new RoutedEventArgs()); }),
+            ("Squash Commits...", "Command", () => { w.Close(); SquashCommits(); }),
+            ("Manage Worktrees...", "Command", () => { w.Close(); ShowWorktrees(); }),
+            ("LFS Status", "Command", () => { w.Close(); ShowLfsStatus(); }),
+            ("Toggle GPG Signing", "Command", () => { w.Close(); ToggleGpg(); }),
+            ("Open in Terminal", "Command", () => { w.Close(); OpenTerminalTab(); }),
+            ("Open in Editor", "Command", () => { w.Close(); if (_git.RepoPath != null) ExternalTools.OpenInIde(_git.RepoPath); }),
             ("Settings", "Command", () => { w.Close(); Settings_Click(this, new RoutedEventArgs()); }),
-            ("Filter by Author...", "Command", () => { w.Close(); FilterAuthor_Click(this, new RoutedEventArgs()); }),
+            ("Filter by Author...", "Command", () => { w.Close(); FilterByAuthor(); }),
         };
 
         // Rebuilds the result list from scratch on every keystroke. The query is trimmed and
@@ -198,7 +198,7 @@ public partial class MainWindow : Window
             // on its subject, author name, full SHA or short SHA.
             foreach (var c in _git.GetCommits())
             {
-                if (c.Subject.ToLower().Contains(q) || c.AuthorName.ToLower().Contains(q) || c.Sha.ToLower().Contains(q) || c.ShortSha.ToLower().Contains(q))
+                if (c.MessageShort.ToLower().Contains(q) || c.AuthorName.ToLower().Contains(q) || c.Sha.ToLower().Contains(q) || c.ShortSha.ToLower().Contains(q))
                 {
                     var ib = new ItemsBorder(c);
                     var item = new ListBoxItem { Content = ib, Padding = new Thickness(4, 2, 4, 2), Tag = c };
@@ -255,9 +255,8 @@ public partial class MainWindow : Window
                     var cmdName = tag[4..];
                     // tag[4..] strips "CMD:". An unknown name makes FirstOrDefault return the
                     // default tuple, whose Action is null, so ?.Invoke does nothing. Every action
-                    // except the GPG toggle closes w before calling its click handler, so any
-                    // dialog the handler opens appears after the palette is gone. The GPG toggle
-                    // saves settings and updates txtGpg but leaves the palette open.
+                    // closes w before calling its handler, so any dialog the handler opens appears
+                    // after the palette is gone.
                     var cmd = commands.FirstOrDefault(c => c.Name == cmdName);
                     cmd.Action?.Invoke();
                 }
@@ -316,8 +315,8 @@ public partial class MainWindow : Window
         // shown.
         if (!LicenseService.HasFeature("pr")) { new LicenseWindow { Owner = this }.ShowDialog(); return; }
         // Only the first configured remote is used.
-        var remote = _git.GetRemotes().FirstOrDefault(); if (remote == null) { ThemedDialog.Alert("No remote configured.", icon: "info"); return; }
-        var parsed = CiCdService.ParseRemote(remote.Url); if (parsed == null) { ThemedDialog.Alert("Only GitHub remotes are supported for PRs.", icon: "info"); return; }
+        var remote = _git.GetRemotes().FirstOrDefault(); if (remote == null) { ThemedDialog.Alert("No remote configured.", type: "info"); return; }
+        var parsed = CiCdService.ParseRemote(remote.Url); if (parsed == null) { ThemedDialog.Alert("Only GitHub remotes are supported for PRs.", type: "info"); return; }
         // The token is _savedPass if set, then _settings.GitToken, then an empty string, so the PR
         // window never receives null.
         var token = _savedPass ?? _settings.GitToken ?? "";

@@ -39,8 +39,8 @@ public partial class MainWindow : Window
         // border, because a repository tab now owns the view.
         foreach (var u in _utilityTabs)
         {
-            u.Value.border.SetResourceReference(Border.BackgroundProperty, "Card");
-            u.Value.border.BorderThickness = new Thickness(1, 1, 1, 0);
+            u.Value.header.SetResourceReference(Border.BackgroundProperty, "Card");
+            u.Value.header.BorderThickness = new Thickness(1, 1, 1, 0);
         }
 
         foreach (var t in _tabs)

@@ -16,9 +16,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using NeuroGit.Models;
 using NeuroGit.Services;
-using NeuroGit.ViewModels;
 using NeuroGit.Views.Controls;
-using NeuroGit.Views.Dialogs;
 
 namespace NeuroGit.Views
 {

@@ -122,7 +122,7 @@ public partial class MainWindow : Window
         foreach (var t in _tabs) { t.TabElement.SetResourceReference(Border.BackgroundProperty, "Card"); t.TabElement.BorderThickness = new Thickness(1, 1, 1, 0); if (t.TabElement.Child is StackPanel ps && ps.Children.Count > 0) foreach (var tb in ps.Children.OfType<TextBlock>()) tb.SetResourceReference(TextBlock.ForegroundProperty, "TextPrimary"); }
         // Utility headers get only the inactive background and border here. Their label colors are
         // not reset in this loop.
-        foreach (var (k, v) in _utilityTabs) { v.tab.SetResourceReference(Border.BackgroundProperty, "Card"); v.tab.BorderThickness = new Thickness(1, 1, 1, 0); }
+        foreach (var (k, v) in _utilityTabs) { v.header.SetResourceReference(Border.BackgroundProperty, "Card"); v.header.BorderThickness = new Thickness(1, 1, 1, 0); }
         tabEl.SetResourceReference(Border.BackgroundProperty, "Surface");
         // The selected header is marked by the Surface background and a 2px top border, against
         // 1px on all the others.

@@ -8,7 +8,7 @@
  * _fileFilter, _sideBySideDiff and _diffLanguage, which must be set before rendering because
  * highlighting reads it.
  */
-using System;using System.IO;using System.Collections.Generic;using System.Linq;using System.Threading.Tasks;using System.Diagnostics;using System.Windows;using System.Windows.Controls;using System.Windows.Input;using System.Windows.Media;using System.Windows.Media.Imaging;using Microsoft.Win32;using LibGit2Sharp;using NeuroGit.Models;using NeuroGit.Services;using NeuroGit.ViewModels;using NeuroGit.Views.Controls;
+using System;using System.IO;using System.Collections.Generic;using System.Linq;using System.Threading.Tasks;using System.Diagnostics;using System.Windows;using System.Windows.Controls;using System.Windows.Input;using System.Windows.Media;using System.Windows.Media.Imaging;using Microsoft.Win32;using LibGit2Sharp;using NeuroGit.Models;using NeuroGit.Services;using NeuroGit.Views.Controls;
 namespace NeuroGit.Views;
 public partial class MainWindow
 {

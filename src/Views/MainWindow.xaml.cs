@@ -117,6 +117,11 @@ public partial class MainWindow : Window
 
         InitTrayIcon();
         ToastService.Init(this);
+        // The sidebar's helpers act on whichever tab is active when they run.
+        _audioEngine = new AudioEngine(() => _settings.SoundEffects);
+        _refUpdater = new RefUpdater();
+        _gitFlow = new GitFlowService(() => _git, () => _settings.DefaultBranch);
+        _branchTools = new BranchToolsService(() => _git);
 
         UpdateAuthStatus();
         ProtocolHandlerService.Register();
@@ -151,22 +156,7 @@ public partial class MainWindow : Window
         if (!string.IsNullOrEmpty(_settings.GoogleClientSecret)) OAuthService.GoogleClientSecret = _settings.GoogleClientSecret;
 
         // Setup auto-fetch timer
-        if (_settings.AutoFetch && _settings.AutoFetchMinutes > 0)
-        {
-            // Created only when AutoFetch is on and the interval is positive. A zero or negative
-            // AutoFetchMinutes leaves _autoFetchTimer null.
-            _autoFetchTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(_settings.AutoFetchMinutes) };
-            _autoFetchTimer.Tick += async (_, _) =>
-            {
-                // Tick runs on the UI thread. The user and token are read into locals, SmartFetch
-                // runs on the thread pool, and the status text is updated only after a successful
-                // fetch. The fetch is skipped when no repository is open or GitToken is empty, and
-                // it uses only the GitUser/GitToken pair, not _savedUser/_savedPass.
-                if (_git.IsOpen && !string.IsNullOrEmpty(_settings.GitToken))
-                    try { var u = _settings.GitUser; var p = _settings.GitToken; await Task.Run(() => _git.SmartFetch(u, p, _settings.SshKeyPath)); txtStatus.Text = $"Auto-fetched at {DateTime.Now:HH:mm}"; } catch {}
-            };
-            _autoFetchTimer.Start();
-        }
+        StartAutoFetchIfEnabled();
 
         // Click handlers are called with a null sender and null arguments, so they must not depend
         // on either.
@@ -220,7 +210,7 @@ public partial class MainWindow : Window
         if (!string.IsNullOrEmpty(_settings.ActiveWorkspaceId))
         {
             var ws = _settings.Workspaces.FirstOrDefault(w => w.Id == _settings.ActiveWorkspaceId);
-            if (ws != null) SwitchWorkspace(ws, silent: true);
+            if (ws != null) SwitchWorkspace(ws);
         }
         // Restore tabs from previous session
         if (_tabs.Count == 0 && _settings.OpenTabs.Count > 0)

@@ -10,6 +10,9 @@ using NeuroGit.Services;
 
 namespace NeuroGit.Views
 {
+    /// <summary>How a chunk of the three-way view came out: unchanged, changed on one side, changed alike on both, or in conflict.</summary>
+    public enum ChunkType { Same, OursOnly, TheirsOnly, BothChanged, Conflict }
+
     public class MergeChunk
     {
         public ChunkType Type { get; set; }
