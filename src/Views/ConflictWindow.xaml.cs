@@ -23,6 +23,8 @@ namespace NeuroGit.Views;
 public partial class ConflictWindow : Window
 {
     private readonly GitService _git;
+    /// <summary>The main window's settings, whose resolved-conflict counter each saved file raises.</summary>
+    private readonly AppSettings _settings;
     /// <summary>
     /// Fetched once in the constructor; resolved entries are removed from this list, and the list
     /// box is rebuilt from it.
@@ -58,8 +60,9 @@ public partial class ConflictWindow : Window
     private static readonly Brush ConflictBg = new SolidColorBrush(Color.FromArgb(40, 255, 152, 0));
     private static readonly Brush SameBg = Brushes.Transparent;
 
-    public ConflictWindow(GitService git)
+    public ConflictWindow(GitService git, AppSettings settings)
     {
+        _settings = settings;
         InitializeComponent();
         PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) Close(); };
         _git = git;
@@ -504,6 +507,7 @@ public partial class ConflictWindow : Window
             _git.ResolveConflict(_current.Path, txtResult.Text);
             _conflicts.Remove(_current);
             LogService.UserAction("Resolve conflict", _current.Path);
+            GamificationService.RecordConflictResolved(_settings);
             // Rebuilding the list selects the next remaining file, which loads its merge view.
             LoadConflictList();
             if (_conflicts.Count == 0)
@@ -525,8 +529,10 @@ public partial class ConflictWindow : Window
         if (repoPath == null) return;
         string filePath = Path.Combine(repoPath, _current.Path);
         // Tried in order by command name, each given the same "--diff" argument; the first one
-        // that starts ends the method.
+        // that starts ends the method. The diff tool chosen in Settings comes first.
         string[] tools = { "code", "meld", "kdiff3", "p4merge", "winmerge", "bc" };
+        var chosen = AppSettings.Load().ExternalDiffTool;
+        if (!string.IsNullOrWhiteSpace(chosen)) tools = tools.Prepend(chosen.Trim()).ToArray();
         foreach (var tool in tools)
         {
             try { Process.Start(new System.Diagnostics.ProcessStartInfo(tool, $"--diff \"{filePath}\"") { UseShellExecute = true }); return; }

@@ -121,7 +121,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void ToggleFocusMode()
     {
-        _settings.FocusMode=!_settings.FocusMode;_settings.Save();
+        _settings.FocusMode=!_settings.FocusMode;_settings.Save();ApplyFocusMode();
         Services.ToastService.Show(_settings.FocusMode?"Focus Mode ON — only staging visible":"Focus Mode OFF");
     }
     /// <summary>

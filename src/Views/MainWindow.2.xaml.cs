@@ -131,7 +131,7 @@ public partial class MainWindow : Window
         // to false and would otherwise try to run the path as an executable.
         menu.Items.Add(MI("Open Log Folder", (_, _) => Process.Start(new ProcessStartInfo(LogService.GetLogPath()) { UseShellExecute = true })));
         menu.Items.Add(new Separator());
-        menu.Items.Add(MI("Exit", (_, _) => Close()));
+        menu.Items.Add(MI("Exit", (_, _) => ExitApp()));
 
         // Setting IsOpen shows the menu immediately, without a right-click or a placement target.
         menu.IsOpen = true;
@@ -227,8 +227,8 @@ public partial class MainWindow : Window
         var langMenu = new MenuItem { Header = "🌐 Language" };
         // The language code is saved before L10n.SetLanguage runs, and each toast is fixed text in
         // the newly chosen language.
-        langMenu.Items.Add(MI("English", (_, _) => { _settings.Language = "en"; _settings.Save(); L10n.SetLanguage("en"); ToastService.Show("Language: English", ToastType.Info, 3500); }));
-        langMenu.Items.Add(MI("Français", (_, _) => { _settings.Language = "fr"; _settings.Save(); L10n.SetLanguage("fr"); ToastService.Show("Langue: Français", ToastType.Info, 3500); }));
+        langMenu.Items.Add(MI("English", (_, _) => { _settings.Language = "en"; _settings.Save(); L10n.SetLanguage("en"); ApplyLanguage(); ToastService.Show("Language: English", ToastType.Info, 3500); }));
+        langMenu.Items.Add(MI("Français", (_, _) => { _settings.Language = "fr"; _settings.Save(); L10n.SetLanguage("fr"); ApplyLanguage(); ToastService.Show("Langue: Français", ToastType.Info, 3500); }));
         menu.Items.Add(langMenu);
         menu.IsOpen = true;
     }

@@ -218,6 +218,7 @@ namespace NeuroGit.Views
         /// from the model, then refreshes.
         /// </summary>
         private void OnLoad(RepoModel r) {
+            UpdateWelcome();
             txtRepoTab.Text=r.Name; txtRepo.Text=r.Name; txtBranch.Text=r.CurrentBranch;
             txtStatusBranch.Text=r.CurrentBranch; txtStatusSync.Text=$"↑{r.Ahead} ↓{r.Behind}"; Title="NeuroGit — "+r.Name;
             // Renames the active tab's label, which is the first `TextBlock` in its `StackPanel`.

@@ -45,12 +45,15 @@ public partial class MainWindow
             AddSubRow("+ new branch...", false, 20, () => { var n = Ask("Branch name:", "New Branch"); if (n != null) Do(() => _git.CreateBranch(n)); });
         }, localCount);
         
-        // Remote
+        // Remote, unless the Show Remote Branches setting is off
         var remoteCount = branches.Count(b => b.IsRemote);
-        AddSection("REMOTE", () =>
+        if (_settings.ShowRemoteBranches)
         {
-            foreach (var b in branches) { if (b.IsRemote) AddBranchRow(b); }
-        }, remoteCount);
+            AddSection("REMOTE", () =>
+            {
+                foreach (var b in branches) { if (b.IsRemote) AddBranchRow(b); }
+            }, remoteCount);
+        }
         
         // Tags
         var tags = _git.GetTags();

@@ -395,21 +395,15 @@ public partial class MainWindow : Window
             if (_git.IsOpen) _ = RefreshStagingAsync();
         };
 
-        // Debounced handler: restart the timer on every event so that
-        // a burst of rapid changes (e.g. bulk save, linter run) results
-        // in exactly one async refresh after 400 ms of quiet.
-        System.IO.FileSystemEventHandler debounced = (_, _) =>
-        {
-            _stagingDebounce.Stop();   // cancel previous pending timer
-            _stagingDebounce.Start();  // start a fresh 400 ms window
-        };
-
-        _fsWatcher.Changed += debounced;
-        _fsWatcher.Created += debounced;
-        _fsWatcher.Deleted += debounced;
+        // Every change that OnFsChanged does not filter out (.git internals other than the index
+        // and HEAD, build output, node_modules, temporary files) restarts the 400 ms window, so a
+        // burst of rapid changes results in exactly one async refresh after it goes quiet.
+        _fsWatcher.Changed += OnFsChanged;
+        _fsWatcher.Created += OnFsChanged;
+        _fsWatcher.Deleted += OnFsChanged;
         // Renamed takes a RenamedEventHandler, a different delegate type, so a lambda forwards to
-        // debounced instead of attaching it directly.
-        _fsWatcher.Renamed += (s, e) => debounced(s, e);
+        // OnFsChanged instead of attaching it directly.
+        _fsWatcher.Renamed += (s, e) => OnFsChanged(s, e);
     }
 
     private void StopFileWatcher()

@@ -260,6 +260,7 @@ public partial class MainWindow : Window
         // The selector is redrawn only after the modal dialog closes.
         new WorkspaceWindow(_settings) { Owner = this }.ShowDialog();
         UpdateWsSelector();
+        _welcome?.Refresh();
     }
 
     /// <summary>
@@ -375,6 +376,7 @@ public partial class MainWindow : Window
         // The tabs were disposed and removed from pnlTabs by iterating a copy, so the list itself
         // is cleared only afterwards.
         _tabs.Clear(); _activeTab = null;
+        UpdateWelcome();
 
         _activeWorkspace = ws;
         // The new active id, null for "All Repositories", is saved before any tabs are reopened.

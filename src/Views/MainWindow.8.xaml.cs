@@ -158,7 +158,7 @@ public partial class MainWindow : Window
         // after the user closes it, and callers refresh once more afterwards.
         if (_git.HasConflicts)
         {
-            new ConflictWindow(_git) { Owner = this }.ShowDialog();
+            new ConflictWindow(_git, _settings) { Owner = this }.ShowDialog();
             Refresh();
         }
     }
@@ -169,7 +169,7 @@ public partial class MainWindow : Window
     {
         // Unlike the drag-drop merge, this path records an undo entry named "Merge <branch>"
         // before merging, which Undo_Click can later reverse.
-        Do(() => { _git.RecordUndo("Merge " + branchName); if (_git.Merge(branchName).Status == LibGit2Sharp.MergeStatus.Conflicts) ShowConflicts(); Refresh(); });
+        Do(() => { _git.RecordUndo("Merge " + branchName); var r = _git.Merge(branchName); if (r.Status == LibGit2Sharp.MergeStatus.Conflicts) ShowConflicts(); else if (r.Status != LibGit2Sharp.MergeStatus.UpToDate) GamificationService.RecordMerge(_settings); Refresh(); });
     }
 
     private void ShowRebase(string onto = "")
@@ -353,6 +353,7 @@ public partial class MainWindow : Window
             // the previous values in place.
             if (!string.IsNullOrEmpty(_settings.GitUser)) { _savedUser = _settings.GitUser; _savedPass = _settings.GitToken; }
             Refresh();
+            _welcome?.Refresh();
         }
     }
 

@@ -126,6 +126,8 @@ public partial class MainWindow : Window
         UpdateAuthStatus();
         ProtocolHandlerService.Register();
         L10n.SetLanguage(_settings.Language);
+        ApplyLanguage();
+        ApplyFocusMode();
         LicenseService.Init();
         UpdateTrialBadge();
         AllowDrop = true;
@@ -243,6 +245,7 @@ public partial class MainWindow : Window
 
         // Runs after workspace and tab restoration so the combo reflects the final state.
         RefreshWsCombo();
+        UpdateWelcome();
         CheckForUpdates();
     }
 

@@ -1,9 +1,10 @@
 /*
  * Builds the main window's commit list, lane graph, staging panel and commit detail view from data
- * read through _git. RefreshCommits asks _git for 300 commits and runs AssignLanes to give each
- * one a GraphColumn. It then builds one grid row per commit holding branch and tag chips, a graph
- * canvas that RenderGraph draws once it loads, the message and the date. Branch chips are both
- * drag sources and drop targets, and a drop passes the two branch names to ShowDragDropMenu.
+ * read through _git. RefreshCommits asks _git for the MaxCommits setting's number of commits (300
+ * by default) and runs AssignLanes to give each one a GraphColumn. It then builds one grid row per
+ * commit holding branch and tag chips, a graph canvas that RenderGraph draws once it loads, the
+ * message and the date. Branch chips are both drag sources and drop targets, and a drop passes
+ * the two branch names to ShowDragDropMenu.
  * RefreshStaging rebuilds the file rows from the status on every call, and clicking a row stages
  * or unstages its file and then refreshes again. Selecting a commit row reads the CommitModel kept
  * in its Tag to fill the detail fields.
@@ -25,7 +26,7 @@ namespace NeuroGit.Views {
         /// </summary>
         private void RefreshCommits() {
             // Get commits and assign their graph columns
-            _commits = _git.GetCommits(300);
+            _commits = _git.GetCommits(_settings.MaxCommits);
             AssignLanes(_commits);
             
             // Old rows are dropped so that repeated refreshes do not stack duplicates.
@@ -151,7 +152,8 @@ namespace NeuroGit.Views {
                 item.ContextMenu = MakeCommitMenu(c);
                 lvCommits.Items.Add(item);
             }
-            // The count shown is the number of commits actually returned, not the requested 300.
+            // The count shown is the number of commits actually returned, not the requested
+            // MaxCommits.
             txtViewing.Text = _commits.Count.ToString();
         }
         

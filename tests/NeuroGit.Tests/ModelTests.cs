@@ -61,4 +61,22 @@ public class ModelTests
         Assert.Contains("[ERROR] [Test] System.InvalidOperationException: disk on fire", text);
         Assert.Contains(nameof(LogServiceWritesAnErrorWithItsExceptionUnderTheLogFolder), text);
     }
+
+    [Fact]
+    public void RecordedMergesAndResolvedConflictsUnlockTheirAchievements()
+    {
+        var s = new AppSettings();
+        bool Unlocked(string name) => GamificationService.GetAchievements(s).Single(a => a.Name == name).Unlocked;
+        Assert.False(Unlocked("Merger"));
+        Assert.False(Unlocked("Conflict Resolver"));
+        GamificationService.RecordMerge(s);
+        GamificationService.RecordConflictResolved(s);
+        Assert.Equal((1, 1), (s.TotalMerges, s.ConflictsResolved));
+        Assert.True(Unlocked("Merger"));
+        Assert.True(Unlocked("Conflict Resolver"));
+        Assert.False(Unlocked("Peacekeeper"));
+        for (int i = 0; i < 9; i++) GamificationService.RecordConflictResolved(s);
+        Assert.True(Unlocked("Peacekeeper"));
+        Assert.Equal(10, AppSettings.Load().ConflictsResolved);
+    }
 }
