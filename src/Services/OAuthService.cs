@@ -39,13 +39,20 @@ public static class OAuthService
     private const string RedirectUri = "http://localhost:48721/callback";
     private const int Port = 48721;
 
+    /// <summary>
+    /// One base address per provider host: sign-in pages and token endpoints, then the user APIs.
+    /// Each Login method reads them at call time, like the client IDs.
+    /// </summary>
+    public static string GitHubBase { get; set; } = "https://github.com";
+    public static string GitHubApiBase { get; set; } = "https://api.github.com";
+
     public static async Task<(string? username, string? token)> LoginGitHub()
     {
         if (string.IsNullOrEmpty(GitHubClientId)) return (null, null);
         // The "N" format gives 32 hex digits with no dashes. ListenForCode drops any callback
         // whose state differs, so a redirect this call did not start yields no code.
         var state = Guid.NewGuid().ToString("N");
-        var authUrl = $"https://github.com/login/oauth/authorize?client_id={GitHubClientId}&redirect_uri={Uri.EscapeDataString(RedirectUri)}&scope=repo,user&state={state}";
+        var authUrl = $"{GitHubBase}/login/oauth/authorize?client_id={GitHubClientId}&redirect_uri={Uri.EscapeDataString(RedirectUri)}&scope=repo,user&state={state}";
         
         var code = await ListenForCode(authUrl, state);
         if (code == null) return (null, null);
@@ -54,7 +61,7 @@ public static class OAuthService
         // Without this Accept header, GitHub's token endpoint answers form-encoded, and the JSON
         // deserialization below would find no access_token.
         http.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
-        var res = await http.PostAsync("https://github.com/login/oauth/access_token", new FormUrlEncodedContent(new Dictionary<string, string>
+        var res = await http.PostAsync($"{GitHubBase}/login/oauth/access_token", new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["client_id"] = GitHubClientId, ["client_secret"] = GitHubClientSecret, ["code"] = code, ["redirect_uri"] = RedirectUri
         }));
@@ -71,7 +78,7 @@ public static class OAuthService
         http.DefaultRequestHeaders.UserAgent.ParseAdd("NeuroGit/2.0");
         // GetStringAsync throws on a non-success status, so a rejected token here surfaces as an
         // exception to the caller, not as nulls.
-        var userJson = await http.GetStringAsync("https://api.github.com/user");
+        var userJson = await http.GetStringAsync($"{GitHubApiBase}/user");
         var user = JsonSerializer.Deserialize<GitHubUserResponse>(userJson);
         return (user?.Login, tokenRes.AccessToken);
     }
@@ -171,7 +178,7 @@ public static class OAuthService
             using var http = new HttpClient();
             http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             http.DefaultRequestHeaders.UserAgent.ParseAdd("NeuroGit/2.0");
-            var json = await http.GetStringAsync("https://api.github.com/user");
+            var json = await http.GetStringAsync($"{GitHubApiBase}/user");
             var user = JsonSerializer.Deserialize<GitHubUserResponse>(json);
             return user?.Login;
         }

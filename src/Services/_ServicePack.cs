@@ -27,6 +27,10 @@ namespace NeuroGit.Services
         /// </summary>
         private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(15) };
         /// <summary>
+        /// The GitHub REST API's base address; every GitHub request in the app is built on it.
+        /// </summary>
+        public static string ApiBase { get; set; } = "https://api.github.com";
+        /// <summary>
         /// Holds the last status per SHA from GetCommitStatus. It is keyed by SHA alone, so owner
         /// and repo play no part in the lookup. Entries stay until ClearCache runs.
         /// </summary>
@@ -54,7 +58,7 @@ namespace NeuroGit.Services
             try
             {
                 var req = new HttpRequestMessage(HttpMethod.Get,
-                    $"https://api.github.com/repos/{owner}/{repo}/commits/{sha}/status");
+                    $"{ApiBase}/repos/{owner}/{repo}/commits/{sha}/status");
                 // Headers are set on each request because the shared client carries none.
                 req.Headers.Add("Authorization", "token " + token);
                 req.Headers.Add("User-Agent", "NeuroGit");
@@ -92,7 +96,7 @@ namespace NeuroGit.Services
                 // per_page=1 limits the response to one workflow run for the SHA, so only that run
                 // is reported.
                 var req = new HttpRequestMessage(HttpMethod.Get,
-                    $"https://api.github.com/repos/{owner}/{repo}/actions/runs?head_sha={sha}&per_page=1");
+                    $"{ApiBase}/repos/{owner}/{repo}/actions/runs?head_sha={sha}&per_page=1");
                 req.Headers.Add("Authorization", "token " + token);
                 req.Headers.Add("User-Agent", "NeuroGit");
                 var resp = await _http.SendAsync(req);
@@ -129,7 +133,7 @@ namespace NeuroGit.Services
                 // At most 30 pull requests in the given state are requested, and no further pages
                 // are fetched.
                 var req = new HttpRequestMessage(HttpMethod.Get,
-                    $"https://api.github.com/repos/{owner}/{repo}/pulls?state={state}&per_page=30");
+                    $"{ApiBase}/repos/{owner}/{repo}/pulls?state={state}&per_page=30");
                 req.Headers.Add("Authorization", "token " + token);
                 req.Headers.Add("User-Agent", "NeuroGit");
                 var resp = await _http.SendAsync(req);
@@ -169,7 +173,7 @@ namespace NeuroGit.Services
             try
             {
                 var req = new HttpRequestMessage(HttpMethod.Post,
-                    $"https://api.github.com/repos/{owner}/{repo}/pulls");
+                    $"{ApiBase}/repos/{owner}/{repo}/pulls");
                 req.Headers.Add("Authorization", "token " + token);
                 req.Headers.Add("User-Agent", "NeuroGit");
                 // The @ prefix lets the keyword base be used as a member name, so the JSON carries

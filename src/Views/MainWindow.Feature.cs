@@ -215,7 +215,7 @@ public partial class MainWindow
 
 					// state=all includes both open and closed requests, and per_page=25 limits the
 					// list to the first page of at most 25.
-					var url = $"https://api.github.com/repos/{origin.Value.Owner}/{origin.Value.Repo}/pulls?state=all&per_page=25";
+					var url = $"{CiCdService.ApiBase}/repos/{origin.Value.Owner}/{origin.Value.Repo}/pulls?state=all&per_page=25";
 					var json = await http.GetStringAsync(url);
 					var doc = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(json);
 

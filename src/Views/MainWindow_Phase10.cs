@@ -160,7 +160,7 @@ public partial class MainWindow
 
                     // One page of at most 30 open issues is requested, and no further pages are
                     // fetched.
-                    var url = $"https://api.github.com/repos/{origin.Value.Owner}/{origin.Value.Repo}/issues?state=open&per_page=30";
+                    var url = $"{CiCdService.ApiBase}/repos/{origin.Value.Owner}/{origin.Value.Repo}/issues?state=open&per_page=30";
                     var json = await http.GetStringAsync(url);
                     var doc = JsonSerializer.Deserialize<JsonElement>(json);
 
@@ -284,7 +284,7 @@ public partial class MainWindow
                         [tbName.Text] = new { content = contentBox.Text }
                     }
                 };
-                var resp = await http.PostAsync("https://api.github.com/gists",
+                var resp = await http.PostAsync($"{CiCdService.ApiBase}/gists",
                     new StringContent(JsonSerializer.Serialize(payload), System.Text.Encoding.UTF8, "application/json"));
                 // On success, the reply's html_url is opened in the browser and the popup closes.
                 // On failure, only a toast is shown, so the form stays filled for another attempt.
