@@ -45,6 +45,12 @@ public static class OAuthService
     /// </summary>
     public static string GitHubBase { get; set; } = "https://github.com";
     public static string GitHubApiBase { get; set; } = "https://api.github.com";
+    public static string GoogleAuthBase { get; set; } = "https://accounts.google.com";
+    public static string GoogleTokenBase { get; set; } = "https://oauth2.googleapis.com";
+    public static string GoogleApiBase { get; set; } = "https://www.googleapis.com";
+    public static string GitLabBase { get; set; } = "https://gitlab.com";
+    public static string BitbucketBase { get; set; } = "https://bitbucket.org";
+    public static string BitbucketApiBase { get; set; } = "https://api.bitbucket.org";
 
     public static async Task<(string? username, string? token)> LoginGitHub()
     {
@@ -89,14 +95,14 @@ public static class OAuthService
         var state = Guid.NewGuid().ToString("N");
         // The scope value is pre-encoded because this string is not escaped. The first element of
         // the result is the account email, not a username.
-        var authUrl = $"https://accounts.google.com/o/oauth2/v2/auth?client_id={GoogleClientId}&redirect_uri={Uri.EscapeDataString(RedirectUri)}&response_type=code&scope=email%20profile&state={state}";
+        var authUrl = $"{GoogleAuthBase}/o/oauth2/v2/auth?client_id={GoogleClientId}&redirect_uri={Uri.EscapeDataString(RedirectUri)}&response_type=code&scope=email%20profile&state={state}";
         
         var code = await ListenForCode(authUrl, state);
         if (code == null) return (null, null);
 
         using var http = new HttpClient();
         // Google and GitLab require grant_type in the body, unlike the GitHub request above.
-        var res = await http.PostAsync("https://oauth2.googleapis.com/token", new FormUrlEncodedContent(new Dictionary<string, string>
+        var res = await http.PostAsync($"{GoogleTokenBase}/token", new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["client_id"] = GoogleClientId, ["client_secret"] = GoogleClientSecret, ["code"] = code, ["redirect_uri"] = RedirectUri, ["grant_type"] = "authorization_code"
         }));
@@ -105,7 +111,7 @@ public static class OAuthService
         if (tokenRes?.AccessToken == null) return (null, null);
 
         http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", tokenRes.AccessToken);
-        var userJson = await http.GetStringAsync("https://www.googleapis.com/oauth2/v2/userinfo");
+        var userJson = await http.GetStringAsync($"{GoogleApiBase}/oauth2/v2/userinfo");
         var user = JsonSerializer.Deserialize<GoogleUserResponse>(userJson);
         return (user?.Email, tokenRes.AccessToken);
     }
@@ -114,13 +120,13 @@ public static class OAuthService
     {
         if (string.IsNullOrEmpty(GitLabClientId)) return (null, null);
         var state = Guid.NewGuid().ToString("N");
-        var authUrl = $"https://gitlab.com/oauth/authorize?client_id={GitLabClientId}&redirect_uri={Uri.EscapeDataString(RedirectUri)}&response_type=code&scope=api&state={state}";
+        var authUrl = $"{GitLabBase}/oauth/authorize?client_id={GitLabClientId}&redirect_uri={Uri.EscapeDataString(RedirectUri)}&response_type=code&scope=api&state={state}";
         
         var code = await ListenForCode(authUrl, state);
         if (code == null) return (null, null);
 
         using var http = new HttpClient();
-        var res = await http.PostAsync("https://gitlab.com/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>
+        var res = await http.PostAsync($"{GitLabBase}/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["client_id"] = GitLabClientId, ["client_secret"] = GitLabClientSecret, ["code"] = code, ["redirect_uri"] = RedirectUri, ["grant_type"] = "authorization_code"
         }));
@@ -129,7 +135,7 @@ public static class OAuthService
         if (tokenRes?.AccessToken == null) return (null, null);
 
         http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", tokenRes.AccessToken);
-        var userJson = await http.GetStringAsync("https://gitlab.com/api/v4/user");
+        var userJson = await http.GetStringAsync($"{GitLabBase}/api/v4/user");
         var user = JsonSerializer.Deserialize<GitLabUserResponse>(userJson);
         return (user?.Username, tokenRes.AccessToken);
     }
@@ -138,7 +144,7 @@ public static class OAuthService
     {
         if (string.IsNullOrEmpty(BitbucketClientId)) return (null, null);
         var state = Guid.NewGuid().ToString("N");
-        var authUrl = $"https://bitbucket.org/site/oauth2/authorize?client_id={BitbucketClientId}&redirect_uri={Uri.EscapeDataString(RedirectUri)}&response_type=code&state={state}";
+        var authUrl = $"{BitbucketBase}/site/oauth2/authorize?client_id={BitbucketClientId}&redirect_uri={Uri.EscapeDataString(RedirectUri)}&response_type=code&state={state}";
         
         var code = await ListenForCode(authUrl, state);
         if (code == null) return (null, null);
@@ -148,7 +154,7 @@ public static class OAuthService
         // example, id "abc" and secret "xyz" become "abc:xyz", which encodes to "YWJjOnh5eg==".
         var basicAuth = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{BitbucketClientId}:{BitbucketClientSecret}"));
         http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", basicAuth);
-        var res = await http.PostAsync("https://bitbucket.org/site/oauth2/access_token", new FormUrlEncodedContent(new Dictionary<string, string>
+        var res = await http.PostAsync($"{BitbucketBase}/site/oauth2/access_token", new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["code"] = code, ["redirect_uri"] = RedirectUri, ["grant_type"] = "authorization_code"
         }));
@@ -159,7 +165,7 @@ public static class OAuthService
         // The Basic header must be replaced here, because the user endpoint expects the access
         // token, not the client credentials.
         http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", tokenRes.AccessToken);
-        var userJson = await http.GetStringAsync("https://api.bitbucket.org/2.0/user");
+        var userJson = await http.GetStringAsync($"{BitbucketApiBase}/2.0/user");
         var user = JsonSerializer.Deserialize<BitbucketUserResponse>(userJson);
         // The name falls back to "x-token-auth" when the user lookup yields no username, so a
         // successful Bitbucket login always returns a non-null name.

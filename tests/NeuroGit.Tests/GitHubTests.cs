@@ -5,6 +5,7 @@ using NeuroGit.Stubs;
 namespace NeuroGit.Tests;
 
 /// <summary>Pull requests, CI status and the token check, through CiCdService and OAuthService against the GitHub stand-in.</summary>
+[Collection("OAuthService")]
 public sealed class GitHubTests : IDisposable
 {
     const string Token = "ghp_test_token";
