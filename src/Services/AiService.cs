@@ -22,6 +22,12 @@ public static class AiService
     static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
     /// <summary>
+    /// Base addresses of the two providers' APIs; CallClaude and CallOpenAI read them per request.
+    /// </summary>
+    public static string AnthropicBase { get; set; } = "https://api.anthropic.com";
+    public static string OpenAIBase { get; set; } = "https://api.openai.com";
+
+    /// <summary>
     /// Diffs longer than 8000 characters are cut to their first 8000 and followed by a truncated
     /// marker line; e.g. a 10000-character diff sends 8000 characters plus the marker. Provider
     /// names are matched exactly, so "Anthropic" falls to the empty default.
@@ -130,7 +136,7 @@ public static class AiService
     /// </summary>
     static async Task<string> CallClaude(string prompt, string apiKey)
     {
-        var req = new HttpRequestMessage(HttpMethod.Post, "https://api.anthropic.com/v1/messages");
+        var req = new HttpRequestMessage(HttpMethod.Post, $"{AnthropicBase}/v1/messages");
         req.Headers.Add("x-api-key", apiKey);
         req.Headers.Add("anthropic-version", "2023-06-01");
         var body = new { model = "claude-sonnet-4-20250514", max_tokens = 1024, messages = new[] { new { role = "user", content = prompt } } };
@@ -146,7 +152,7 @@ public static class AiService
     /// </summary>
     static async Task<string> CallOpenAI(string prompt, string apiKey)
     {
-        var req = new HttpRequestMessage(HttpMethod.Post, "https://api.openai.com/v1/chat/completions");
+        var req = new HttpRequestMessage(HttpMethod.Post, $"{OpenAIBase}/v1/chat/completions");
         req.Headers.Add("Authorization", $"Bearer {apiKey}");
         var body = new { model = "gpt-4o-mini", messages = new[] { new { role = "user", content = prompt } }, max_tokens = 1024 };
         req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
