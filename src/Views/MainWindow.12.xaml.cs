@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         delBtn.Click+=(_,_)=>{ if(list.SelectedItem is ListBoxItem li){_settings.SavedSnippets.Remove(li.Content.ToString()!);_settings.Save();list.Items.Remove(li);}};
         btnRow.Children.Add(delBtn);
         sp.Children.Add(btnRow);
-        win.Content=sp; win.ShowDialog();
+        ((DockPanel)win.Tag).Children.Add(sp); win.ShowDialog();
     });
     /// <summary>
     /// Flips whether the given hash is in BookmarkedCommits, shows a toast for the direction taken
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
             DockPanel.SetDock(del,Dock.Right);dp.Children.Add(del);row.Child=dp;sp.Children.Add(row);
         }
         // The ScrollViewer lets a long bookmark list scroll inside the fixed 500 by 350 window.
-        win.Content=new ScrollViewer{Content=sp};win.ShowDialog();
+        ((DockPanel)win.Tag).Children.Add(new ScrollViewer{Content=sp});win.ShowDialog();
     });
     private void ShowWebhookSettings()  => Safe(() => {
         var win = MakePopup("Notification Webhooks", 500, 350);
@@ -113,7 +113,7 @@ public partial class MainWindow : Window
         // All three addresses are trimmed and stored together, with an empty field stored as an
         // empty string, and one Save call persists them before the window closes.
         save.Click+=(_,_)=>{_settings.SlackWebhookUrl=slack.Text.Trim();_settings.DiscordWebhookUrl=discord.Text.Trim();_settings.TeamsWebhookUrl=teams.Text.Trim();_settings.Save();Services.ToastService.Show("Webhooks saved",Services.ToastType.Success);win.Close();};
-        sp.Children.Add(save);win.Content=sp;win.ShowDialog();
+        sp.Children.Add(save);((DockPanel)win.Tag).Children.Add(sp);win.ShowDialog();
     });
 
     /// <summary>
@@ -154,7 +154,7 @@ public partial class MainWindow : Window
         // both cases before the window closes.
         saveBtn.Click+=(_,_)=>{ if(!string.IsNullOrWhiteSpace(editor.Text)) Services.GitNotesService.AddNote(_git,sha,editor.Text); else Services.GitNotesService.RemoveNote(_git,sha); Services.ToastService.Show("Note saved",Services.ToastType.Success); win.Close(); };
         row.Children.Add(saveBtn);sp.Children.Add(row);
-        win.Content=sp;win.ShowDialog();
+        ((DockPanel)win.Tag).Children.Add(sp);win.ShowDialog();
     });
     /// <summary>
     /// Creates a menu item with the given header, attaches the click handler and returns the item

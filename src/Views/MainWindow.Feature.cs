@@ -166,7 +166,7 @@ public partial class MainWindow
 
 			// The ScrollViewer lets long pattern lists and status output scroll inside the fixed
 			// 600 by 450 popup.
-			win.Content = new ScrollViewer { Content = panel };
+			((DockPanel)win.Tag).Children.Add(new ScrollViewer { Content = panel });
 			win.ShowDialog();
 		}, nameof(ShowLfsManager));
 	}
@@ -197,7 +197,7 @@ public partial class MainWindow
 			// Only the placeholder is set now; the request runs in Loaded, so the window appears
 			// first. Continuations after await return to the UI thread, which is why the handler
 			// can edit panel directly.
-			win.Content = new ScrollViewer { Content = panel };
+			((DockPanel)win.Tag).Children.Add(new ScrollViewer { Content = panel });
 
 			// Load PRs async
 			win.Loaded += async (_, _) =>
@@ -380,7 +380,7 @@ public partial class MainWindow
 			};
 			panel.Children.Add(btnSave);
 
-			win.Content = panel;
+			((DockPanel)win.Tag).Children.Add(panel);
 			win.ShowDialog();
 		}, nameof(ShowGpgSettings));
 	}
@@ -464,7 +464,7 @@ public partial class MainWindow
 				panel.Children.Add(tb);
 			}
 
-			win.Content = new ScrollViewer { Content = panel };
+			((DockPanel)win.Tag).Children.Add(new ScrollViewer { Content = panel });
 			win.ShowDialog();
 		}, nameof(ShowRepoHealth));
 	}

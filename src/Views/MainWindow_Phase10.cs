@@ -116,7 +116,7 @@ public partial class MainWindow
                 }
             }
 
-            popup.Content = new ScrollViewer { Content = sp };
+            ((DockPanel)popup.Tag).Children.Add(new ScrollViewer { Content = sp });
             // The dialog is modal, so this call returns only after the user closes the statistics
             // window.
             popup.ShowDialog();
@@ -141,7 +141,7 @@ public partial class MainWindow
             var loading = new TextBlock { Text = "Loading issues...", FontSize = 12 };
             loading.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondary");
             sp.Children.Add(loading);
-            popup.Content = new ScrollViewer { Content = sp };
+            ((DockPanel)popup.Tag).Children.Add(new ScrollViewer { Content = sp });
 
             // The request is deferred to Loaded, so the dialog first appears showing the loading
             // text. The handler must be attached before ShowDialog, because that call blocks.
@@ -301,7 +301,7 @@ public partial class MainWindow
             };
             sp.Children.Add(btnCreate);
 
-            popup.Content = new ScrollViewer { Content = sp };
+            ((DockPanel)popup.Tag).Children.Add(new ScrollViewer { Content = sp });
             popup.ShowDialog();
         }, "ShowGistCreate");
     }
@@ -354,7 +354,7 @@ public partial class MainWindow
 
             // No ScrollViewer is used here, unlike the other popups. The content is just two fixed
             // buttons.
-            popup.Content = sp;
+            ((DockPanel)popup.Tag).Children.Add(sp);
             popup.ShowDialog();
         }, "ShowExportLog");
     }
