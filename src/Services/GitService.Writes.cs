@@ -270,7 +270,7 @@ public partial class GitService
         if (e.Branch == null) Git("checkout", "--detach", e.Sha);
         else
         {
-            if (GetCurrentBranch() != e.Branch || Read(repo => repo.Info.IsHeadDetached, false)) Git("checkout", e.Branch);
+            if (GetCurrentBranch() != e.Branch) Git("checkout", e.Branch);
             Git("reset", "--keep", e.Sha);
         }
         lock (_undo) { from.RemoveAt(from.Count - 1); if (now != null) to.Add(now.Value); }

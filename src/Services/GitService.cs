@@ -34,7 +34,6 @@ public partial class GitService : IDisposable
     {
         if (string.IsNullOrWhiteSpace(path) || !Repository.IsValid(path))
             throw new RepositoryNotFoundException($"'{path}' is not a git repository");
-        using (new Repository(path)) { }
         _path = path;
         Log?.Invoke("Opened " + path);
     }
