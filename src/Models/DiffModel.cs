@@ -1,8 +1,8 @@
 /*
  * A unified diff of one file, split into hunks of lines. A line's Content has no +, - or space
- * marker and no newline. A hunk keeps its exact "@@ ... @@" header and the ranges in it, and
- * whether its last old or new line lacked a newline at the end of the file, so GitService can
- * write the hunk back out as a patch for staging, unstaging or discarding it alone.
+ * marker and no line ending. A hunk keeps its exact "@@ ... @@" header, the ranges in it and its
+ * text exactly as git wrote it (carriage returns and "\ No newline at end of file" included), so
+ * GitService can write the hunk back out as a patch for staging, unstaging or discarding it alone.
  */
 namespace NeuroGit.Models;
 
@@ -23,8 +23,8 @@ public class DiffHunkModel
     public int OldCount { get; set; }
     public int NewStart { get; set; }
     public int NewCount { get; set; }
-    public bool OldNoNewlineAtEnd { get; set; }
-    public bool NewNoNewlineAtEnd { get; set; }
+    /// <summary>The hunk's lines as git wrote them, header included, each ending in "\n".</summary>
+    public string Patch { get; set; } = "";
     public List<DiffLineModel> Lines { get; set; } = new();
 }
 

@@ -41,21 +41,10 @@ public partial class GitService
     private static string HunkPatch(string filePath, DiffHunkModel hunk)
     {
         var p = filePath.Replace('\\', '/');
-        var sb = new StringBuilder($"diff --git a/{p} b/{p}\n");
-        if (hunk.OldStart == 0 && hunk.OldCount == 0) sb.Append($"new file mode 100644\n--- /dev/null\n+++ b/{p}\n");
-        else if (hunk.NewStart == 0 && hunk.NewCount == 0) sb.Append($"deleted file mode 100644\n--- a/{p}\n+++ /dev/null\n");
-        else sb.Append($"--- a/{p}\n+++ b/{p}\n");
-        sb.Append(hunk.Header).Append('\n');
-        int lastOld = hunk.Lines.FindLastIndex(l => l.Type != DiffLineType.Add);
-        int lastNew = hunk.Lines.FindLastIndex(l => l.Type != DiffLineType.Delete);
-        for (int i = 0; i < hunk.Lines.Count; i++)
-        {
-            var l = hunk.Lines[i];
-            sb.Append(l.Type switch { DiffLineType.Add => '+', DiffLineType.Delete => '-', _ => ' ' }).Append(l.Content).Append('\n');
-            if ((i == lastOld && hunk.OldNoNewlineAtEnd) || (i == lastNew && hunk.NewNoNewlineAtEnd))
-                sb.Append("\\ No newline at end of file\n");
-        }
-        return sb.ToString();
+        var head = hunk.OldStart == 0 && hunk.OldCount == 0 ? $"new file mode 100644\n--- /dev/null\n+++ b/{p}\n"
+            : hunk.NewStart == 0 && hunk.NewCount == 0 ? $"deleted file mode 100644\n--- a/{p}\n+++ /dev/null\n"
+            : $"--- a/{p}\n+++ b/{p}\n";
+        return $"diff --git a/{p} b/{p}\n{head}{hunk.Patch}";
     }
 
     /// <summary>Restores one file to HEAD in the index and working tree; a file HEAD lacks is removed.</summary>

@@ -267,14 +267,17 @@ public partial class GitService : IDisposable
     {
         var d = new DiffModel { FilePath = filePath };
         DiffHunkModel? h = null;
+        var text = new StringBuilder();
         int oldNo = 0, newNo = 0;
-        var last = DiffLineType.Context;
         foreach (var raw in patch.Split('\n'))
         {
+            // Content drops a carriage return, but the hunk's Patch keeps the line as it was.
             var line = raw.TrimEnd('\r');
             var m = Regex.Match(line, @"^@@ -(\d+)(?:,(\d+))? \+(\d+)(?:,(\d+))? @@");
             if (m.Success)
             {
+                if (h != null) h.Patch = text.ToString();
+                text.Clear();
                 h = new DiffHunkModel
                 {
                     Header = line,
@@ -285,12 +288,13 @@ public partial class GitService : IDisposable
                 d.Hunks.Add(h);
             }
             else if (h == null || line.Length == 0) continue;
-            // "\ No newline at end of file" speaks of the line before it.
-            else if (line[0] == '\\') { if (last != DiffLineType.Add) h.OldNoNewlineAtEnd = true; if (last != DiffLineType.Delete) h.NewNoNewlineAtEnd = true; }
-            else if (line[0] == '+') { h.Lines.Add(new DiffLineModel { Type = last = DiffLineType.Add, Content = line[1..], NewLineNumber = newNo++ }); d.Additions++; }
-            else if (line[0] == '-') { h.Lines.Add(new DiffLineModel { Type = last = DiffLineType.Delete, Content = line[1..], OldLineNumber = oldNo++ }); d.Deletions++; }
-            else if (line[0] == ' ') h.Lines.Add(new DiffLineModel { Type = last = DiffLineType.Context, Content = line[1..], OldLineNumber = oldNo++, NewLineNumber = newNo++ });
+            else if (line[0] == '+') { h.Lines.Add(new DiffLineModel { Type = DiffLineType.Add, Content = line[1..], NewLineNumber = newNo++ }); d.Additions++; }
+            else if (line[0] == '-') { h.Lines.Add(new DiffLineModel { Type = DiffLineType.Delete, Content = line[1..], OldLineNumber = oldNo++ }); d.Deletions++; }
+            else if (line[0] == ' ') h.Lines.Add(new DiffLineModel { Type = DiffLineType.Context, Content = line[1..], OldLineNumber = oldNo++, NewLineNumber = newNo++ });
+            else if (line[0] != '\\') continue;
+            text.Append(raw).Append('\n');
         }
+        if (h != null) h.Patch = text.ToString();
         return d;
     }
 

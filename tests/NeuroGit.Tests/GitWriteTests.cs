@@ -52,13 +52,18 @@ public class GitWriteTests
     }
 
     [Fact]
-    public void HunksOfNewFilesAndOfFilesWithoutAFinalNewlineApply()
+    public void HunksOfNewFilesCrlfFilesAndFilesWithoutAFinalNewlineApply()
     {
         using var r = new TempRepo();
-        r.Commit("base", ("end.txt", "a\nb"));
+        r.Commit("base", ("end.txt", "a\nb"), ("dos.txt", "one\r\ntwo\r\nthree\r\n"));
         r.Put("end.txt", "a\nc");
         r.Git.StageHunk("end.txt", r.Git.GetDiff("end.txt").Hunks.Single());
         Assert.Empty(r.Git.GetDiff("end.txt").Hunks);
+        r.Put("dos.txt", "one\r\nTWO\r\nthree\r\n");
+        var dos = r.Git.GetDiff("dos.txt").Hunks.Single();
+        Assert.Equal("TWO", dos.Lines.Single(l => l.Type == DiffLineType.Add).Content);
+        r.Git.StageHunk("dos.txt", dos);
+        Assert.Equal("one\r\nTWO\r\nthree\r\n", r.Sh("show", ":dos.txt") + "\r\n");
         r.Put("brand-new.txt", "x\ny\n");
         r.Git.StageHunk("brand-new.txt", r.Git.GetDiff("brand-new.txt").Hunks.Single());
         Assert.Contains("A  brand-new.txt", r.Sh("status", "--porcelain").Split('\n'));
