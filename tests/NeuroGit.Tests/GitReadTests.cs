@@ -75,6 +75,18 @@ public class GitReadTests
     }
 
     [Fact]
+    public void BeforeTheFirstCommitAStagedFileDiffsAgainstTheEmptyTree()
+    {
+        using var r = new TempRepo();
+        r.Put("first.txt", "hello\n");
+        r.Git.Stage("first.txt");
+        Assert.Equal(FileChangeType.Added, Assert.Single(r.Git.GetStatus()).ChangeType);
+        var d = r.Git.GetDiff("first.txt", staged: true);
+        Assert.Equal(("hello", DiffLineType.Add), (d.Hunks.Single().Lines.Single().Content, d.Hunks[0].Lines[0].Type));
+        Assert.Equal("main", r.Git.GetCurrentBranch());
+    }
+
+    [Fact]
     public void CommitDetailListsChangedFilesAgainstTheFirstParentAndOneFilesDiff()
     {
         using var r = new TempRepo();
