@@ -102,6 +102,17 @@ public class AppSettings
         catch { }
     }
 
+    /// <summary>
+    /// Signs out: clears every stored username and token, including GitLab and Bitbucket logins,
+    /// which live only in GitUser and GitToken (GitEmail and SshKeyPath are kept), and saves.
+    /// </summary>
+    public void ClearCredentials()
+    {
+        GitUser = GitToken = GitHubUser = GitHubToken = GoogleEmail = GoogleAccessToken = null;
+        AuthMethod = "none";
+        Save();
+    }
+
     public void AddRecentRepo(string path)
     {
         RecentRepos.Remove(path);

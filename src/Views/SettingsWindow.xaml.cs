@@ -354,17 +354,8 @@ namespace NeuroGit.Views
         {
             // Declining the confirmation leaves everything as it was.
             if (!Controls.ThemedDialog.Confirm("Sign out and clear all saved credentials?", "Sign Out", "question", null)) return;
-            // Clears every stored username and token, including GitLab and Bitbucket logins, which
-            // live only in GitUser and GitToken; GitEmail and SshKeyPath are kept.
-            _settings.GitUser = null;
-            _settings.GitToken = null;
-            _settings.GitHubUser = null;
-            _settings.GitHubToken = null;
-            _settings.GoogleEmail = null;
-            _settings.GoogleAccessToken = null;
-            _settings.AuthMethod = "none";
             // Persisted at once, independent of Save_Click.
-            _settings.Save();
+            _settings.ClearCredentials();
             txtUser.Text = "";
             txtToken.Password = "";
             // With AuthMethod now none, UpdateAuthUI shows Not signed in and hides the Sign Out
