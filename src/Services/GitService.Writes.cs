@@ -260,7 +260,9 @@ public partial class GitService
         else
         {
             if (GetCurrentBranch() != e.Branch) Git("checkout", e.Branch);
-            Git("reset", "--keep", e.Sha);
+            // --keep refuses after a mixed reset (the working files differ from the index); --mixed
+            // then brings HEAD and index back, and the working files already hold that content.
+            try { Git("reset", "--keep", e.Sha); } catch (InvalidOperationException) { Git("reset", "--mixed", e.Sha, "--"); }
         }
         lock (_undo) { from.RemoveAt(from.Count - 1); if (now != null) to.Add(now.Value); }
         return e.Description;

@@ -314,13 +314,20 @@ public partial class GitService : IDisposable
         return result;
     }, new List<(string, string, DateTime, string)>());
 
-    /// <summary>The commits that touched the file, newest first, following renames.</summary>
-    public List<CommitModel> GetFileHistory(string filePath, int max = 100) => Read(repo =>
-        FileLog(repo, filePath).Take(max).Select(c => ToModel(c)).ToList(), new List<CommitModel>());
+    /// <summary>
+    /// HEAD's commits that touched the file, newest first, following renames; git log lists them,
+    /// so a path that HEAD no longer holds keeps its history.
+    /// </summary>
+    public List<CommitModel> GetFileHistory(string filePath, int max = 100) => Read(repo => repo.Head.Tip == null ? new List<CommitModel>()
+        : Git("log", "--follow", "-n", max.ToString(), "--format=%H", "--", filePath.Replace('\\', '/'))
+            .Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(sha => ToModel(repo.Lookup<Commit>(sha))).ToList(), new List<CommitModel>());
 
-    /// <summary>HEAD's commits that touch the file (LibGit2Sharp's file history needs topological order).</summary>
-    private static IEnumerable<Commit> FileLog(Repository repo, string filePath) => repo.Head.Tip == null ? Enumerable.Empty<Commit>()
-        : repo.Commits.QueryBy(filePath.Replace('\\', '/'), new CommitFilter { SortBy = CommitSortStrategies.Topological | CommitSortStrategies.Time }).Select(e => e.Commit);
+    /// <summary>Whether a path that the commit changed against its first parent contains the text, ignoring case.</summary>
+    private static bool Touches(Repository repo, Commit c, string text)
+    {
+        using var changes = repo.Diff.Compare<TreeChanges>(c.Parents.FirstOrDefault()?.Tree, c.Tree);
+        return changes.Any(e => e.Path.Contains(text.Replace('\\', '/'), StringComparison.OrdinalIgnoreCase));
+    }
 
     /// <summary>HEAD's reflog, newest first; the SHA is short.</summary>
     public List<(int Index, string Message, string Sha, DateTime When)> GetReflog(int max = 50) => Read(repo => repo.Refs.Log("HEAD")
@@ -373,11 +380,11 @@ public partial class GitService : IDisposable
     /// <summary>Every given filter must match; a null or empty one matches all.</summary>
     public List<CommitModel> SearchCommitsAdvanced(string? author, string? message, DateTime? since, DateTime? until, string? filePath, int max = 100) => Read(repo =>
     {
-        var commits = string.IsNullOrEmpty(filePath) ? Walk(repo) : FileLog(repo, filePath);
-        return commits.Where(c =>
+        return Walk(repo).Where(c =>
                 (string.IsNullOrEmpty(author) || c.Author.Name.Contains(author, StringComparison.OrdinalIgnoreCase) || c.Author.Email.Contains(author, StringComparison.OrdinalIgnoreCase))
                 && (string.IsNullOrEmpty(message) || c.Message.Contains(message, StringComparison.OrdinalIgnoreCase))
-                && (since == null || c.Author.When.LocalDateTime >= since) && (until == null || c.Author.When.LocalDateTime <= until))
+                && (since == null || c.Author.When.LocalDateTime >= since) && (until == null || c.Author.When.LocalDateTime <= until)
+                && (string.IsNullOrEmpty(filePath) || Touches(repo, c, filePath)))
             .Take(max).Select(c => ToModel(c)).ToList();
     }, new List<CommitModel>());
 

@@ -319,10 +319,9 @@ public partial class MainWindow : Window
         finally { HideProgress(); Refresh(); GamificationService.RecordCommit(_settings); if (_settings.AutoPush) GamificationService.RecordPush(_settings); var achieved = GamificationService.CheckNewAchievement(_settings); if (achieved != null) ToastService.Show(achieved, ToastType.Success, 5000); PlaySound("commit"); WebhookService.NotifyAll(_settings, "✅ Committed: " + msg); }
     }
     /// <summary>
-    /// The message of the first entry in `_commits` fills the box, so the amend keeps that text
-    /// unless the user edits it.
+    /// HEAD's commit message fills the box, so the amend keeps that text unless the user edits it.
     /// </summary>
-    private void Amend_Checked(object s, RoutedEventArgs e) { if (_git.IsOpen && _commits.Count > 0) txtCommitMsg.Text = _commits[0].Message; }
+    private void Amend_Checked(object s, RoutedEventArgs e) { using var repo = _git.OpenRepo(); if (repo?.Head.Tip != null) txtCommitMsg.Text = repo.Head.Tip.Message.TrimEnd(); }
     private void Amend_Unchecked(object s, RoutedEventArgs e) => txtCommitMsg.Clear();
 
     private void StageAll_Click(object s, RoutedEventArgs e) { Do(() => { _git.StageAll(); RefreshStaging(); }); }

@@ -304,7 +304,13 @@ public partial class MainWindow : Window
         // the menu is rebuilt.
         menu.Items.Add(M(_settings.BookmarkedCommits.Contains(c.Sha) ? "★ Remove Bookmark" : "☆ Bookmark Commit", (_, _) => ToggleBookmark(c.Sha)));
         menu.Items.Add(M("📝 Git Notes...", (_, _) => ShowGitNotes(c.Sha)));
-        menu.Items.Add(M("View in File History", (_, _) => { }));
+        // A small menu of the commit's changed files; the chosen one opens in the file history.
+        menu.Items.Add(M("View in File History", (_, _) => Do(() =>
+        {
+            var files = new ContextMenu();
+            foreach (var f in _git.GetCommitChangedFiles(c.Sha)) { var p = f.FilePath; files.Items.Add(M(p, (_, _) => ShowFileHistory(p))); }
+            files.IsOpen = true;
+        })));
 
         return menu;
     }
@@ -320,9 +326,9 @@ public partial class MainWindow : Window
             menu.Items.Add(M("Unstage", (_, _) => Do(() => { _git.Unstage(f.FilePath); RefreshStaging(); })));
         else
             menu.Items.Add(M("Stage", (_, _) => Do(() => { _git.Stage(f.FilePath); RefreshStaging(); })));
-        // IsStaged picks which diff to fetch. Failures here are swallowed instead of going through
-        // Do.
-        menu.Items.Add(M("View Diff", (_, _) => { try { RenderDiff(_git.GetDiff(f.FilePath, f.IsStaged), false); } catch { } }));
+        // IsStaged picks which diff to fetch; the commit selection is cleared so RenderDiff offers
+        // the hunk actions. Failures here are swallowed instead of going through Do.
+        menu.Items.Add(M("View Diff", (_, _) => { try { _sel = null; lvCommits.SelectedItem = null; RenderDiff(_git.GetDiff(f.FilePath, f.IsStaged), f.IsStaged); } catch { } }));
         menu.Items.Add(new Separator());
         menu.Items.Add(M("Discard Changes", (_, _) => { if (ThemedDialog.Confirm($"Discard changes to {f.FileName}?", "Discard")) Do(() => { _git.DiscardChanges(f.FilePath); RefreshStaging(); }); }));
         menu.Items.Add(new Separator());

@@ -160,10 +160,7 @@ public partial class MainWindow
                 h.Children.Add(actions);
             }
             pnlDiff.Children.Add(h);
-            // Counters restart at 1 for every hunk instead of using the hunk header's start lines.
-            // A context, delete, add sequence shows "1 1", then old 2 in the left column only,
-            // then new 2 in the right column only.
-            int OL=1,NL=1;
+            int OL=hunk.OldStart,NL=hunk.NewStart;
             foreach(var ln in hunk.Lines)
             {
                 var row=new DockPanel();

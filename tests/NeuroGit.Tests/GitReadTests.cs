@@ -128,6 +128,10 @@ public class GitReadTests
         var a2 = r.Commit("a2", ("a.txt", "2"));
         Assert.Equal(new[] { a2, a1 }, r.Git.GetFileHistory("a.txt").Select(c => c.Sha));
         Assert.Single(r.Git.GetFileHistory("a.txt", 1));
+
+        r.Sh("rm", "-q", "a.txt");
+        r.Sh("commit", "-q", "-m", "drop a");
+        Assert.Equal(new[] { r.Head, a2, a1 }, r.Git.GetFileHistory("a.txt").Select(c => c.Sha));
     }
 
     [Fact]
@@ -206,6 +210,7 @@ public class GitReadTests
         Assert.Equal(2, r.Git.SearchCommits("lovelace").Count);
         Assert.Equal(new[] { ada2 }, r.Git.SearchCommitsAdvanced("ada", "parser", null, null, null, 50).Select(c => c.Sha));
         Assert.Equal(new[] { ada2 }, r.Git.SearchCommitsAdvanced("ada", null, null, null, "p.cs", 50).Select(c => c.Sha));
+        Assert.Equal(new[] { ada }, r.Git.SearchCommitsAdvanced(null, null, null, null, "ENGINE", 50).Select(c => c.Sha));
         Assert.Equal(new[] { ada2, ada }, r.Git.FilterCommits("Ada", null, null, null, 300).Select(c => c.Sha));
         Assert.Empty(r.Git.FilterCommits("nobody", null, null, null, 300));
     }

@@ -336,6 +336,12 @@ public class GitWriteTests
         r.Git.CheckoutCommit(c1);
         r.Git.Undo();
         Assert.Equal(("main", c2), (r.Git.GetCurrentBranch(), r.Head));
+
+        // After a mixed reset the working file differs from the index, which --keep refuses.
+        r.Git.RecordUndo("Reset mixed");
+        r.Git.ResetMixed(c1);
+        Assert.Equal("Reset mixed", r.Git.Undo());
+        Assert.Equal((c2, "2\n", ""), (r.Head, r.Read("f.txt"), r.Sh("status", "--porcelain")));
     }
 
     [Fact]
