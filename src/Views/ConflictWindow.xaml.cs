@@ -192,26 +192,35 @@ public partial class ConflictWindow : Window
                 bool found = false;
 
                 // Searches for the nearest line that all three texts share again, within 199
-                // lines. Base is offset by tryBase, while ours and theirs are always offset by the
-                // same amount, lookAhead - tryBase. Example with base [a,b,c], ours [a,x,c],
-                // theirs [a,b,c] at bi=oi=ti=1: lookAhead 1 finds nothing, and at lookAhead 2 with
-                // tryBase 1 all three have "c" at index 2.
+                // lines. Base is offset by tryBase and the larger of the ours and theirs offsets
+                // is lookAhead - tryBase. The first pass keeps ours and theirs at the same offset;
+                // only when that finds nothing does the second let them differ, as when one side
+                // replaced a line by two. Example with base [a,b,c], ours [a,x,c], theirs [a,b,c]
+                // at bi=oi=ti=1: lookAhead 1 finds nothing, and at lookAhead 2 with tryBase 1 all
+                // three have "c" at index 2.
+                for (int pass = 0; pass < 2 && !found; pass++)
                 for (int lookAhead = 1; lookAhead < 200 && !found; lookAhead++)
                 {
                     for (int tryBase = 0; tryBase <= lookAhead && !found; tryBase++)
                     {
-                        int tryOurs = lookAhead - tryBase;
-                        int tryTheirs = lookAhead - tryBase;
-
-                        if (bi + tryBase < baseLines.Length && oi + tryOurs < oursLines.Length
-                            && ti + tryTheirs < theirsLines.Length
-                            && baseLines[bi + tryBase] == oursLines[oi + tryOurs]
-                            && baseLines[bi + tryBase] == theirsLines[ti + tryTheirs])
+                        // k walks the pairs whose larger offset is rest: ours at rest with theirs
+                        // 0..rest, then theirs at rest with ours 0..rest-1.
+                        int rest = lookAhead - tryBase;
+                        for (int k = pass == 0 ? rest : 0; k <= (pass == 0 ? rest : 2 * rest) && !found; k++)
                         {
-                            bEnd = bi + tryBase;
-                            oEnd = oi + tryOurs;
-                            tEnd = ti + tryTheirs;
-                            found = true;
+                            int tryOurs = k <= rest ? rest : k - rest - 1;
+                            int tryTheirs = k <= rest ? k : rest;
+
+                            if (bi + tryBase < baseLines.Length && oi + tryOurs < oursLines.Length
+                                && ti + tryTheirs < theirsLines.Length
+                                && baseLines[bi + tryBase] == oursLines[oi + tryOurs]
+                                && baseLines[bi + tryBase] == theirsLines[ti + tryTheirs])
+                            {
+                                bEnd = bi + tryBase;
+                                oEnd = oi + tryOurs;
+                                tEnd = ti + tryTheirs;
+                                found = true;
+                            }
                         }
                     }
                 }

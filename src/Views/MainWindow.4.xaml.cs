@@ -42,7 +42,7 @@ public partial class MainWindow
         {
             foreach (var b in branches) { if (!b.IsRemote) AddBranchRow(b); }
             // A null answer from Ask means the prompt was cancelled, so no branch is created.
-            AddSubRow("+ new branch...", false, 20, () => { var n = Ask("Branch name:", "New Branch"); if (n != null) Do(() => _git.CreateBranch(n)); });
+            AddSubRow("+ new branch...", false, 20, () => { var n = Ask("Branch name:", "New Branch"); if (n != null) Do(() => { _git.CreateBranch(n); Refresh(); }); });
         }, localCount);
         
         // Remote, unless the Show Remote Branches setting is off
@@ -272,7 +272,7 @@ public partial class MainWindow
                         row.ContextMenu.Items.Add(mi2("Open in Explorer", (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); ExternalTools.ExploreTo(wd.Path); } catch {} }));
                         row.ContextMenu.Items.Add(mi2("Open in IDE", (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); ExternalTools.OpenInIde(wd.Path); } catch {} }));
                         row.ContextMenu.Items.Add(new Separator());
-                        row.ContextMenu.Items.Add(mi2($"Remove worktree @ {wd.Path}", (_, _) => { try { _audioEngine?.Play(SoundEvent.Panel); } catch {} }));
+                        row.ContextMenu.Items.Add(mi2($"Remove worktree @ {wd.Path}", (_, _) => { try { _audioEngine?.Play(SoundEvent.Panel); } catch {} if (NeuroGit.Views.Controls.ThemedDialog.Confirm($"Remove worktree '{wd.Path}'?", "Remove", "question", null)) Do(() => { _git.RunGitCmd($"worktree remove \"{wd.Path}\""); Refresh(); }); }));
                         row.ContextMenu.Items.Add(mi2("Prune worktree metadata", (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); Do(() => { _git.Run("worktree prune"); ToastService.Show("Pruned stale worktree metadata", ToastType.Success, 3500); Refresh(); }); } catch {} }));
                         pnlSidebar.Children.Add(row);
                     }
@@ -406,7 +406,7 @@ public partial class MainWindow
             if (!isCurrent)
                 menu.Items.Add(mi2($"Delete...", (_, _) => { if (NeuroGit.Views.Controls.ThemedDialog.Confirm($"Delete branch '{branchName}'?", "Delete", "question", null)) Do(() => { _git.DeleteBranch(branchName); Refresh(); }); }));
             menu.Items.Add(new Separator());
-            menu.Items.Add(mi2("Merge into current", (_, _) => { Do(() => { _git.Merge(branchName); ToastService.Show($"Merged {branchName}", ToastType.Success, 3500); Refresh(); }); }));
+            menu.Items.Add(mi2("Merge into current", (_, _) => Merge_Click(branchName)));
             menu.Items.Add(mi2("Rebase current onto this", (_, _) => { Do(() => { _git.Rebase(branchName); Refresh(); }); }));
         }
         menu.Items.Add(new Separator());
