@@ -42,6 +42,12 @@ namespace NeuroGit
             // The fade starts only after the main window is shown, so the screen is never empty
             // between the two windows.
             await splash.FadeOut();
+
+            // A neurogit:// link that started the app (ProtocolHandlerService.Register) opens the
+            // clone dialog for its repository.
+            var link = e.Args.FirstOrDefault(a => a.StartsWith("neurogit://", StringComparison.OrdinalIgnoreCase));
+            var (repoUrl, branch, sha) = link != null ? ProtocolHandlerService.ParseUri(link) : (null, null, null);
+            if (repoUrl != null) mainWindow.CloneRepo(repoUrl, branch, sha);
         }
 
         private void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)

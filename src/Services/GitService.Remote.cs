@@ -14,13 +14,16 @@ namespace NeuroGit.Services;
 
 public partial class GitService
 {
-    public void Clone(string url, string dest, string? user = null, string? pass = null)
+    /// <summary>A depth above 0 makes a shallow clone of that many commits; a branch is checked out instead of the remote's default.</summary>
+    public void Clone(string url, string dest, string? user = null, string? pass = null, int depth = 0, string? branch = null)
     {
-        if (IsSsh(url) || string.IsNullOrEmpty(pass)) Check(Exec(null, new[] { "clone", url, dest }), "clone");
+        if (IsSsh(url) || string.IsNullOrEmpty(pass))
+            Check(Exec(null, new[] { "clone", url, dest }.Concat(depth > 0 ? new[] { "--depth", depth.ToString() } : []).Concat(branch != null ? new[] { "--branch", branch } : []).ToArray()), "clone");
         else
         {
-            var opts = new CloneOptions();
+            var opts = new CloneOptions { BranchName = branch };
             opts.FetchOptions.CredentialsProvider = Creds(user, pass);
+            opts.FetchOptions.Depth = depth;
             Repository.Clone(url, dest, opts);
         }
         Log?.Invoke($"Cloned {url}");

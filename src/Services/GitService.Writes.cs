@@ -69,7 +69,7 @@ public partial class GitService
     {
         var args = new List<string> { "commit", "--cleanup=whitespace", "-F", "-" };
         if (amend) args.Add("--amend");
-        GitIn(message, args.ToArray());
+        GitIn(message, args.ToArray(), IdentityEnv());
         Log?.Invoke((amend ? "Amended " : "Committed ") + Read(repo => repo.Head.Tip.Sha[..7], ""));
     }
 
@@ -148,7 +148,8 @@ public partial class GitService
 
     private void GitOrAbort(string op, string[] argv)
     {
-        var env = new Dictionary<string, string> { ["GIT_EDITOR"] = "true" };
+        var env = IdentityEnv();
+        env["GIT_EDITOR"] = "true";
         try { GitIn(null, argv, env); }
         catch
         {

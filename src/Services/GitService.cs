@@ -71,9 +71,22 @@ public partial class GitService : IDisposable
 
     private void Write(Action<Repository> action) => Write(repo => { action(repo); return 0; });
 
-    /// <summary>Committer and author for commits, merges and stashes, from git config.</summary>
+    /// <summary>
+    /// The name and e-mail given in Settings or onboarding; commits use them only when git has no
+    /// identity of its own.
+    /// </summary>
+    public static Func<(string? Name, string? Email)>? Identity { get; set; }
+
+    /// <summary>Committer and author for commits, merges and stashes, from git config, else from Identity.</summary>
     private static Signature Sig(Repository repo) => repo.Config.BuildSignature(DateTimeOffset.Now)
+        ?? (Identity?.Invoke() is { Name.Length: > 0 } id && id.Email is { Length: > 0 } ? new Signature(id.Name, id.Email, DateTimeOffset.Now) : null)
         ?? throw new InvalidOperationException("Set user.name and user.email (Settings or git config) first");
+
+    /// <summary>Identity as git's author and committer variables when git has no identity of its own, else empty.</summary>
+    private Dictionary<string, string> IdentityEnv() => Identity?.Invoke() is { Name.Length: > 0 } id && id.Email is { Length: > 0 }
+        && !Exec(_path, "var GIT_COMMITTER_IDENT").Success
+        ? new() { ["GIT_AUTHOR_NAME"] = id.Name, ["GIT_AUTHOR_EMAIL"] = id.Email, ["GIT_COMMITTER_NAME"] = id.Name, ["GIT_COMMITTER_EMAIL"] = id.Email }
+        : new();
 
     // ── Command line ─────────────────────────────────────────────────────
 

@@ -39,10 +39,11 @@ namespace NeuroGit.Services
         /// <summary>Parse GitHub owner/repo from remote URL.</summary>
         public static (string Owner, string Repo)? ParseRemote(string url)
         {
-            // A null or empty URL gives null.
+            // A null or empty URL gives null. Dots stay in the name; only a trailing ".git" and
+            // slash are dropped.
             if (string.IsNullOrEmpty(url)) return null;
             var m = System.Text.RegularExpressions.Regex.Match(url,
-                @"github\.com[:/]([^/]+)/([^/.]+)");
+                @"github\.com[:/]([^/]+)/([^/]+?)(?:\.git)?(?:/|$)");
             if (!m.Success) return null;
             return (m.Groups[1].Value, m.Groups[2].Value);
         }

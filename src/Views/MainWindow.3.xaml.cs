@@ -162,13 +162,19 @@ namespace NeuroGit.Views
             if(fbd.ShowDialog()==System.Windows.Forms.DialogResult.OK) Load(fbd.SelectedPath);
         }
 
+        private void Clone_Click(object s, RoutedEventArgs e) => CloneRepo();
+
         /// <summary>
         /// Clones on a worker thread through a temporary `GitService`, leaving the window's `_git`
         /// untouched while the clone runs. After the await, the code continues on the UI thread, so
-        /// the controls and `AddTab` are touched there.
+        /// the controls and `AddTab` are touched there. A neurogit://clone link fills in the URL,
+        /// clones its branch and selects its commit. The Shallow clone box starts from the
+        /// settings and gives their depth.
         /// </summary>
-        private async void Clone_Click(object s, RoutedEventArgs e) {
-            var win=new CloneWindow(""){Owner=this}; win.ShowDialog();
+        internal async void CloneRepo(string? linkUrl=null,string? branch=null,string? sha=null) {
+            var win=new CloneWindow(""){Owner=this}; win.chkShallow.IsChecked=_settings.ShallowCloneDefault;
+            if(linkUrl!=null)win.txtUrl.Text=linkUrl;
+            win.ShowDialog();
             // Stops if the dialog was cancelled or returned no URL or destination.
             if(!win.Confirmed||win.CloneUrl==null||win.CloneDest==null)return;
             var (u,p)=GetCreds(); ShowProgress("Cloning repository...",win.CloneUrl);
@@ -176,14 +182,15 @@ namespace NeuroGit.Views
             try{
                 // Copies values into locals so the worker lambda captures plain strings rather
                 // than the dialog or tuple.
-                var url=win.CloneUrl;var dest=win.CloneDest;var uu=u;var pp=p;
+                var url=win.CloneUrl;var dest=win.CloneDest;var uu=u;var pp=p;var depth=win.chkShallow.IsChecked==true?_settings.ShallowCloneDepth:0;
                 var tempGit=new GitService();
-                await System.Threading.Tasks.Task.Run(()=>tempGit.Clone(url,dest,uu,pp));
+                await System.Threading.Tasks.Task.Run(()=>tempGit.Clone(url,dest,uu,pp,depth,branch));
                 tempGit.Dispose();
                 HideProgress(); txtStatus.Text="Clone complete"; ToastService.Show("Clone complete", ToastType.Success);
                 // The new tab is opened only after a successful clone. Any exception lands in the
                 // catch, which hides progress and reports the message.
                 AddTab(dest);
+                if(sha!=null)SelectCommitWithFilter(sha);
             }catch(Exception ex){ HideProgress(); ThemedDialog.Alert(ex.Message,"Clone Failed"); txtStatus.Text="Clone failed"; }
         }
 

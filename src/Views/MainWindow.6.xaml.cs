@@ -96,7 +96,7 @@ public partial class MainWindow : Window
             // (+12/-3)". A file whose diff throws is skipped so the rest can still be sent.
             foreach (var f in _git.GetStatus().Take(20))
             {
-                try { var d = _git.GetDiff(f.FilePath); diffSummary += $"--- {f.FilePath} (+{d.Additions}/-{d.Deletions})\n"; } catch { }
+                try { var d = _git.GetDiff(f.FilePath, f.IsStaged); diffSummary += $"--- {f.FilePath} (+{d.Additions}/-{d.Deletions})\n"; } catch { }
             }
             string result = await Services.AiService.GeneratePrDescription(diffSummary, src, dst, commitList, _settings.AiApiKey, _settings.AiProvider);
             // Progress is hidden before the dialog opens, because ShowAiResult blocks in
@@ -121,7 +121,7 @@ public partial class MainWindow : Window
             // old one for a deleted line, for example "src/a.cs:42: var x = 1;".
             foreach (var f in _git.GetStatus().Take(15))
             {
-                try { var d = _git.GetDiff(f.FilePath); foreach (var h in d.Hunks) foreach (var l in h.Lines) if (l.Type != NeuroGit.Models.DiffLineType.Context) diffContent += $"{d.FilePath}:{l.NewLineNumber ?? l.OldLineNumber}: {l.Content}\n"; } catch { }
+                try { var d = _git.GetDiff(f.FilePath, f.IsStaged); foreach (var h in d.Hunks) foreach (var l in h.Lines) if (l.Type != NeuroGit.Models.DiffLineType.Context) diffContent += $"{d.FilePath}:{l.NewLineNumber ?? l.OldLineNumber}: {l.Content}\n"; } catch { }
             }
             // If nothing was gathered, either because there are no changes or because every diff
             // failed, progress is hidden and no request is sent.

@@ -352,6 +352,8 @@ public partial class MainWindow : Window
         // The dialog is modal. OnOpenRepo lets it load another repository directly through Load.
         var win = new SettingsWindow(_settings) { Owner = this, OnOpenRepo = path => Load(path) };
         win.ShowDialog();
+        // A sign-out in the dialog drops the credentials this window holds, as the palette's does.
+        if (win.SignedOut) { _savedUser = null; _savedPass = null; UpdateAuthStatus(); }
         if (win.Saved)
         {
             txtTheme.Text = _settings.Theme;

@@ -78,6 +78,8 @@ public partial class MainWindow : Window
         // keeps the text box update on the UI thread even when Log fires from work started with
         // Task.Run.
         _git.Log += m => Dispatcher.Invoke(() => txtStatus.Text = m);
+        // The name and e-mail from onboarding and Settings make commits when git has no identity.
+        GitService.Identity = () => (_settings.GitUser, _settings.GitEmail);
 
         // Restore window position/size
         if (!double.IsNaN(_settings.WindowLeft) && !double.IsNaN(_settings.WindowTop)) { Left = _settings.WindowLeft; Top = _settings.WindowTop; }

@@ -28,6 +28,8 @@ namespace NeuroGit.Views
         /// recent-repository row leaves it false.
         /// </summary>
         public bool Saved { get; private set; }
+        /// <summary>Set by Sign Out, so the main window forgets the credentials it holds.</summary>
+        public bool SignedOut { get; private set; }
         /// <summary>
         /// Receives the path of a clicked recent repository; when unset, the click only closes the
         /// dialog.
@@ -151,6 +153,9 @@ namespace NeuroGit.Views
                     _settings.GitUser = user;
                     _settings.GitToken = token;
                     _settings.AuthMethod = "github";
+                    // The boxes are filled too, so Save_Click writes back the new user and token.
+                    txtUser.Text = user;
+                    txtToken.Password = token ?? "";
                     UpdateAuthStatus();
                 }
                 else
@@ -200,6 +205,7 @@ namespace NeuroGit.Views
                     _settings.GoogleEmail = email;
                     _settings.GoogleAccessToken = token;
                     _settings.GitEmail = email;
+                    txtEmail.Text = email;
                     _settings.AuthMethod = "google";
                     UpdateAuthStatus();
                 }
@@ -356,6 +362,7 @@ namespace NeuroGit.Views
             if (!Controls.ThemedDialog.Confirm("Sign out and clear all saved credentials?", "Sign Out", "question", null)) return;
             // Persisted at once, independent of Save_Click.
             _settings.ClearCredentials();
+            SignedOut = true;
             txtUser.Text = "";
             txtToken.Password = "";
             // With AuthMethod now none, UpdateAuthUI shows Not signed in and hides the Sign Out

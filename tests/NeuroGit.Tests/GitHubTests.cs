@@ -58,6 +58,7 @@ public sealed class GitHubTests : IDisposable
     [Theory]
     [InlineData("https://github.com/octo/hello.git", "octo", "hello")]
     [InlineData("git@github.com:octo/hello.git", "octo", "hello")]
+    [InlineData("https://github.com/octo/my.lib.git/", "octo", "my.lib")]
     public void ParseRemoteReadsOwnerAndRepoFromHttpsAndSshUrls(string url, string owner, string repo)
         => Assert.Equal((owner, repo), CiCdService.ParseRemote(url));
 

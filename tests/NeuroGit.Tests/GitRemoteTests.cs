@@ -44,6 +44,15 @@ public sealed class GitRemoteTests : IDisposable
     }
 
     [Fact]
+    public void ShallowCloneOfDepthOneHoldsOneCommit()
+    {
+        using (var c = CloneOf(_url)) { c.Commit("second", ("g.txt", "g")); c.Git.Push(User, Token); }
+        var dir = Path.Combine(TempRepo.NewDir(), "shallow");
+        new GitService().Clone(_url, dir, User, Token, depth: 1);
+        Assert.Equal(("1", "g"), (TempRepo.GitIn(dir, "rev-list", "--count", "HEAD"), File.ReadAllText(Path.Combine(dir, "g.txt"))));
+    }
+
+    [Fact]
     public void PushedCommitArrivesInTheHostsBareRepository()
     {
         using var c = CloneOf(_url);

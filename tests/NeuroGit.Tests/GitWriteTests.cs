@@ -113,6 +113,24 @@ public class GitWriteTests
     }
 
     [Fact]
+    public void WithNoGitIdentityCommitsUseTheGivenNameAndEmailAndGitsOwnIdentityStays()
+    {
+        GitService.Identity = () => ("Given Name", "given@example.com");
+        using var r = new TempRepo();
+        r.Put("a.txt", "1");
+        r.Git.StageAll();
+        r.Git.Commit("own");
+        Assert.Equal("Test User <test@example.com>", r.Sh("log", "-1", "--format=%an <%ae>"));
+        r.Sh("config", "--unset", "user.name");
+        r.Sh("config", "--unset", "user.email");
+        r.Sh("config", "user.useConfigOnly", "true");
+        r.Put("a.txt", "2");
+        r.Git.StageAll();
+        r.Git.Commit("given");
+        Assert.Equal("Given Name <given@example.com> / Given Name <given@example.com>", r.Sh("log", "-1", "--format=%an <%ae> / %cn <%ce>"));
+    }
+
+    [Fact]
     public void BranchesAreCreatedRenamedCheckedOutAndDeleted()
     {
         using var r = new TempRepo();

@@ -15,6 +15,8 @@ static class TestEnv
     {
         Directory.CreateDirectory(Path.Combine(AppData, "git"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
+        // git's global config is that file alone, so a user's ~/.gitconfig (and identity) plays no part.
+        Environment.SetEnvironmentVariable("GIT_CONFIG_GLOBAL", Path.Combine(AppData, "git", "config"));
         // The submodule tests clone from local folders, which git allows only when asked.
         File.WriteAllText(Path.Combine(AppData, "git", "config"), "[protocol \"file\"]\n\tallow = always\n");
     }
