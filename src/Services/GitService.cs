@@ -130,11 +130,13 @@ public partial class GitService : IDisposable
     /// <summary>stdout of git args in the repository; throws with git's message on a non-zero exit.</summary>
     public string RunGitCmd(string args) => Check(Run(args), args);
 
-    /// <summary>The whole result of git args in the repository; never throws for git's own failures.</summary>
+    /// <summary>The whole result of git args in the repository; throws with git's message on a non-zero exit.</summary>
     public GitCommandResult Run(string args)
     {
         if (!IsOpen) throw new InvalidOperationException("No repository is open");
-        return Exec(_path, args);
+        var r = Exec(_path, args);
+        Check(r, args);
+        return r;
     }
 
     /// <summary>git with the given arguments in the repository; throws with git's message on failure.</summary>

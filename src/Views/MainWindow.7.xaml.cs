@@ -275,8 +275,10 @@ public partial class MainWindow : Window
         // cleared further down.
         bool am = chkAmend.IsChecked == true; var msg = txtCommitMsg.Text.Trim();
         // The finally block runs after a successful commit, after either early return and after an
-        // exception. Each time it hides progress, refreshes, records gamification counts and
-        // achievements, plays a sound and notifies webhooks.
+        // exception. Each time it hides progress and refreshes; only once the commit is made does it
+        // record gamification counts (the push only once pushed) and achievements, play a sound and
+        // notify webhooks.
+        bool committed = false, pushed = false;
         try
         {
             // Auto-stage all modified files before committing
@@ -286,6 +288,7 @@ public partial class MainWindow : Window
             // commit.
             _git.RecordUndo("Commit: " + msg);
             _git.Commit(msg, am);
+            committed = true;
             LogService.Info("Committed: " + msg, "Git", "Commit_Click", 2628);
             txtCommitMsg.Clear(); chkAmend.IsChecked = false;
             txtStatus.Text = "Committed — pushing...";
@@ -298,6 +301,7 @@ public partial class MainWindow : Window
             {
                 ShowProgress("Pushing after commit...", msg);
                 await Task.Run(() => _git.SmartPush(u, p, _settings.SshKeyPath));
+                pushed = true;
                 txtStatus.Text = "Committed & pushed";
                 ToastService.Show("Committed & pushed ✓", ToastType.Success);
                 LogService.UserAction("Commit+Push", msg);
@@ -316,7 +320,7 @@ public partial class MainWindow : Window
             LogService.UserAction("Commit", msg);
         }
         catch (Exception ex) { ToastService.Show(FriendlyGitError(ex), ToastType.Error, 5000); txtStatus.Text = "Error"; }
-        finally { HideProgress(); Refresh(); GamificationService.RecordCommit(_settings); if (_settings.AutoPush) GamificationService.RecordPush(_settings); var achieved = GamificationService.CheckNewAchievement(_settings); if (achieved != null) ToastService.Show(achieved, ToastType.Success, 5000); PlaySound("commit"); WebhookService.NotifyAll(_settings, "✅ Committed: " + msg); }
+        finally { HideProgress(); Refresh(); if (committed) { GamificationService.RecordCommit(_settings); if (pushed) GamificationService.RecordPush(_settings); var achieved = GamificationService.CheckNewAchievement(_settings); if (achieved != null) ToastService.Show(achieved, ToastType.Success, 5000); PlaySound("commit"); WebhookService.NotifyAll(_settings, "✅ Committed: " + msg); } }
     }
     /// <summary>
     /// HEAD's commit message fills the box, so the amend keeps that text unless the user edits it.

@@ -208,9 +208,17 @@ public partial class MainWindow : Window
         // Finishing requires the current branch to start with "feature/". Otherwise an alert is
         // shown and nothing runs.
         if (cur == null || !cur.FriendlyName.StartsWith("feature/")) { ThemedDialog.Alert("Not on a feature branch", "Info"); return; }
-        // The steps run in order inside Do. If Checkout or Merge throws, the later steps are
-        // skipped, so the feature branch is deleted only after its merge call returned.
-        Do(() => { _git.Checkout("develop"); _git.Merge(cur.FriendlyName); _git.DeleteBranch(cur.FriendlyName); Refresh(); });
+        // The steps run in order inside Do. If Checkout or Merge throws, or the merge conflicts,
+        // the later steps are skipped, so the feature branch is deleted only after a clean merge.
+        Do(() => { _git.Checkout("develop"); if (MergeConflicted(cur.FriendlyName)) return; _git.DeleteBranch(cur.FriendlyName); Refresh(); });
+    }
+
+    /// <summary>Merges the branch; on conflicts opens the conflict window, as Merge_Click does, and returns true so a finish stops.</summary>
+    private bool MergeConflicted(string branch)
+    {
+        if (_git.Merge(branch).Status != LibGit2Sharp.MergeStatus.Conflicts) return false;
+        ShowConflicts();
+        return true;
     }
 
     private void GitflowStartRelease()
@@ -224,8 +232,9 @@ public partial class MainWindow : Window
         var cur = _git.GetBranches().FirstOrDefault(b => b.IsCurrent);
         if (cur == null || !cur.FriendlyName.StartsWith("release/")) { ThemedDialog.Alert("Not on a release branch", "Info"); return; }
         // Merges into main and tags it, then merges into develop and deletes the branch. For
-        // `release/1.4` the tag is `v1.4`. A throw at any step stops the remaining steps.
-        Do(() => { _git.Checkout("main"); _git.Merge(cur.FriendlyName); _git.CreateTag("v" + cur.FriendlyName.Replace("release/", "")); _git.Checkout("develop"); _git.Merge(cur.FriendlyName); _git.DeleteBranch(cur.FriendlyName); Refresh(); });
+        // `release/1.4` the tag is `v1.4`. A throw or a conflict at any step stops the remaining
+        // steps.
+        Do(() => { _git.Checkout("main"); if (MergeConflicted(cur.FriendlyName)) return; _git.CreateTag("v" + cur.FriendlyName.Replace("release/", "")); _git.Checkout("develop"); if (MergeConflicted(cur.FriendlyName)) return; _git.DeleteBranch(cur.FriendlyName); Refresh(); });
     }
 
     private void GitflowStartHotfix()
@@ -240,7 +249,7 @@ public partial class MainWindow : Window
         if (cur == null || !cur.FriendlyName.StartsWith("hotfix/")) { ThemedDialog.Alert("Not on a hotfix branch", "Info"); return; }
         // Same sequence as finishing a release. For example, `hotfix/2.0.1` yields tag `v2.0.1`
         // and is merged into both main and develop before deletion.
-        Do(() => { _git.Checkout("main"); _git.Merge(cur.FriendlyName); _git.CreateTag("v" + cur.FriendlyName.Replace("hotfix/", "")); _git.Checkout("develop"); _git.Merge(cur.FriendlyName); _git.DeleteBranch(cur.FriendlyName); Refresh(); });
+        Do(() => { _git.Checkout("main"); if (MergeConflicted(cur.FriendlyName)) return; _git.CreateTag("v" + cur.FriendlyName.Replace("hotfix/", "")); _git.Checkout("develop"); if (MergeConflicted(cur.FriendlyName)) return; _git.DeleteBranch(cur.FriendlyName); Refresh(); });
     }
 
     /// <summary>

@@ -185,6 +185,17 @@ public partial class MainWindow : Window
         // F5 refreshes only when a repository is open.
         InputBindings.Add(new KeyBinding(new RelayCommand(_ => { if (_git.IsOpen) Refresh(); }), Key.F5, ModifierKeys.None));
         InputBindings.Add(new KeyBinding(new RelayCommand(_ => ToggleTerminal()), Key.Oem3, ModifierKeys.Control));
+        // The rest of the shortcuts that the F1 overlay lists; Ctrl+G opens the search that lists branches.
+        InputBindings.Add(new KeyBinding(new RelayCommand(_ => Clone_Click(null, null)), Key.N, ModifierKeys.Control));
+        InputBindings.Add(new KeyBinding(new RelayCommand(_ => NewTab_Click(null, null)), Key.T, ModifierKeys.Control));
+        InputBindings.Add(new KeyBinding(new RelayCommand(_ => { if (_activeTab != null) CloseTab(_activeTab); }), Key.W, ModifierKeys.Control));
+        InputBindings.Add(new KeyBinding(new RelayCommand(_ => ShowSearch()), Key.G, ModifierKeys.Control));
+        InputBindings.Add(new KeyBinding(new RelayCommand(_ => Theme_Click(null, null)), Key.D, ModifierKeys.Control));
+        for (int i = 1; i <= 9; i++)
+        {
+            var n = i;
+            InputBindings.Add(new KeyBinding(new RelayCommand(_ => { if (n <= _tabs.Count) SwitchTab(_tabs[n - 1]); }), Key.D0 + n, ModifierKeys.Control));
+        }
         // J/K: navigate commits in history list
         PreviewKeyDown += (_, ke) =>
         {

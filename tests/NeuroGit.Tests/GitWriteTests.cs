@@ -331,6 +331,20 @@ public class GitWriteTests
     }
 
     [Fact]
+    public void RunThrowsWithGitsMessageWhenGitRefusesAndReturnsTheOutputOtherwise()
+    {
+        using var r = new TempRepo();
+        r.Commit("base", ("f.txt", "1\n"));
+        r.Put("f.txt", "2\n");
+        r.Sh("stash", "-q");
+        r.Put("f.txt", "3\n");
+        var ex = Assert.Throws<InvalidOperationException>(() => r.Git.Run("stash apply 0"));
+        Assert.Contains("would be overwritten", ex.Message);
+        r.Sh("remote", "add", "origin", "x");
+        Assert.Equal(new[] { "origin" }, r.Git.Run("remote").OutputLines);
+    }
+
+    [Fact]
     public void UndoAndRedoOfACommit()
     {
         using var r = new TempRepo();
