@@ -79,12 +79,14 @@ public partial class GitService : IDisposable
 
     /// <summary>Committer and author for commits, merges and stashes, from git config, else from Identity.</summary>
     private static Signature Sig(Repository repo) => repo.Config.BuildSignature(DateTimeOffset.Now)
-        ?? (Identity?.Invoke() is { Name.Length: > 0 } id && id.Email is { Length: > 0 } ? new Signature(id.Name, id.Email, DateTimeOffset.Now) : null)
+        ?? (GivenIdentity() is { } id ? new Signature(id.Name, id.Email, DateTimeOffset.Now) : null)
         ?? throw new InvalidOperationException("Set user.name and user.email (Settings or git config) first");
 
+    /// <summary>Identity when both its name and e-mail are given.</summary>
+    private static (string Name, string Email)? GivenIdentity() => Identity?.Invoke() is { Name: { Length: > 0 } n, Email: { Length: > 0 } m } ? (n, m) : null;
+
     /// <summary>Identity as git's author and committer variables when git has no identity of its own, else empty.</summary>
-    private Dictionary<string, string> IdentityEnv() => Identity?.Invoke() is { Name.Length: > 0 } id && id.Email is { Length: > 0 }
-        && !Exec(_path, "var GIT_COMMITTER_IDENT").Success
+    private Dictionary<string, string> IdentityEnv() => GivenIdentity() is { } id && !Exec(_path, "var GIT_COMMITTER_IDENT").Success
         ? new() { ["GIT_AUTHOR_NAME"] = id.Name, ["GIT_AUTHOR_EMAIL"] = id.Email, ["GIT_COMMITTER_NAME"] = id.Name, ["GIT_COMMITTER_EMAIL"] = id.Email }
         : new();
 
@@ -128,7 +130,7 @@ public partial class GitService : IDisposable
     }
 
     /// <summary>stdout of git args in the repository; throws with git's message on a non-zero exit.</summary>
-    public string RunGitCmd(string args) => Check(Run(args), args);
+    public string RunGitCmd(string args) => Run(args).Output;
 
     /// <summary>The whole result of git args in the repository; throws with git's message on a non-zero exit.</summary>
     public GitCommandResult Run(string args)
@@ -341,7 +343,7 @@ public partial class GitService : IDisposable
     private static bool Touches(Repository repo, Commit c, string text)
     {
         using var changes = repo.Diff.Compare<TreeChanges>(c.Parents.FirstOrDefault()?.Tree, c.Tree);
-        return changes.Any(e => e.Path.Contains(text.Replace('\\', '/'), StringComparison.OrdinalIgnoreCase));
+        return changes.Any(e => e.Path.Contains(text, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>HEAD's reflog, newest first; the SHA is short.</summary>
@@ -395,11 +397,12 @@ public partial class GitService : IDisposable
     /// <summary>Every given filter must match; a null or empty one matches all.</summary>
     public List<CommitModel> SearchCommitsAdvanced(string? author, string? message, DateTime? since, DateTime? until, string? filePath, int max = 100) => Read(repo =>
     {
+        var path = filePath?.Replace('\\', '/');
         return Walk(repo).Where(c =>
                 (string.IsNullOrEmpty(author) || c.Author.Name.Contains(author, StringComparison.OrdinalIgnoreCase) || c.Author.Email.Contains(author, StringComparison.OrdinalIgnoreCase))
                 && (string.IsNullOrEmpty(message) || c.Message.Contains(message, StringComparison.OrdinalIgnoreCase))
                 && (since == null || c.Author.When.LocalDateTime >= since) && (until == null || c.Author.When.LocalDateTime <= until)
-                && (string.IsNullOrEmpty(filePath) || Touches(repo, c, filePath)))
+                && (string.IsNullOrEmpty(path) || Touches(repo, c, path)))
             .Take(max).Select(c => ToModel(c)).ToList();
     }, new List<CommitModel>());
 
