@@ -1,6 +1,9 @@
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using NeuroGit.Services;
 
 namespace NeuroGit.Models;
 
@@ -11,19 +14,20 @@ public class AppSettings
     // WindowLeft/WindowTop stay NaN until a position is stored, and JSON has no NaN by default.
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
 
+    // Tokens, client secrets and API keys are written through SecretConverter, encrypted for the user.
     public string? GitUser { get; set; }
-    public string? GitToken { get; set; }
+    [JsonConverter(typeof(SecretConverter))] public string? GitToken { get; set; }
     public string? GitEmail { get; set; }
     public string? SshKeyPath { get; set; }
     public string Theme { get; set; } = "MidnightEmber";
     public string? GoogleEmail { get; set; }
-    public string? GoogleAccessToken { get; set; }
+    [JsonConverter(typeof(SecretConverter))] public string? GoogleAccessToken { get; set; }
     public string? GitHubUser { get; set; }
-    public string? GitHubToken { get; set; }
+    [JsonConverter(typeof(SecretConverter))] public string? GitHubToken { get; set; }
     public string? GitHubClientId { get; set; }
-    public string? GitHubClientSecret { get; set; }
+    [JsonConverter(typeof(SecretConverter))] public string? GitHubClientSecret { get; set; }
     public string? GoogleClientId { get; set; }
-    public string? GoogleClientSecret { get; set; }
+    [JsonConverter(typeof(SecretConverter))] public string? GoogleClientSecret { get; set; }
     public string? ActiveWorkspaceId { get; set; }
     public string? ActiveTabPath { get; set; }
 
@@ -39,7 +43,7 @@ public class AppSettings
     public int LongestStreak { get; set; }
     public bool ShallowCloneDefault { get; set; }
     public string? JiraBaseUrl { get; set; }
-    public string? JiraApiToken { get; set; }
+    [JsonConverter(typeof(SecretConverter))] public string? JiraApiToken { get; set; }
     public string? SlackWebhookUrl { get; set; }
     public string? DiscordWebhookUrl { get; set; }
     public string? TeamsWebhookUrl { get; set; }
@@ -61,7 +65,7 @@ public class AppSettings
     public bool AutoPush { get; set; } = true;
     public string ExternalDiffTool { get; set; } = "";
     public string AiProvider { get; set; } = "anthropic";
-    public string AiApiKey { get; set; } = "";
+    [JsonConverter(typeof(SecretConverter))] public string AiApiKey { get; set; } = "";
     public string ExternalEditor { get; set; } = "code";
     public List<string> CommitTemplates { get; set; } = new() { "feat: ", "fix: ", "docs: ", "refactor: ", "test: ", "chore: " };
     public string DefaultBranch { get; set; } = "main";
@@ -87,7 +91,13 @@ public class AppSettings
             if (File.Exists(Path))
                 return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(Path), JsonOptions) ?? new AppSettings();
         }
-        catch { }
+        catch (Exception ex)
+        {
+            // A file that cannot be read or parsed is kept as settings.json.bak, so the next Save,
+            // which writes these defaults, does not lose the stored repos, workspaces and credentials.
+            LogService.Error(ex, "Settings");
+            try { File.Copy(Path, Path + ".bak", true); } catch { }
+        }
         return new AppSettings();
     }
 
@@ -120,4 +130,27 @@ public class AppSettings
         if (RecentRepos.Count > 10) RecentRepos.RemoveRange(10, RecentRepos.Count - 10);
         Save();
     }
+}
+
+/// <summary>
+/// Stores a secret in the settings file encrypted for the current Windows user (DPAPI), as
+/// "dpapi:" and Base64. A value without that prefix, as files written before hold, is read as it
+/// stands. Off Windows, where there is no DPAPI, values are written as they stand.
+/// </summary>
+sealed class SecretConverter : JsonConverter<string>
+{
+    private const string Prefix = "dpapi:";
+
+    public override string? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+    {
+        var s = reader.GetString();
+        return s != null && s.StartsWith(Prefix) && OperatingSystem.IsWindows()
+            ? Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(s[Prefix.Length..]), null, DataProtectionScope.CurrentUser))
+            : s;
+    }
+
+    public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions options)
+        => writer.WriteStringValue(value.Length > 0 && OperatingSystem.IsWindows()
+            ? Prefix + Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser))
+            : value);
 }

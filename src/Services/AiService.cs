@@ -132,7 +132,8 @@ public static class AiService
 
     /// <summary>
     /// Posts to the messages endpoint with the key in the x-api-key header and a fixed API version
-    /// header, caps the reply at 1024 tokens, and returns the text of the first content block.
+    /// header, caps the reply at 1024 tokens, and returns the text of the first content block. An
+    /// error status, such as a refused key or a rate limit, throws with the status and the body.
     /// </summary>
     static async Task<string> CallClaude(string prompt, string apiKey)
     {
@@ -142,13 +143,14 @@ public static class AiService
         var body = new { model = "claude-sonnet-4-20250514", max_tokens = 1024, messages = new[] { new { role = "user", content = prompt } } };
         req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         var resp = await _http.SendAsync(req);
+        if (!resp.IsSuccessStatusCode) throw new HttpRequestException($"{(int)resp.StatusCode} {resp.ReasonPhrase}: {await resp.Content.ReadAsStringAsync()}", null, resp.StatusCode);
         using var json = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
         return json.RootElement.GetProperty("content")[0].GetProperty("text").GetString() ?? "";
     }
 
     /// <summary>
     /// Same shape for the chat completions endpoint: bearer-token Authorization, a 1024-token cap,
-    /// and the reply read from choices[0].message.content.
+    /// the reply read from choices[0].message.content, and an error status thrown likewise.
     /// </summary>
     static async Task<string> CallOpenAI(string prompt, string apiKey)
     {
@@ -157,6 +159,7 @@ public static class AiService
         var body = new { model = "gpt-4o-mini", messages = new[] { new { role = "user", content = prompt } }, max_tokens = 1024 };
         req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         var resp = await _http.SendAsync(req);
+        if (!resp.IsSuccessStatusCode) throw new HttpRequestException($"{(int)resp.StatusCode} {resp.ReasonPhrase}: {await resp.Content.ReadAsStringAsync()}", null, resp.StatusCode);
         using var json = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
         return json.RootElement.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString() ?? "";
     }

@@ -148,9 +148,9 @@ public static class GitNotesService
 
     public static void AddNote(GitService git, string sha, string note)
     {
-        // -f replaces an existing note rather than failing; double quotes in the text are
-        // backslash-escaped before the text is wrapped in quotes for -m.
-        git.RunGitCmd($"notes add -f -m \"{note.Replace("\"", "\\\"")}\" {sha}");
+        // -f replaces an existing note rather than failing; the text goes to -m as one argument,
+        // quotes and backslashes as they stand.
+        git.RunGitCmd("notes", "add", "-f", "-m", note, sha);
     }
 
     public static void RemoveNote(GitService git, string sha)
@@ -359,7 +359,7 @@ public static class ExportService
 
     /// <summary>
     /// Returns only the heading when no repository is open; the Date column shows month and day
-    /// only, for example "Mar 07".
+    /// only, for example "Mar 07". A pipe in a message is escaped so the row keeps its columns.
     /// </summary>
     public static string ExportMarkdown(GitService git, int max = 200)
     {
@@ -370,7 +370,7 @@ public static class ExportService
         sb.AppendLine("| SHA | Date | Author | Message |");
         sb.AppendLine("|-----|------|--------|---------|");
         foreach (var c in commits)
-            sb.AppendLine($"| `{c.ShortSha}` | {c.AuthorDate:MMM dd} | {c.AuthorName} | {c.MessageShort} |");
+            sb.AppendLine($"| `{c.ShortSha}` | {c.AuthorDate:MMM dd} | {c.AuthorName} | {c.MessageShort.Replace("|", "\\|")} |");
         return sb.ToString();
     }
 }

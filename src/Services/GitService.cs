@@ -132,6 +132,9 @@ public partial class GitService : IDisposable
     /// <summary>stdout of git args in the repository; throws with git's message on a non-zero exit.</summary>
     public string RunGitCmd(string args) => Run(args).Output;
 
+    /// <summary>stdout of git with these arguments, each passed as it stands; throws like RunGitCmd.</summary>
+    public string RunGitCmd(params string[] argv) => Git(argv);
+
     /// <summary>The whole result of git args in the repository; throws with git's message on a non-zero exit.</summary>
     public GitCommandResult Run(string args)
     {

@@ -70,6 +70,8 @@ public class UpdateDownloadWindow : Window
         _timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
         _timer.Tick += OnTimerTick;
         _timer.Start();
+        // Closing the window by any route, Cancel or the title bar, cancels the download and stops the timer.
+        Closed += (s, e) => { _cancelled = true; _timer.Stop(); };
 
         Loaded += (s, e) => { _ = System.Threading.Tasks.Task.Run(DoDownload); };
     }
@@ -84,8 +86,6 @@ public class UpdateDownloadWindow : Window
         if (!_downloadDone) return;
 
         _timer.Stop();
-        _progressBar.Value = 100;
-        _lblPercent.Text = "100%";
 
         if (!string.IsNullOrEmpty(_downloadError))
         {
@@ -98,6 +98,8 @@ public class UpdateDownloadWindow : Window
             return;
         }
 
+        _progressBar.Value = 100;
+        _lblPercent.Text = "100%";
         _lblStatus.Text = "Download complete!";
         _lblStatus.Foreground = new SolidColorBrush(WpfColor.FromRgb(0x10, 0xB9, 0x81));
         _lblTitle.Text = "Update downloaded!";

@@ -71,10 +71,14 @@ public sealed class AiServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task AKeyTheProviderRefusesMakesTheCallThrow()
+    public async Task AKeyTheProviderRefusesMakesTheCallThrowWithTheProvidersError()
     {
-        await Assert.ThrowsAnyAsync<Exception>(() => AiService.ReviewChanges(Diff, "sk-wrong"));
-        await Assert.ThrowsAnyAsync<Exception>(() => AiService.ReviewChanges(Diff, "sk-wrong", "openai"));
+        foreach (var provider in new[] { "anthropic", "openai" })
+        {
+            var ex = await Assert.ThrowsAnyAsync<Exception>(() => AiService.ReviewChanges(Diff, "sk-wrong", provider));
+            Assert.Contains("401", ex.Message);
+            Assert.Contains("invalid x-api-key", ex.Message);
+        }
     }
 }
 
