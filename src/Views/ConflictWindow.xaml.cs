@@ -50,6 +50,8 @@ public partial class ConflictWindow : Window
     /// has been visited yet.
     /// </summary>
     private int _currentChunkIndex = -1;
+    /// <summary>The current file's line ending, CRLF when ours has one, with which the result is joined.</summary>
+    private string _newline = "\n";
 
     /// <summary>
     /// Low alpha values keep the tinted row backgrounds faint enough for the text on top to stay
@@ -116,6 +118,7 @@ public partial class ConflictWindow : Window
             var oursLines = SplitLines(oursContent);
             var theirsLines = SplitLines(theirsContent);
             var baseLines = SplitLines(baseContent);
+            _newline = oursContent.Contains("\r\n") ? "\r\n" : "\n";
 
             // Align lines by computing chunks using base as reference
             _chunks = ComputeMergeChunks(baseLines, oursLines, theirsLines);
@@ -142,7 +145,9 @@ public partial class ConflictWindow : Window
         catch (Exception ex)
         {
             // A failure leaves its message in the result box instead of a merge, and it is also
-            // logged.
+            // logged. No file is current and no chunks are left, so neither the message nor the
+            // previous file's merge can be saved or accepted into this file.
+            _current = null; _chunks = new();
             txtResult.Text = "Error loading conflict: " + ex.Message;
             LogService.Error(ex, "Merge");
         }
@@ -394,9 +399,9 @@ public partial class ConflictWindow : Window
                     break;
             }
         }
-        // Lines are always joined with "\n", because SplitLines has already turned every CRLF and
-        // CR into LF.
-        txtResult.Text = string.Join("\n", resultLines);
+        // SplitLines has turned every CRLF and CR into LF, so the lines are joined with the file's
+        // own line ending again.
+        txtResult.Text = string.Join(_newline, resultLines);
     }
 
     private void AcceptChunk_Click(object sender, RoutedEventArgs e)

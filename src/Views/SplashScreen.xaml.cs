@@ -92,8 +92,11 @@ namespace NeuroGit.Views
         {
             // Stopped first so the timer cannot move the bar or the status after Ready is shown.
             _progressTimer.Stop();
+            // Completed once the fade has ended and the window has closed, so a caller's await
+            // waits for all of it, and not only for the dispatcher to start the work.
+            var closed = new TaskCompletionSource();
             
-            await Dispatcher.InvokeAsync(async () =>
+            await await Dispatcher.InvokeAsync(async () =>
             {
                 SetStatus("Ready!");
                 SetProgress(100);
@@ -112,9 +115,11 @@ namespace NeuroGit.Views
                         _player?.Close();
                     } catch { }
                     Close();
+                    closed.TrySetResult();
                 };
                 BeginAnimation(OpacityProperty, fadeOut);
             });
+            await closed.Task;
         }
 
         /// <summary>

@@ -210,6 +210,9 @@ public partial class TerminalPanel : System.Windows.Controls.UserControl
             return;
         }
 
+        // This command's own process: _running may meanwhile name a later command's, which Ctrl+C
+        // must still reach, so it is cleared only while it is this one. Disposed when it ends.
+        Process? proc = null;
         try
         {
             // Determine executable and args
@@ -245,18 +248,18 @@ public partial class TerminalPanel : System.Windows.Controls.UserControl
             };
             psi.Environment["PATH"] = _fullPath;
 
-            _running = Process.Start(psi);
-            if (_running == null) { AppendLine("  Failed to start process", "#ef476f"); return; }
+            _running = proc = Process.Start(psi);
+            if (proc == null) { AppendLine("  Failed to start process", "#ef476f"); return; }
 
             // Both streams are read concurrently before waiting for exit, so a child that fills
             // one pipe is not blocked while the other is drained.
-            var stdout = _running.StandardOutput.ReadToEndAsync();
-            var stderr = _running.StandardError.ReadToEndAsync();
+            var stdout = proc.StandardOutput.ReadToEndAsync();
+            var stderr = proc.StandardError.ReadToEndAsync();
 
-            await _running.WaitForExitAsync();
+            await proc.WaitForExitAsync();
             var outText = await stdout;
             var errText = await stderr;
-            _running = null;
+            if (_running == proc) _running = null;
 
             // Output appears only after the process ends: stdout first, then stderr in the error
             // colour. Whitespace-only text is dropped.
@@ -265,9 +268,10 @@ public partial class TerminalPanel : System.Windows.Controls.UserControl
         }
         catch (Exception ex)
         {
-            _running = null;
+            if (_running == proc) _running = null;
             AppendLine($"  Error: {ex.Message}", "#ef476f");
         }
+        finally { proc?.Dispose(); }
     }
 
     /// <summary>

@@ -226,9 +226,9 @@ public static class ThemedDialog
         {
             var bg = type.ToLower() switch { "delete" or "danger" => "Red", "warning" => "Yellow", _ => "Accent" };
             btn.SetResourceReference(Control.BackgroundProperty, bg);
-            // Text is black only when type is exactly "warning"; every other primary fill gets
-            // white text.
-            btn.Foreground = type == "warning" ? Brushes.Black : Brushes.White;
+            // Text is black on the Yellow fill of "warning", in any letter case; every other primary
+            // fill gets white text.
+            btn.Foreground = type.ToLower() == "warning" ? Brushes.Black : Brushes.White;
         }
         else
         {
