@@ -191,7 +191,7 @@ public partial class GitService
         if (repo.Stashes.Add(Sig(repo), message, StashModifiers.Default) == null) throw new InvalidOperationException("No local changes to stash");
     });
 
-    public void StashPop() => Write(repo => StashResult(repo.Stashes.Pop(0), 0));
+    public void StashPop(int index = 0) => Write(repo => StashResult(repo.Stashes.Pop(index), index));
     public void StashApply(int index) => Write(repo => StashResult(repo.Stashes.Apply(index), index));
     public void StashDrop(int index) => Write(repo =>
     {

@@ -322,7 +322,7 @@ public partial class MainWindow : Window
             // Undo History
             new("🕓", "Undo History", "Ctrl+Shift+Z", "Git", () => { ShowUndoHistory(); }),
             // Commit Search
-            new("🔎", "Search Commits", "Ctrl+Shift+F", "Search", () => { ShowCommitSearch(); }),
+            new("🔎", "Search Commits", "Ctrl+Shift+H", "Search", () => { ShowCommitSearch(); }),
             // GitFlow
             new("⑂", "GitFlow: Start Feature", "", "GitFlow", () => { GitFlowAction("feature", "start"); }),
             new("⑂", "GitFlow: Finish Feature", "", "GitFlow", () => { GitFlowAction("feature", "finish"); }),

@@ -80,10 +80,10 @@ public partial class MainWindow
                 f.Click += handler;
                 return f;
             };
-            // The menu Apply and the row double-click both apply this stash by the index it had
+            // The menu Apply and Pop and the row double-click act on this stash by the index it had
             // when the row was rendered, then call Refresh.
             d.ContextMenu.Items.Add(e("Apply stash", (_, _) => Do(() => { _git.StashApply(stIdx); Refresh(); })));
-            d.ContextMenu.Items.Add(e("Pop stash", (s, ev) => Pop_Click(s, ev)));
+            d.ContextMenu.Items.Add(e("Pop stash", (_, _) => Do(() => { _git.StashPop(stIdx); Refresh(); })));
             d.ContextMenu.Items.Add(new Separator());
             // Dropping is the only stash action that asks for confirmation first; cancelling
             // leaves the stash untouched.

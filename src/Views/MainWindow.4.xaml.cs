@@ -106,12 +106,13 @@ public partial class MainWindow
                     pushBtn.Click += (_, _) =>
                     {
                         // The push is attempted only when git remote lists at least one line; with
-                        // no remotes a warning toast is shown instead.
+                        // no remotes a warning toast is shown instead. It goes to origin, or else to
+                        // the first remote, and a refused push is reported by Do, not as success.
                         var remotes = _git.Run("remote").OutputLines;
                         if (remotes.Length > 0)
                         {
-                            _git.Run($"push origin {t.Name}");
-                            ToastService.Show($"Pushed tag '{t.Name}' to origin", ToastType.Success, 3500);
+                            var remote = remotes.Contains("origin") ? "origin" : remotes[0];
+                            Do(() => { _git.Run($"push {remote} {t.Name}"); ToastService.Show($"Pushed tag '{t.Name}' to {remote}", ToastType.Success, 3500); });
                         }
                         else ToastService.Show("No remotes configured", ToastType.Warning, 3500);
                     };
@@ -201,7 +202,7 @@ public partial class MainWindow
                     row.MouseLeftButtonDown += (_, _) =>
                     {
                         // Left-click: show the stash diff
-                        Do(() => { CloseDiffPanel(); try { var sv = this.FindName("stashViewer") as StashViewerControl; if (sv != null) sv.Tag = null; ShowStashDiff(stashIdx); } catch { } });
+                        Do(() => { CloseDiffPanel(); var sv = this.FindName("stashViewer") as StashViewerControl; if (sv != null) sv.Tag = null; ShowStashDiff(stashIdx); });
                     };
                     pnlSidebar.Children.Add(row);
                 }
@@ -216,17 +217,17 @@ public partial class MainWindow
             AddSection("GITFLOW", () =>
             {
                 var initRow = MakeLeafRow("Init GitFlow…", FindBrush("Cyan"), 20);
-                // Each action's Refresh sits in the same try as the action, so a throwing action
-                // skips the refresh and fails silently.
-                initRow.MouseLeftButtonDown += (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); } catch {} try { _gitFlow?.Init(); Refresh(); } catch {} };
+                // Each action's Refresh runs in Do with the action, so a throwing action skips the
+                // refresh and Do logs and shows its error.
+                initRow.MouseLeftButtonDown += (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); } catch {} Do(() => { _gitFlow?.Init(); Refresh(); }); };
                 pnlSidebar.Children.Add(initRow);
 
                 var backupRow = MakeLeafRow("Save Backup…", FindBrush("Green"), 20);
-                backupRow.MouseLeftButtonDown += (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); } catch {} try { _branchTools?.CreateBackupBranch(); Refresh(); } catch {} };
+                backupRow.MouseLeftButtonDown += (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); } catch {} Do(() => { _branchTools?.CreateBackupBranch(); Refresh(); }); };
                 pnlSidebar.Children.Add(backupRow);
 
                 var squashRow = MakeLeafRow("Squash Current Branch", FindBrush("Orange"), 20);
-                squashRow.MouseLeftButtonDown += (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); } catch {} try { _gitFlow?.SquashCurrentBranch(); ToastService.Show("Squashed to 1 commit", ToastType.Success, 3500); Refresh(); } catch {} };
+                squashRow.MouseLeftButtonDown += (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); } catch {} Do(() => { _gitFlow?.SquashCurrentBranch(); ToastService.Show("Squashed to 1 commit", ToastType.Success, 3500); Refresh(); }); };
                 pnlSidebar.Children.Add(squashRow);
 
                 var mergeParoRow = MakeLeafRow("Paro Link Merge…", FindBrush("Purple"), 20);
@@ -241,8 +242,8 @@ public partial class MainWindow
                     // The merge runs on a worker thread, and Dispatcher.Invoke brings the toast
                     // and Refresh back to the UI thread, because WPF elements may only be touched
                     // there. A null result, for example when _branchTools is null, is shown as
-                    // "Done".
-                    Task.Run(() => { var r = _branchTools?.MergeLinkParo(s, t); Dispatcher.Invoke(() => { ToastService.Show(r?.ToString() ?? "Done", ToastType.Info, 4000); Refresh(); }); });
+                    // "Done"; a merge that throws is logged and shown the same way as Do's errors.
+                    Task.Run(() => { try { var r = _branchTools?.MergeLinkParo(s, t); Dispatcher.Invoke(() => { ToastService.Show(r?.ToString() ?? "Done", ToastType.Info, 4000); Refresh(); }); } catch (Exception ex) { Dispatcher.Invoke(() => { LogService.Error(ex); ShowErrorToast(ex); Refresh(); }); } });
                 };
                 pnlSidebar.Children.Add(mergeParoRow);
             });

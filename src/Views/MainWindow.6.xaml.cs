@@ -46,17 +46,17 @@ public partial class MainWindow : Window
                 // for this work.
                 await Task.Run(() =>
                 {
-                    var g = new Services.GitService();
+                    using var g = new Services.GitService();
                     g.Open(repoPath);
                     // An operation string other than the three cases opens and disposes the
-                    // repository without doing anything, and it still counts as a success.
+                    // repository without doing anything, and it still counts as a success. The
+                    // using disposes it when Open or the operation throws too.
                     switch (operation)
                     {
                         case "Fetch": g.Fetch(creds.user, creds.pass); break;
                         case "Pull": g.Pull(creds.user, creds.pass); break;
                         case "Push": g.Push(creds.user, creds.pass); break;
                     }
-                    g.Dispose();
                 });
                 // Reached only if the awaited task completed without throwing. An exception from
                 // Open or from the operation counts as a failure, is logged with the operation and

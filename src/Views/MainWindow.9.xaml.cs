@@ -130,10 +130,9 @@ namespace NeuroGit.Views
             panel.Children.Add(cancel);
             sp.Children.Add(panel);
             win.Content = sp;
-            // Focus and SelectAll happen before ShowDialog so the default text is preselected and
-            // typing replaces it rather than appending to it.
-            tb.Focus();
-            tb.SelectAll();
+            // Focus and SelectAll run once the window is loaded, since a box not yet shown cannot take
+            // focus, so the default text is preselected and typing replaces it.
+            win.Loaded += (_, _) => { tb.Focus(); tb.SelectAll(); };
             // Blocks here until a handler closes the window, so result is final when read on the
             // next line.
             win.ShowDialog();

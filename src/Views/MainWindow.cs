@@ -120,9 +120,9 @@ public partial class MainWindow : Window
         // First every repository tab is drawn as inactive: Card background, 1px top border and
         // TextPrimary labels. A utility tab and a repository tab never both look selected.
         foreach (var t in _tabs) { t.TabElement.SetResourceReference(Border.BackgroundProperty, "Card"); t.TabElement.BorderThickness = new Thickness(1, 1, 1, 0); if (t.TabElement.Child is StackPanel ps && ps.Children.Count > 0) foreach (var tb in ps.Children.OfType<TextBlock>()) tb.SetResourceReference(TextBlock.ForegroundProperty, "TextPrimary"); }
-        // Utility headers get only the inactive background and border here. Their label colors are
-        // not reset in this loop.
-        foreach (var (k, v) in _utilityTabs) { v.header.SetResourceReference(Border.BackgroundProperty, "Card"); v.header.BorderThickness = new Thickness(1, 1, 1, 0); }
+        // Utility headers get the same inactive background, border and TextPrimary labels, so only
+        // the selected one below stays accent-coloured.
+        foreach (var (k, v) in _utilityTabs) { v.header.SetResourceReference(Border.BackgroundProperty, "Card"); v.header.BorderThickness = new Thickness(1, 1, 1, 0); if (v.header.Child is StackPanel us) foreach (var tb in us.Children.OfType<TextBlock>()) tb.SetResourceReference(TextBlock.ForegroundProperty, "TextPrimary"); }
         tabEl.SetResourceReference(Border.BackgroundProperty, "Surface");
         // The selected header is marked by the Surface background and a 2px top border, against
         // 1px on all the others.
@@ -387,9 +387,12 @@ public partial class MainWindow : Window
         _terminalWindow.Content = chrome;
         // Closing the window by any other route, such as the keyboard or the owner closing, also
         // routes through RedockTerminal, so the terminal returns to the main window.
-        _terminalWindow.Closed += (_, _) => RedockTerminal();
+        _terminalWindow.Closed += TerminalWindow_Closed;
         _terminalWindow.Show();
     }
+
+    /// <summary>One handler instance, so RedockTerminal can remove it before it closes the window.</summary>
+    private void TerminalWindow_Closed(object? sender, EventArgs e) => RedockTerminal();
 
     private void RedockTerminal()
     {
@@ -401,7 +404,7 @@ public partial class MainWindow : Window
             var chrome = _terminalWindow.Content as Border;
             var root = chrome?.Child as Grid;
             root?.Children.Remove(_terminal);
-            _terminalWindow.Closed -= (_, _) => RedockTerminal();
+            _terminalWindow.Closed -= TerminalWindow_Closed;
             // Any exception from Close is swallowed here, and _terminalWindow is still set to null
             // afterwards.
             try { _terminalWindow.Close(); } catch { }

@@ -71,8 +71,10 @@ public partial class MainWindow
     /// <summary>
     /// The language is detected before RenderDiff because its line highlighting reads
     /// _diffLanguage; the two diff-mode handlers above reuse whatever language was last detected.
+    /// A diff that cannot be read clears the panel, so the previous file's diff is not left up,
+    /// and the error is logged and shown.
     /// </summary>
-    void File_Selected(object s,SelectionChangedEventArgs e){if(lstFiles.SelectedItem is ListBoxItem f&&f.Tag is FileStatusModel fm){try{_diffLanguage=SyntaxHighlighter.DetectLanguage(fm.FilePath);if(_sel!=null)RenderDiff(_git.GetCommitFileDiff(_sel.Sha,fm.FilePath),false);else RenderDiff(_git.GetDiff(fm.FilePath,fm.IsStaged),fm.IsStaged);}catch{}}}
+    void File_Selected(object s,SelectionChangedEventArgs e){if(lstFiles.SelectedItem is ListBoxItem f&&f.Tag is FileStatusModel fm){try{_diffLanguage=SyntaxHighlighter.DetectLanguage(fm.FilePath);if(_sel!=null)RenderDiff(_git.GetCommitFileDiff(_sel.Sha,fm.FilePath),false);else RenderDiff(_git.GetDiff(fm.FilePath,fm.IsStaged),fm.IsStaged);}catch(Exception ex){pnlDiff.Children.Clear();LogService.Error(ex,"Diff");ToastService.Show("Error: "+ex.Message,ToastType.Error,3500);}}}
     private ContextMenu MakeFileDetailMenu(FileStatusModel f){
         var cm=new ContextMenu();
         // Small helper that creates a menu item with a header and wires its click handler; each

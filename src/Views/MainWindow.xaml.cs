@@ -179,8 +179,10 @@ public partial class MainWindow : Window
         // FilterSidebar is re-run on every keystroke in the filter box.
         txtFilter.TextChanged += (_, _) => FilterSidebar();
         InputBindings.Add(new KeyBinding(new RelayCommand(_ => ShowSearch()), Key.P, ModifierKeys.Control));
-        InputBindings.Add(new KeyBinding(new RelayCommand(_ => ShowCommandPalette()), Key.P, ModifierKeys.Control | ModifierKeys.Shift));
-        InputBindings.Add(new KeyBinding(new RelayCommand(_ => ShowCommitSearch()), Key.F, ModifierKeys.Control | ModifierKeys.Shift));
+        // Ctrl+Shift+P and Ctrl+Shift+F are Push and Fetch above, so the palette and the commit
+        // search take gestures of their own.
+        InputBindings.Add(new KeyBinding(new RelayCommand(_ => ShowCommandPalette()), Key.A, ModifierKeys.Control | ModifierKeys.Shift));
+        InputBindings.Add(new KeyBinding(new RelayCommand(_ => ShowCommitSearch()), Key.H, ModifierKeys.Control | ModifierKeys.Shift));
         InputBindings.Add(new KeyBinding(new RelayCommand(_ => Settings_Click(null, null)), Key.OemComma, ModifierKeys.Control));
         // F5 refreshes only when a repository is open.
         InputBindings.Add(new KeyBinding(new RelayCommand(_ => { if (_git.IsOpen) Refresh(); }), Key.F5, ModifierKeys.None));

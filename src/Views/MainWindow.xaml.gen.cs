@@ -175,7 +175,9 @@ namespace NeuroGit.Views {
                 if (col < 0) { col = active.IndexOf(null); if (col < 0) { col = active.Count; active.Add(null); } }
                 c.GraphColumn = col;
                 
-                // Pop this column's reservation (C is consumed)
+                // Pop this column's reservation (C is consumed), and any other slot that also waited
+                // for C, as when two tips share a first parent
+                for (int k = 0; k < active.Count; k++) if (active[k] == c.Sha) active[k] = null;
                 active[col] = null;
                 
                 if (c.ParentShas.Count > 0) {
@@ -340,20 +342,17 @@ namespace NeuroGit.Views {
             // acts on the state the row was drawn with, and the refresh that follows rebuilds
             // every row from the new status.
             var staged = f.IsStaged;
-            row.MouseLeftButtonDown += (_, _) => {
+            row.MouseLeftButtonDown += (_, e) => {
                 // The toggle and the refresh are passed together to Do, so the panel is rebuilt
-                // only after the stage or unstage call.
-                Do(() => { if (staged) _git.Unstage(fp); else _git.Stage(fp); RefreshStaging(); });
+                // only after the stage or unstage call. Only the first click of a sequence toggles.
+                if (e.ClickCount == 1) Do(() => { if (staged) _git.Unstage(fp); else _git.Stage(fp); RefreshStaging(); });
             };
             // Right-click context menu for File Popup
             row.ContextMenu = MakeStagingMenu(f);
-            // Double-click: toggle stage/unstage
-            var fp2 = f.FilePath;
-            var staged2 = f.IsStaged;
-            // A second handler on the same event acts only when ClickCount is 2, and it marks the
-            // event handled.
+            // Double-click: its first click has already toggled the file, and the rows were rebuilt
+            // since, so the second click only marks the event handled and toggles nothing again.
             row.MouseLeftButtonDown += (_, e) => {
-                if (e.ClickCount == 2) { Do(() => { if (staged2) _git.Unstage(fp2); else _git.Stage(fp2); RefreshStaging(); }); e.Handled = true; }
+                if (e.ClickCount == 2) e.Handled = true;
             };
             pnlStaging.Children.Add(row);
         }

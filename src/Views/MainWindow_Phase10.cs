@@ -284,20 +284,25 @@ public partial class MainWindow
                         [tbName.Text] = new { content = contentBox.Text }
                     }
                 };
-                var resp = await http.PostAsync($"{CiCdService.ApiBase}/gists",
-                    new StringContent(JsonSerializer.Serialize(payload), System.Text.Encoding.UTF8, "application/json"));
-                // On success, the reply's html_url is opened in the browser and the popup closes.
-                // On failure, only a toast is shown, so the form stays filled for another attempt.
-                if (resp.IsSuccessStatusCode)
+                try
                 {
-                    var json = await resp.Content.ReadAsStringAsync();
-                    var doc = JsonSerializer.Deserialize<JsonElement>(json);
-                    var urlStr = doc.GetProperty("html_url").GetString();
-                    ToastService.Show("Gist created!", ToastType.Success, 3500);
-                    if (urlStr != null) Process.Start(new ProcessStartInfo(urlStr) { UseShellExecute = true });
-                    popup.Close();
+                    var resp = await http.PostAsync($"{CiCdService.ApiBase}/gists",
+                        new StringContent(JsonSerializer.Serialize(payload), System.Text.Encoding.UTF8, "application/json"));
+                    // On success, the reply's html_url is opened in the browser and the popup closes.
+                    // On failure, or when the request throws, only a toast is shown, so the form
+                    // stays filled for another attempt.
+                    if (resp.IsSuccessStatusCode)
+                    {
+                        var json = await resp.Content.ReadAsStringAsync();
+                        var doc = JsonSerializer.Deserialize<JsonElement>(json);
+                        var urlStr = doc.GetProperty("html_url").GetString();
+                        ToastService.Show("Gist created!", ToastType.Success, 3500);
+                        if (urlStr != null) Process.Start(new ProcessStartInfo(urlStr) { UseShellExecute = true });
+                        popup.Close();
+                    }
+                    else ToastService.Show("Failed to create gist", ToastType.Error, 3500);
                 }
-                else ToastService.Show("Failed to create gist", ToastType.Error, 3500);
+                catch (Exception ex) { LogService.Error(ex, "Gist"); ToastService.Show("Failed to create gist: " + ex.Message, ToastType.Error, 3500); }
             };
             sp.Children.Add(btnCreate);
 

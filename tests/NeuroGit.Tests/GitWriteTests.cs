@@ -323,6 +323,10 @@ public class GitWriteTests
         r.Git.StashPop();
         Assert.Equal("second\n", r.Read("f.txt"));
         Assert.Contains("one", Assert.Single(r.Git.GetStashes()).Message);
+        r.Git.StashSave("three");
+        r.Git.StashPop(1);   // the sidebar's Pop on an older row pops that row's stash
+        Assert.Equal("first\n", r.Read("f.txt"));
+        Assert.Contains("three", Assert.Single(r.Git.GetStashes()).Message);
         r.Git.StashDrop(0);
         Assert.Empty(r.Git.GetStashes());
         Assert.Throws<NotFoundException>(() => r.Git.StashPop());
