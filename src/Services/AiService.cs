@@ -132,8 +132,7 @@ public static class AiService
 
     /// <summary>
     /// Posts to the messages endpoint with the key in the x-api-key header and a fixed API version
-    /// header, caps the reply at 1024 tokens, and returns the text of the first content block. An
-    /// error status, such as a refused key or a rate limit, throws with the status and the body.
+    /// header, caps the reply at 1024 tokens, and returns the text of the first content block.
     /// </summary>
     static async Task<string> CallClaude(string prompt, string apiKey)
     {
@@ -143,14 +142,13 @@ public static class AiService
         var body = new { model = "claude-sonnet-4-20250514", max_tokens = 1024, messages = new[] { new { role = "user", content = prompt } } };
         req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         var resp = await _http.SendAsync(req);
-        if (!resp.IsSuccessStatusCode) throw new HttpRequestException($"{(int)resp.StatusCode} {resp.ReasonPhrase}: {await resp.Content.ReadAsStringAsync()}", null, resp.StatusCode);
-        using var json = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
+        using var json = JsonDocument.Parse(await ReplyText(resp));
         return json.RootElement.GetProperty("content")[0].GetProperty("text").GetString() ?? "";
     }
 
     /// <summary>
     /// Same shape for the chat completions endpoint: bearer-token Authorization, a 1024-token cap,
-    /// the reply read from choices[0].message.content, and an error status thrown likewise.
+    /// and the reply read from choices[0].message.content.
     /// </summary>
     static async Task<string> CallOpenAI(string prompt, string apiKey)
     {
@@ -159,8 +157,17 @@ public static class AiService
         var body = new { model = "gpt-4o-mini", messages = new[] { new { role = "user", content = prompt } }, max_tokens = 1024 };
         req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         var resp = await _http.SendAsync(req);
-        if (!resp.IsSuccessStatusCode) throw new HttpRequestException($"{(int)resp.StatusCode} {resp.ReasonPhrase}: {await resp.Content.ReadAsStringAsync()}", null, resp.StatusCode);
-        using var json = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
+        using var json = JsonDocument.Parse(await ReplyText(resp));
         return json.RootElement.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString() ?? "";
+    }
+
+    /// <summary>
+    /// The reply body of either provider; an error status, such as a refused key or a rate limit,
+    /// throws with the status and the body, which names the provider's reason.
+    /// </summary>
+    static async Task<string> ReplyText(HttpResponseMessage resp)
+    {
+        var text = await resp.Content.ReadAsStringAsync();
+        return resp.IsSuccessStatusCode ? text : throw new HttpRequestException($"{(int)resp.StatusCode} {resp.ReasonPhrase}: {text}", null, resp.StatusCode);
     }
 }
