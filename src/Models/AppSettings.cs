@@ -9,7 +9,7 @@ namespace NeuroGit.Models;
 
 public class AppSettings
 {
-    private static readonly string Path = System.IO.Path.Combine(
+    private static readonly string SettingsPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NeuroGit", "settings.json");
     // WindowLeft/WindowTop stay NaN until a position is stored, and JSON has no NaN by default.
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
@@ -88,15 +88,15 @@ public class AppSettings
     {
         try
         {
-            if (File.Exists(Path))
-                return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(Path), JsonOptions) ?? new AppSettings();
+            if (File.Exists(SettingsPath))
+                return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath), JsonOptions) ?? new AppSettings();
         }
         catch (Exception ex)
         {
             // A file that cannot be read or parsed is kept as settings.json.bak, so the next Save,
             // which writes these defaults, does not lose the stored repos, workspaces and credentials.
             LogService.Error(ex, "Settings");
-            try { File.Copy(Path, Path + ".bak", true); } catch { }
+            try { File.Copy(SettingsPath, SettingsPath + ".bak", true); } catch { }
         }
         return new AppSettings();
     }
@@ -105,9 +105,9 @@ public class AppSettings
     {
         try
         {
-            var dir = System.IO.Path.GetDirectoryName(Path)!;
+            var dir = Path.GetDirectoryName(SettingsPath)!;
             if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-            File.WriteAllText(Path, JsonSerializer.Serialize(this, JsonOptions));
+            File.WriteAllText(SettingsPath, JsonSerializer.Serialize(this, JsonOptions));
         }
         catch { }
     }
