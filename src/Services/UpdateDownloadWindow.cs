@@ -1,12 +1,13 @@
+using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 using NeuroGit.Views.Controls;
 using WpfColor = System.Windows.Media.Color;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfBrushes = System.Windows.Media.Brushes;
 
 namespace NeuroGit.Services;
 
@@ -24,7 +25,7 @@ public class UpdateDownloadWindow : Window
     private readonly ProgressBar _progressBar;
     private readonly TextBlock _lblTitle, _lblStatus, _lblSpeed, _lblPercent;
     private readonly Button _btnCancel;
-    private readonly System.Windows.Threading.DispatcherTimer _timer;
+    private readonly DispatcherTimer _timer;
 
     public UpdateDownloadWindow(string downloadUrl, string version)
     {
@@ -41,39 +42,39 @@ public class UpdateDownloadWindow : Window
         Topmost = true;
 
         var grid = new Grid { Margin = new Thickness(20) };
-        for (int i = 0; i < 5; i++) grid.RowDefinitions.Add(new RowDefinition { Height = System.Windows.GridLength.Auto });
+        for (int i = 0; i < 5; i++) grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-        _lblTitle = new TextBlock { Text = "Downloading NeuroGit v" + _version + "...", FontSize = 14, FontWeight = System.Windows.FontWeights.Bold, Foreground = new SolidColorBrush(WpfColor.FromRgb(0x63, 0x66, 0xF1)), Margin = new Thickness(0, 0, 0, 10) };
+        _lblTitle = new TextBlock { Text = "Downloading NeuroGit v" + _version + "...", FontSize = 14, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(WpfColor.FromRgb(0x63, 0x66, 0xF1)), Margin = new Thickness(0, 0, 0, 10) };
         Grid.SetRow(_lblTitle, 0); grid.Children.Add(_lblTitle);
 
         _progressBar = new ProgressBar { Height = 24, Minimum = 0, Maximum = 100, Margin = new Thickness(0, 0, 0, 6), Foreground = new SolidColorBrush(WpfColor.FromRgb(0x63, 0x66, 0xF1)) };
         Grid.SetRow(_progressBar, 1); grid.Children.Add(_progressBar);
 
         var pctRow = new DockPanel { Margin = new Thickness(0, 0, 0, 2) };
-        _lblPercent = new TextBlock { Text = "0%", FontWeight = System.Windows.FontWeights.Bold, Foreground = new SolidColorBrush(WpfColor.FromRgb(0xE2, 0xE8, 0xF0)), HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
+        _lblPercent = new TextBlock { Text = "0%", FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(WpfColor.FromRgb(0xE2, 0xE8, 0xF0)), HorizontalAlignment = HorizontalAlignment.Right };
         DockPanel.SetDock(_lblPercent, Dock.Right);
         pctRow.Children.Add(_lblPercent);
         _lblStatus = new TextBlock { Text = "Connecting...", Foreground = new SolidColorBrush(WpfColor.FromRgb(0x94, 0xA3, 0xB8)) };
         pctRow.Children.Add(_lblStatus);
         Grid.SetRow(pctRow, 2); grid.Children.Add(pctRow);
 
-        _lblSpeed = new TextBlock { Text = "", FontFamily = new System.Windows.Media.FontFamily("Consolas"), FontSize = 11, Foreground = new SolidColorBrush(WpfColor.FromRgb(0x94, 0xA3, 0xB8)), Margin = new Thickness(0, 0, 0, 8) };
+        _lblSpeed = new TextBlock { Text = "", FontFamily = new FontFamily("Consolas"), FontSize = 11, Foreground = new SolidColorBrush(WpfColor.FromRgb(0x94, 0xA3, 0xB8)), Margin = new Thickness(0, 0, 0, 8) };
         Grid.SetRow(_lblSpeed, 3); grid.Children.Add(_lblSpeed);
 
-        _btnCancel = new Button { Content = "Cancel", Width = 90, Height = 28, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Background = new SolidColorBrush(WpfColor.FromRgb(0x1A, 0x20, 0x32)), Foreground = new SolidColorBrush(WpfColor.FromRgb(0x94, 0xA3, 0xB8)), BorderBrush = new SolidColorBrush(WpfColor.FromRgb(0x28, 0x30, 0x48)), Cursor = System.Windows.Input.Cursors.Hand };
+        _btnCancel = new Button { Content = "Cancel", Width = 90, Height = 28, HorizontalAlignment = HorizontalAlignment.Right, Background = new SolidColorBrush(WpfColor.FromRgb(0x1A, 0x20, 0x32)), Foreground = new SolidColorBrush(WpfColor.FromRgb(0x94, 0xA3, 0xB8)), BorderBrush = new SolidColorBrush(WpfColor.FromRgb(0x28, 0x30, 0x48)), Cursor = Cursors.Hand };
         _btnCancel.Click += (s, e) => { if (_downloadDone) { Close(); return; } _cancelled = true; Close(); };
         Grid.SetRow(_btnCancel, 4); grid.Children.Add(_btnCancel);
 
         Content = grid;
 
         // Start timer BEFORE download to keep UI alive
-        _timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+        _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
         _timer.Tick += OnTimerTick;
         _timer.Start();
         // Closing the window by any route, Cancel or the title bar, cancels the download and stops the timer.
         Closed += (s, e) => { _cancelled = true; _timer.Stop(); };
 
-        Loaded += (s, e) => { _ = System.Threading.Tasks.Task.Run(DoDownload); };
+        Loaded += (s, e) => { _ = Task.Run(DoDownload); };
     }
 
     private void OnTimerTick(object? sender, EventArgs e)
@@ -94,7 +95,7 @@ public class UpdateDownloadWindow : Window
             _lblTitle.Text = "Download failed";
             _lblTitle.Foreground = new SolidColorBrush(WpfColor.FromRgb(0xEF, 0x44, 0x44));
             _btnCancel.Content = "Close";
-            NeuroGit.Services.LogService.Error("Update download failed: " + _downloadError, "Update");
+            LogService.Error("Update download failed: " + _downloadError, "Update");
             return;
         }
 
@@ -113,29 +114,29 @@ public class UpdateDownloadWindow : Window
         {
             if (ThemedDialog.Confirm("Update downloaded!\n\nNeuroGit will close, update its files, and relaunch automatically.\n\nInstall now?", "Install Update", "info", null))
             {
-                var psi = new System.Diagnostics.ProcessStartInfo(updater,
+                var psi = new ProcessStartInfo(updater,
                     $"\"{_tempFile}\" \"{appDir.TrimEnd(Path.DirectorySeparatorChar)}\" \"NeuroGit.exe\"")
                 { UseShellExecute = true };
-                System.Diagnostics.Process.Start(psi);
+                Process.Start(psi);
                 Environment.Exit(0);
             }
             else
             {
-                var psi = new System.Diagnostics.ProcessStartInfo("explorer.exe", "/select," + _tempFile) { UseShellExecute = true };
-                System.Diagnostics.Process.Start(psi);
+                var psi = new ProcessStartInfo("explorer.exe", "/select," + _tempFile) { UseShellExecute = true };
+                Process.Start(psi);
                 Close();
             }
         }
         else
         {
             ThemedDialog.Alert("Download complete!\n\nNgUpdater.exe not found.\nPlease extract manually:\n" + _tempFile, "Update Downloaded", "info", null);
-            var psi = new System.Diagnostics.ProcessStartInfo("explorer.exe", "/select," + _tempFile) { UseShellExecute = true };
-            System.Diagnostics.Process.Start(psi);
+            var psi = new ProcessStartInfo("explorer.exe", "/select," + _tempFile) { UseShellExecute = true };
+            Process.Start(psi);
             Close();
         }
     }
 
-    private async System.Threading.Tasks.Task DoDownload()
+    private async Task DoDownload()
     {
         try
         {
@@ -149,7 +150,7 @@ public class UpdateDownloadWindow : Window
             double totalMB = totalBytes.HasValue ? totalBytes.Value / (1024.0 * 1024.0) : 0;
 
             using var contentStream = await response.Content.ReadAsStreamAsync();
-            using var fileStream = new System.IO.FileStream(_tempFile, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None, 65536, true);
+            using var fileStream = new FileStream(_tempFile, FileMode.Create, FileAccess.Write, FileShare.None, 65536, true);
 
             byte[] buffer = new byte[65536];
             long totalRead = 0;
