@@ -10,6 +10,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -33,10 +34,10 @@ public static class OAuthService
     public static string BitbucketClientSecret { get; set; } = "YOUR_BITBUCKET_CLIENT_SECRET";
     
     /// <summary>
-    /// RedirectUri must point at Port. The listener binds that port, providers redirect to this
+    /// RedirectUri points at Port. The listener binds that port, providers redirect to this
     /// exact URI, and the same string is sent again in every token request.
     /// </summary>
-    private const string RedirectUri = "http://localhost:48721/callback";
+    private static readonly string RedirectUri = $"http://localhost:{Port}/callback";
     private const int Port = 48721;
 
     /// <summary>
@@ -66,7 +67,7 @@ public static class OAuthService
         using var http = new HttpClient();
         // Without this Accept header, GitHub's token endpoint answers form-encoded, and the JSON
         // deserialization below would find no access_token.
-        http.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
+        http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         var res = await http.PostAsync($"{GitHubBase}/login/oauth/access_token", new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["client_id"] = GitHubClientId, ["client_secret"] = GitHubClientSecret, ["code"] = code, ["redirect_uri"] = RedirectUri
@@ -79,7 +80,7 @@ public static class OAuthService
 
         // The same client is reused for the user lookup, so the token becomes the default header
         // for every later request on it.
-        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", tokenRes.AccessToken);
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", tokenRes.AccessToken);
         // GitHub's API rejects requests that lack a User-Agent header.
         http.DefaultRequestHeaders.UserAgent.ParseAdd("NeuroGit/2.0");
         // GetStringAsync throws on a non-success status, so a rejected token here surfaces as an
@@ -110,7 +111,7 @@ public static class OAuthService
         var tokenRes = JsonSerializer.Deserialize<OAuthTokenResponse>(json);
         if (tokenRes?.AccessToken == null) return (null, null);
 
-        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", tokenRes.AccessToken);
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", tokenRes.AccessToken);
         var userJson = await http.GetStringAsync($"{GoogleApiBase}/oauth2/v2/userinfo");
         var user = JsonSerializer.Deserialize<GoogleUserResponse>(userJson);
         return (user?.Email, tokenRes.AccessToken);
@@ -134,7 +135,7 @@ public static class OAuthService
         var tokenRes = JsonSerializer.Deserialize<OAuthTokenResponse>(json);
         if (tokenRes?.AccessToken == null) return (null, null);
 
-        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", tokenRes.AccessToken);
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", tokenRes.AccessToken);
         var userJson = await http.GetStringAsync($"{GitLabBase}/api/v4/user");
         var user = JsonSerializer.Deserialize<GitLabUserResponse>(userJson);
         return (user?.Username, tokenRes.AccessToken);
@@ -153,7 +154,7 @@ public static class OAuthService
         // Bitbucket takes the client credentials as HTTP Basic auth, not as body fields. For
         // example, id "abc" and secret "xyz" become "abc:xyz", which encodes to "YWJjOnh5eg==".
         var basicAuth = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{BitbucketClientId}:{BitbucketClientSecret}"));
-        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", basicAuth);
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", basicAuth);
         var res = await http.PostAsync($"{BitbucketBase}/site/oauth2/access_token", new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["code"] = code, ["redirect_uri"] = RedirectUri, ["grant_type"] = "authorization_code"
@@ -164,7 +165,7 @@ public static class OAuthService
 
         // The Basic header must be replaced here, because the user endpoint expects the access
         // token, not the client credentials.
-        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", tokenRes.AccessToken);
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", tokenRes.AccessToken);
         var userJson = await http.GetStringAsync($"{BitbucketApiBase}/2.0/user");
         var user = JsonSerializer.Deserialize<BitbucketUserResponse>(userJson);
         // The name falls back to "x-token-auth" when the user lookup yields no username, so a
@@ -182,7 +183,7 @@ public static class OAuthService
         try
         {
             using var http = new HttpClient();
-            http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
             http.DefaultRequestHeaders.UserAgent.ParseAdd("NeuroGit/2.0");
             var json = await http.GetStringAsync($"{GitHubApiBase}/user");
             var user = JsonSerializer.Deserialize<GitHubUserResponse>(json);
