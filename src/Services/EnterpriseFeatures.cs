@@ -313,7 +313,7 @@ public static class RepoStatsService
                     ".json" => "JSON", ".xml" or ".xaml" => "XML", ".md" => "Markdown",
                     ".yml" or ".yaml" => "YAML", ".sql" => "SQL", ".sh" or ".bash" => "Shell",
                     ".php" => "PHP", ".swift" => "Swift", ".kt" => "Kotlin",
-                    _ => (string?)null
+                    _ => null
                 };
                 // TotalFiles counts only recognized source files, so it can be far below the real
                 // number of files in the working tree.

@@ -452,9 +452,9 @@ namespace NeuroGit.Services
                 // Asks git for author dates from weeks × 7 days back, which is 364 days by
                 // default.
                 var since = DateTime.Now.AddDays(-weeks * 7).ToString("yyyy-MM-dd");
-                var out2 = git.RunGitCmd($"log --format=%ai --since={since}");
+                var dates = git.RunGitCmd($"log --format=%ai --since={since}");
                 var now = DateTime.Now.Date;
-                foreach (var line in out2.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+                foreach (var line in dates.Split('\n', StringSplitOptions.RemoveEmptyEntries))
                 {
                     // Lines that DateTime.TryParse cannot read are skipped.
                     if (!DateTime.TryParse(line.Trim(), out var d)) continue;
