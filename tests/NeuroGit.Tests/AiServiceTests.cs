@@ -9,7 +9,7 @@ namespace NeuroGit.Tests;
 public sealed class AiServiceTests : IDisposable
 {
     const string Key = "sk-test-key";
-    // The shape MainWindow.7 builds for the commit message and review: a file header, then lines.
+    // The shape MainWindow.CommitAndSync.cs builds for the commit message and review: a file header, then lines.
     const string Diff = "--- src/app.cs ---\n+var a = 1;\n+var b = 2;\n-var c = 3;\n return a;\n";
     readonly LanguageModelStub _llm = new(Key);
 
