@@ -33,7 +33,7 @@ public partial class MainWindow
 {
 
 	// ═══════════════════════════════════════════════════════════════════
-	//  9. GIT LFS MANAGER
+	//  GIT LFS MANAGER
 	// ═══════════════════════════════════════════════════════════════════
 
 	private void ShowLfsManager()
@@ -172,7 +172,7 @@ public partial class MainWindow
 	}
 
 	// ═══════════════════════════════════════════════════════════════════
-	//  12. GITHUB PULL REQUEST VIEWER
+	//  GITHUB PULL REQUEST VIEWER
 	// ═══════════════════════════════════════════════════════════════════
 
 	private void ShowPrViewer()
@@ -310,7 +310,7 @@ public partial class MainWindow
 	}
 
 	// ═══════════════════════════════════════════════════════════════════
-	//  14. GPG KEY SETTINGS
+	//  GPG KEY SETTINGS
 	// ═══════════════════════════════════════════════════════════════════
 
 	private void ShowGpgSettings()
@@ -386,7 +386,7 @@ public partial class MainWindow
 	}
 
 	// ═══════════════════════════════════════════════════════════════════
-	//  24. REPO HEALTH SCORE
+	//  REPO HEALTH SCORE
 	// ═══════════════════════════════════════════════════════════════════
 
 	private void ShowRepoHealth()

@@ -30,7 +30,7 @@ namespace NeuroGit.Views;
 public partial class MainWindow
 {
     // ============================================================
-    // 55. Repository Statistics Card
+    // Repository Statistics Card
     // ============================================================
     private void ShowRepoStatistics()
     {
@@ -124,7 +124,7 @@ public partial class MainWindow
     }
 
     // ============================================================
-    // 56. GitHub Issues / PRs Viewer
+    // GitHub Issues / PRs Viewer
     // ============================================================
     private void ShowGitHubIssues()
     {
@@ -218,7 +218,7 @@ public partial class MainWindow
     }
 
     // ============================================================
-    // 57. Create Gist
+    // Create Gist
     // ============================================================
     private void ShowGistCreate(string? content = null)
     {
@@ -312,7 +312,7 @@ public partial class MainWindow
     }
 
     // ============================================================
-    // 58. Export Commit Log as Markdown/CSV
+    // Export Commit Log as Markdown/CSV
     // ============================================================
     private void ShowExportLog()
     {
