@@ -26,81 +26,81 @@ public partial class MainWindow
     // ── SIDEBAR RENDERERS ──────────────────────────────────────────────
     private void RenderSubmodules(ObservableCollection<SubmoduleModel> subs)
     {
-        foreach (SubmoduleModel d in subs)
+        foreach (SubmoduleModel sub in subs)
         {
-            Border e = MakeLeafRow(d.Name, FindBrush("Green"), 14);
+            Border row = MakeLeafRow(sub.Name, FindBrush("Green"), 14);
             // The path is copied into a local so both the menu handler and the double-click
             // handler use this row's submodule when they fire later.
-            string subPath = d.Path;
-            e.ContextMenu = new ContextMenu();
+            string subPath = sub.Path;
+            row.ContextMenu = new ContextMenu();
             // Small factory for menu items, rebuilt on every loop pass; it only sets the header
             // and attaches the click handler.
-            Func<string, RoutedEventHandler, MenuItem> f = (h, handler) =>
+            Func<string, RoutedEventHandler, MenuItem> item = (header, handler) =>
             {
-                MenuItem a = new MenuItem();
-                a.Header = h;
-                a.Click += handler;
-                return a;
+                MenuItem menuItem = new MenuItem();
+                menuItem.Header = header;
+                menuItem.Click += handler;
+                return menuItem;
             };
-            e.ContextMenu.Items.Add(f("Open submodule", (_, _) =>
+            row.ContextMenu.Items.Add(item("Open submodule", (_, _) =>
             {
                 // With no repo path, the empty fallback leaves subPath relative. If subPath is
                 // rooted, Path.Combine returns it unchanged.
-                string g = Path.Combine(_git.RepoPath ?? "", subPath);
-                if (Directory.Exists(g)) Load(g);
+                string full = Path.Combine(_git.RepoPath ?? "", subPath);
+                if (Directory.Exists(full)) Load(full);
             }));
-            e.ContextMenu.Items.Add(f("Copy path", (_, _) => Clipboard.SetText(subPath)));
+            row.ContextMenu.Items.Add(item("Copy path", (_, _) => Clipboard.SetText(subPath)));
             // Double-click opens the submodule through the same Combine and Exists check as the
             // menu item. A single click does nothing here.
-            e.MouseLeftButtonDown += (_, ev) =>
+            row.MouseLeftButtonDown += (_, ev) =>
             {
                 if (ev.ClickCount == 2)
                 {
-                    string b = Path.Combine(_git.RepoPath ?? "", subPath);
-                    if (Directory.Exists(b)) Load(b);
+                    string full = Path.Combine(_git.RepoPath ?? "", subPath);
+                    if (Directory.Exists(full)) Load(full);
                 }
             };
-            pnlSidebar.Children.Add(e);
+            pnlSidebar.Children.Add(row);
         }
     }
 
     private void RenderStashes(ObservableCollection<StashModel> stashes)
     {
-        foreach (StashModel b in stashes)
+        foreach (StashModel stash in stashes)
         {
             // The tripled braces produce literal braces around the index, e.g. index 2 with
             // message "wip" shows "stash@{2}: wip".
-            Border d = MakeLeafRow($"stash@{{{b.Index}}}: {b.Message}", FindBrush("Purple"), 14);
-            int stIdx = b.Index;
-            d.ContextMenu = new ContextMenu();
-            Func<string, RoutedEventHandler, MenuItem> e = (h, handler) =>
+            Border row = MakeLeafRow($"stash@{{{stash.Index}}}: {stash.Message}", FindBrush("Purple"), 14);
+            int stIdx = stash.Index;
+            row.ContextMenu = new ContextMenu();
+            Func<string, RoutedEventHandler, MenuItem> item = (header, handler) =>
             {
-                MenuItem f = new MenuItem();
-                f.Header = h;
-                f.Click += handler;
-                return f;
+                MenuItem menuItem = new MenuItem();
+                menuItem.Header = header;
+                menuItem.Click += handler;
+                return menuItem;
             };
             // The menu Apply and Pop and the row double-click act on this stash by the index it had
             // when the row was rendered, then call Refresh.
-            d.ContextMenu.Items.Add(e("Apply stash", (_, _) => Do(() => { _git.StashApply(stIdx); Refresh(); })));
-            d.ContextMenu.Items.Add(e("Pop stash", (_, _) => Do(() => { _git.StashPop(stIdx); Refresh(); })));
-            d.ContextMenu.Items.Add(new Separator());
+            row.ContextMenu.Items.Add(item("Apply stash", (_, _) => Do(() => { _git.StashApply(stIdx); Refresh(); })));
+            row.ContextMenu.Items.Add(item("Pop stash", (_, _) => Do(() => { _git.StashPop(stIdx); Refresh(); })));
+            row.ContextMenu.Items.Add(new Separator());
             // Dropping is the only stash action that asks for confirmation first; cancelling
             // leaves the stash untouched.
-            d.ContextMenu.Items.Add(e("Drop stash", (_, _) =>
+            row.ContextMenu.Items.Add(item("Drop stash", (_, _) =>
             {
                 if (ThemedDialog.Confirm("Drop stash?", "Drop", "question", null))
                     Do(() => { _git.StashDrop(stIdx); Refresh(); });
             }));
-            d.MouseLeftButtonDown += (_, ev) =>
+            row.MouseLeftButtonDown += (_, ev) =>
             {
                 if (ev.ClickCount == 2) Do(() => { _git.StashApply(stIdx); Refresh(); });
             };
-            pnlSidebar.Children.Add(d);
+            pnlSidebar.Children.Add(row);
         }
     }
 
-    private Border MakeLeaf(string label, Brush color, double fontSize, string t, string a)
+    private Border MakeLeaf(string label, Brush color, double fontSize, string type, string action)
     {
         Border bd = new Border
         {
@@ -110,28 +110,28 @@ public partial class MainWindow
         };
         bd.MouseEnter += (_, _) => bd.Background = FindBrush("RowHover");
         bd.MouseLeave += (_, _) => bd.Background = Brushes.Transparent;
-        // Runs on any left press, not only double-clicks, passing t and a through to GitFlowAction
-        // inside Safe.
-        bd.MouseLeftButtonDown += (_, _) => Safe(() => GitFlowAction(t, a), "RefreshSidebar");
+        // Runs on any left press, not only double-clicks, passing type and action through to
+        // GitFlowAction inside Safe.
+        bd.MouseLeftButtonDown += (_, _) => Safe(() => GitFlowAction(type, action), "RefreshSidebar");
         return bd;
     }
 
     private void RenderWorktrees(List<WorktreeInfo> worktrees)
     {
-        foreach (WorktreeInfo c in worktrees)
+        foreach (WorktreeInfo wt in worktrees)
         {
             // A worktree is marked current when it has no HeadSha or is the first list entry,
             // compared by reference. The loop body never runs for an empty list, so worktrees[0]
             // is only read when an element exists.
-            bool d = string.IsNullOrEmpty(c.HeadSha) || (object)c == worktrees[0];
-            Border e = MakeLeafRow((d ? "● " : "○ ") + c.Branch, FindBrush(d ? "Accent" : "TextSecondary"), 14);
-            e.ToolTip = c.Path;
-            string wtPath = c.Path;
-            e.MouseLeftButtonDown += (_, ev) =>
+            bool isCurrent = string.IsNullOrEmpty(wt.HeadSha) || wt == worktrees[0];
+            Border row = MakeLeafRow((isCurrent ? "● " : "○ ") + wt.Branch, FindBrush(isCurrent ? "Accent" : "TextSecondary"), 14);
+            row.ToolTip = wt.Path;
+            string wtPath = wt.Path;
+            row.MouseLeftButtonDown += (_, ev) =>
             {
                 if (ev.ClickCount == 2 && Directory.Exists(wtPath)) Load(wtPath);
             };
-            pnlSidebar.Children.Add(e);
+            pnlSidebar.Children.Add(row);
         }
     }
 
@@ -149,14 +149,14 @@ public partial class MainWindow
         }
         // Only the command name (Item1) is matched, case-insensitively. The second tuple value is
         // shown as right-aligned text, and the Action goes into Tag for RunPaletteSelection.
-        foreach (var (f, g, h) in commands.Where(c => c.Item1.Contains(q, StringComparison.OrdinalIgnoreCase)))
+        foreach (var (name, category, action) in commands.Where(c => c.Item1.Contains(q, StringComparison.OrdinalIgnoreCase)))
         {
-            ListBoxItem i = new ListBoxItem { Tag = h };
-            DockPanel k = new DockPanel();
-            k.Children.Add(new TextBlock { Text = "⚡ " + f, FontSize = 11, Foreground = (Brush)FindResource("Accent") });
-            k.Children.Add(new TextBlock { Text = g, FontSize = 9, Foreground = (Brush)FindResource("TextSecondary"), HorizontalAlignment = HorizontalAlignment.Right });
-            i.Content = k;
-            lstResults.Items.Add(i);
+            ListBoxItem cmdItem = new ListBoxItem { Tag = action };
+            DockPanel cmdRow = new DockPanel();
+            cmdRow.Children.Add(new TextBlock { Text = "⚡ " + name, FontSize = 11, Foreground = (Brush)FindResource("Accent") });
+            cmdRow.Children.Add(new TextBlock { Text = category, FontSize = 9, Foreground = (Brush)FindResource("TextSecondary"), HorizontalAlignment = HorizontalAlignment.Right });
+            cmdItem.Content = cmdRow;
+            lstResults.Items.Add(cmdItem);
         }
         // Branches and commits are searched only with an open repository. Results keep the order
         // commands, then up to 5 branches, then up to 10 commits.
@@ -164,7 +164,7 @@ public partial class MainWindow
         {
             foreach (BranchModel b in _git.GetBranches().Where(br => br.Name.Contains(q, StringComparison.OrdinalIgnoreCase)).Take(5))
             {
-                ListBoxItem p = new ListBoxItem
+                ListBoxItem branchItem = new ListBoxItem
                 {
                     Tag = new Action(() =>
                     {
@@ -177,12 +177,12 @@ public partial class MainWindow
                 DockPanel row = new DockPanel();
                 row.Children.Add(new TextBlock { Text = "⑂ " + b.Name, FontSize = 11, Foreground = (Brush)FindResource("Green") });
                 row.Children.Add(new TextBlock { Text = "Branch", FontSize = 9, Foreground = (Brush)FindResource("TextSecondary"), HorizontalAlignment = HorizontalAlignment.Right });
-                p.Content = row;
-                lstResults.Items.Add(p);
+                branchItem.Content = row;
+                lstResults.Items.Add(branchItem);
             }
             foreach (CommitModel c in _git.SearchCommits(q, 10))
             {
-                ListBoxItem t = new ListBoxItem
+                ListBoxItem commitItem = new ListBoxItem
                 {
                     Tag = new Action(() =>
                     {
@@ -190,22 +190,22 @@ public partial class MainWindow
                         // Selects the first loaded commit row whose Sha matches. If the commit is
                         // not among lvCommits' current items, the palette closes with no selection
                         // change.
-                        for (int a = 0; a < lvCommits.Items.Count; a++)
+                        for (int i = 0; i < lvCommits.Items.Count; i++)
                         {
-                            if (lvCommits.Items[a] is ListViewItem item && item.Tag is CommitModel d && d.Sha == c.Sha)
+                            if (lvCommits.Items[i] is ListViewItem item && item.Tag is CommitModel shown && shown.Sha == c.Sha)
                             {
-                                lvCommits.SelectedIndex = a;
+                                lvCommits.SelectedIndex = i;
                                 lvCommits.ScrollIntoView(item);
                                 return;
                             }
                         }
                     })
                 };
-                DockPanel u = new DockPanel();
-                u.Children.Add(new TextBlock { Text = "● " + c.ShortSha + " " + c.MessageShort, FontSize = 11, Foreground = (Brush)FindResource("TextPrimary"), TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 380 });
-                u.Children.Add(new TextBlock { Text = c.AuthorName, FontSize = 9, Foreground = (Brush)FindResource("TextSecondary"), HorizontalAlignment = HorizontalAlignment.Right });
-                t.Content = u;
-                lstResults.Items.Add(t);
+                DockPanel commitRow = new DockPanel();
+                commitRow.Children.Add(new TextBlock { Text = "● " + c.ShortSha + " " + c.MessageShort, FontSize = 11, Foreground = (Brush)FindResource("TextPrimary"), TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 380 });
+                commitRow.Children.Add(new TextBlock { Text = c.AuthorName, FontSize = 9, Foreground = (Brush)FindResource("TextSecondary"), HorizontalAlignment = HorizontalAlignment.Right });
+                commitItem.Content = commitRow;
+                lstResults.Items.Add(commitItem);
             }
         }
         // Counts every kind of result, e.g. 2 commands, 5 branches and 3 commits give "10
@@ -216,8 +216,8 @@ public partial class MainWindow
     private static void RunPaletteSelection(ListBox lstResults)
     {
         // Items without an Action in Tag, or no selection at all, make this a no-op.
-        if (lstResults.SelectedItem is ListBoxItem b && b.Tag is Action c)
-            c();
+        if (lstResults.SelectedItem is ListBoxItem item && item.Tag is Action action)
+            action();
     }
 
     private static void PaletteResults_KeyDown(ListBox lstResults, KeyEventArgs ke)
