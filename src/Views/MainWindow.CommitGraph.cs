@@ -34,10 +34,10 @@ namespace NeuroGit.Views {
             
             // Calculate dynamic width based on max graph column
             int maxCol = _commits.Count > 0 ? _commits.Max(c => c.GraphColumn) + 1 : 1;
-            // The graph column gets 20 pixels on each side plus LW per lane, clamped to 80–350.
-            // For example, three lanes give 40 + 3*LW before the clamp. With no commits, one lane
-            // is assumed, so the column never collapses.
-            double dynamicWidth = Math.Clamp(20 + (maxCol * (LW)) + 20, 80, 350);
+            // The graph column gets 20 pixels on each side plus LaneWidth per lane, clamped to
+            // 80–350. For example, three lanes give 40 + 3*LaneWidth before the clamp. With no
+            // commits, one lane is assumed, so the column never collapses.
+            double dynamicWidth = Math.Clamp(20 + (maxCol * (LaneWidth)) + 20, 80, 350);
             colHdrGraph.Width = new System.Windows.GridLength(dynamicWidth);
             
             // This is the current branch's name, or empty when none is flagged current. It is
@@ -47,7 +47,7 @@ namespace NeuroGit.Views {
                 var c = _commits[i];
                 // The height of 38 matches the fallback height RenderGraph uses before the canvas
                 // has a real size.
-                var col = new System.Windows.Controls.Grid { Height = 38 };
+                var row = new System.Windows.Controls.Grid { Height = 38 };
                 var cdBranch = new System.Windows.Controls.ColumnDefinition();
                 // The branch, graph and date widths are bound one-way to the header columns, so
                 // resizing a header resizes the same column in every row. The message column takes
@@ -57,16 +57,16 @@ namespace NeuroGit.Views {
                 cdGraph.SetBinding(System.Windows.Controls.ColumnDefinition.WidthProperty, new System.Windows.Data.Binding("Width") { Source = colHdrGraph, Mode = System.Windows.Data.BindingMode.OneWay });
                 var cdDate = new System.Windows.Controls.ColumnDefinition();
                 cdDate.SetBinding(System.Windows.Controls.ColumnDefinition.WidthProperty, new System.Windows.Data.Binding("Width") { Source = colHdrDate, Mode = System.Windows.Data.BindingMode.OneWay });
-                col.ColumnDefinitions.Add(cdBranch);
+                row.ColumnDefinitions.Add(cdBranch);
                 // The row grid has seven columns. Index 0 holds the branches, 2 the graph, 4 the
                 // message and 6 the date, with 3-pixel gaps at 1, 3 and 5. The SetColumn calls
                 // below rely on this order.
-                col.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(3) });
-                col.ColumnDefinitions.Add(cdGraph);
-                col.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(3) });
-                col.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-                col.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(3) });
-                col.ColumnDefinitions.Add(cdDate);
+                row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(3) });
+                row.ColumnDefinitions.Add(cdGraph);
+                row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(3) });
+                row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
+                row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(3) });
+                row.ColumnDefinitions.Add(cdDate);
                 
                 // ── Branch column ──
                 var bp = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new System.Windows.Thickness(4, 0, 0, 0) };
@@ -75,7 +75,7 @@ namespace NeuroGit.Views {
                     // "bugfix/login" becomes "fix", "hotfix/x" becomes "hotfix", and "develop"
                     // becomes "main". Any name not matched becomes "other".
                     var bt = bn.StartsWith("feature/") ? "feature" : bn.StartsWith("fix/") || bn.StartsWith("bugfix/") ? "fix" : bn.StartsWith("hotfix/") ? "hotfix" : bn.StartsWith("release/") ? "release" : bn is "main"or"master"or"develop" ? "main" : "other";
-                    var bc = BranchCol(bt);
+                    var bc = BranchColor(bt);
                     var icon = bt switch { "main" => "✓ ", "feature" => "⑂ ", "fix"or"hotfix" => "⚡", "release" => "🏷 ", _ => "⑂ " };
                     bool isCur = bn == cur;
                     var chip = new System.Windows.Controls.Border { Background = new System.Windows.Media.SolidColorBrush(bc), CornerRadius = new System.Windows.CornerRadius(4), Padding = new System.Windows.Thickness(7, 2, 7, 2), Margin = new System.Windows.Thickness(0, 0, 4, 0), Cursor = System.Windows.Input.Cursors.Hand, AllowDrop = true, Tag = bn, ToolTip = $"Drag to merge/rebase '{bn}'" };
@@ -126,29 +126,29 @@ namespace NeuroGit.Views {
                     chip.Child = tt;
                     bp.Children.Add(chip);
                 }
-                System.Windows.Controls.Grid.SetColumn(bp, 0); col.Children.Add(bp);
+                System.Windows.Controls.Grid.SetColumn(bp, 0); row.Children.Add(bp);
                 
                 // ── Graph column ──
-                var gc2 = new System.Windows.Controls.Canvas { ClipToBounds = true, Margin = new System.Windows.Thickness(6, 0, 0, 0) };
+                var graph = new System.Windows.Controls.Canvas { ClipToBounds = true, Margin = new System.Windows.Thickness(6, 0, 0, 0) };
                 // RenderGraph gets the row index so it can look at neighbouring commits in
                 // _commits to find lanes and parents.
-                RenderGraph(gc2, c, i);
-                System.Windows.Controls.Grid.SetColumn(gc2, 2); col.Children.Add(gc2);
+                RenderGraph(graph, c, i);
+                System.Windows.Controls.Grid.SetColumn(graph, 2); row.Children.Add(graph);
                 
                 // ── Message column ──
                 var msgTxt = new System.Windows.Controls.TextBlock { Text = c.MessageShort, FontSize = 11.5, Foreground = FindBrush("TextPrimary"), VerticalAlignment = System.Windows.VerticalAlignment.Center, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis, Margin = new System.Windows.Thickness(4, 0, 4, 0) };
-                System.Windows.Controls.Grid.SetColumn(msgTxt, 4); col.Children.Add(msgTxt);
+                System.Windows.Controls.Grid.SetColumn(msgTxt, 4); row.Children.Add(msgTxt);
                 
                 // ── Date column ──
                 var dateTxt = new System.Windows.Controls.TextBlock { Text = c.RelativeDate, FontSize = 9.5, FontFamily = new System.Windows.Media.FontFamily("Consolas"), Foreground = FindBrush("TextSecondary"), VerticalAlignment = System.Windows.VerticalAlignment.Center, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new System.Windows.Thickness(0, 0, 6, 0) };
-                System.Windows.Controls.Grid.SetColumn(dateTxt, 6); col.Children.Add(dateTxt);
+                System.Windows.Controls.Grid.SetColumn(dateTxt, 6); row.Children.Add(dateTxt);
                 
                 // Keeping the CommitModel in Tag lets Commit_Selected recover the commit from the
                 // selected row.
-                var item = new System.Windows.Controls.ListViewItem { Content = col, Tag = c, Padding = new System.Windows.Thickness(0), Margin = new System.Windows.Thickness(0) };
+                var item = new System.Windows.Controls.ListViewItem { Content = row, Tag = c, Padding = new System.Windows.Thickness(0), Margin = new System.Windows.Thickness(0) };
                 // Odd rows get a faint translucent background, giving the list alternating
                 // stripes.
-                if (i % 2 == 1) col.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(12, 0x80, 0x80, 0x8C));
+                if (i % 2 == 1) row.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(12, 0x80, 0x80, 0x8C));
                 item.ContextMenu = MakeCommitMenu(c);
                 lvCommits.Items.Add(item);
             }
@@ -213,7 +213,7 @@ namespace NeuroGit.Views {
         /// <summary>
         /// Drawing is deferred to the canvas's Loaded event so that ActualHeight is known. The
         /// canvas is cleared first, so a repeated Loaded does not draw twice. Lane x positions are
-        /// 12 + column * LW, and colours cycle through LC by column.
+        /// 12 + column * LaneWidth, and colours cycle through LaneColors by column.
         /// </summary>
         private void RenderGraph(System.Windows.Controls.Canvas cv, NeuroGit.Models.CommitModel c, int idx) {
             cv.Loaded += (_, _) => {
@@ -222,8 +222,8 @@ namespace NeuroGit.Views {
                 // vertical centre where the dot sits.
                 double ch = cv.ActualHeight > 0 ? cv.ActualHeight : 38, mid = ch / 2;
                 int myCol = c.GraphColumn;
-                double cx = 12 + myCol * LW;
-                var cc = LC[myCol % LC.Length];
+                double cx = 12 + myCol * LaneWidth;
+                var cc = LaneColors[myCol % LaneColors.Length];
                 
                 // 1. Render ALL vertical lanes active in this row
                 var activeLanes = new System.Collections.Generic.HashSet<int>();
@@ -249,8 +249,8 @@ namespace NeuroGit.Views {
                 }
                 
                 foreach (int lane in activeLanes.OrderBy(x => x)) {
-                    double lx = 12 + lane * LW;
-                    var lc = LC[lane % LC.Length];
+                    double lx = 12 + lane * LaneWidth;
+                    var lc = LaneColors[lane % LaneColors.Length];
                     // The commit's own lane is drawn fully opaque, and lanes that only pass
                     // through are drawn at 0.55 opacity.
                     var line = new System.Windows.Shapes.Line { X1 = lx, Y1 = 0, X2 = lx, Y2 = ch, StrokeThickness = 2.5, Opacity = lane == myCol ? 1 : 0.55, Stroke = new System.Windows.Media.SolidColorBrush(lc), StrokeStartLineCap = System.Windows.Media.PenLineCap.Round, StrokeEndLineCap = System.Windows.Media.PenLineCap.Round };
@@ -266,9 +266,9 @@ namespace NeuroGit.Views {
                         { if (_commits[j].Sha == c.ParentShas[p]) { pc = _commits[j].GraphColumn; break; } }
                     if (pc >= 0 && pc != myCol) {
                         // This is a cross-lane connection (merge or branch split)
-                        double px = 12 + pc * LW;
-                        var pc2 = LC[pc % LC.Length];
-                        var path = new System.Windows.Shapes.Path { Stroke = new System.Windows.Media.SolidColorBrush(pc2), StrokeThickness = 2.5, Opacity = 0.8, StrokeStartLineCap = System.Windows.Media.PenLineCap.Round, StrokeEndLineCap = System.Windows.Media.PenLineCap.Round };
+                        double px = 12 + pc * LaneWidth;
+                        var parentColor = LaneColors[pc % LaneColors.Length];
+                        var path = new System.Windows.Shapes.Path { Stroke = new System.Windows.Media.SolidColorBrush(parentColor), StrokeThickness = 2.5, Opacity = 0.8, StrokeStartLineCap = System.Windows.Media.PenLineCap.Round, StrokeEndLineCap = System.Windows.Media.PenLineCap.Round };
                         var pg = new System.Windows.Media.PathGeometry();
                         var pf = new System.Windows.Media.PathFigure { StartPoint = new System.Windows.Point(cx, mid) };
                         // The curve runs from the dot centre down to the bottom edge of the row in
@@ -298,8 +298,8 @@ namespace NeuroGit.Views {
                 } else {
                     initial = c.AuthorName.Length > 0 ? c.AuthorName.Substring(0, 1).ToUpper() : "?";
                 }
-                // The text is larger when the dot's diameter exceeds LW.
-                var initialText = new System.Windows.Controls.TextBlock { Text = initial, FontSize = sz > LW ? 9 : 7.5, FontWeight = System.Windows.FontWeights.Bold, Foreground = System.Windows.Media.Brushes.White, TextAlignment = System.Windows.TextAlignment.Center };
+                // The text is larger when the dot's diameter exceeds LaneWidth.
+                var initialText = new System.Windows.Controls.TextBlock { Text = initial, FontSize = sz > LaneWidth ? 9 : 7.5, FontWeight = System.Windows.FontWeights.Bold, Foreground = System.Windows.Media.Brushes.White, TextAlignment = System.Windows.TextAlignment.Center };
                 // The text is measured by hand so that DesiredSize is known before layout, which
                 // lets the initials be centred on the dot.
                 initialText.Measure(new System.Windows.Size(30, 30));

@@ -32,9 +32,10 @@ namespace NeuroGit.Views
         }
 
         /// <summary>
-        /// Twelve fixed RGB colors held in a static array shared by all windows.
+        /// The commit graph's lane colours, taken by column: twelve fixed RGB colours held in a
+        /// static array shared by all windows.
         /// </summary>
-        private static readonly System.Windows.Media.Color[] LC = {
+        private static readonly System.Windows.Media.Color[] LaneColors = {
             System.Windows.Media.Color.FromRgb(0x00,0xB4,0xD8), System.Windows.Media.Color.FromRgb(0xFF,0x6B,0x35),
             System.Windows.Media.Color.FromRgb(0xE8,0x55,0xA0), System.Windows.Media.Color.FromRgb(0x06,0xD6,0xA0),
             System.Windows.Media.Color.FromRgb(0xFF,0xBE,0x0B), System.Windows.Media.Color.FromRgb(0xB8,0xB8,0xFF),

@@ -168,10 +168,10 @@ public partial class MainWindow
                     // Relative submodule paths are resolved against the repository root, so
                     // "libs/core" opens RepoPath\libs\core, while rooted paths are used as they
                     // are.
-                    row.ContextMenu.Items.Add(mi2("Open in Explorer", (_, _) => { var p = Path.IsPathRooted(m.Path) ? m.Path : Path.Combine(_git.RepoPath, m.Path); ExternalTools.ExploreTo(p); }));
-                    row.ContextMenu.Items.Add(mi2("Checkout commit", (_, _) => { Do(() => _git.Run($"submodule update --remote --checkout {mod.Path}")); }));
+                    row.ContextMenu.Items.Add(MakeMenuItem("Open in Explorer", (_, _) => { var p = Path.IsPathRooted(m.Path) ? m.Path : Path.Combine(_git.RepoPath, m.Path); ExternalTools.ExploreTo(p); }));
+                    row.ContextMenu.Items.Add(MakeMenuItem("Checkout commit", (_, _) => { Do(() => _git.Run($"submodule update --remote --checkout {mod.Path}")); }));
                     // The deinit runs for any button result other than Cancel.
-                    row.ContextMenu.Items.Add(mi2("Force delete", (_, _) => { if (MessageBox.Show($"Force-delete submodule '{m.Name}'?", "Delete", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.Cancel) Do(() => _git.Run($"submodule deinit --force {mod.Path}")); }));
+                    row.ContextMenu.Items.Add(MakeMenuItem("Force delete", (_, _) => { if (MessageBox.Show($"Force-delete submodule '{m.Name}'?", "Delete", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.Cancel) Do(() => _git.Run($"submodule deinit --force {mod.Path}")); }));
                     pnlSidebar.Children.Add(row);
                 }
             }, subs.Count);
@@ -194,11 +194,11 @@ public partial class MainWindow
                     row.ContextMenu = new ContextMenu();
                     // The bare index is passed to git stash, and Refresh follows inside Do so the
                     // sidebar reflects the changed stash list.
-                    row.ContextMenu.Items.Add(mi2("Apply", (_, _) => { Do(() => { _git.Run($"stash apply {stashIdx}"); ToastService.Show($"Applied stash@{{{stashIdx}}}", ToastType.Success, 3500); Refresh(); }); }));
-                    row.ContextMenu.Items.Add(mi2("Pop (apply + drop)", (_, _) => { Do(() => { _git.Run($"stash pop {stashIdx}"); ToastService.Show($"Popped stash@{{{stashIdx}}}", ToastType.Success, 3500); Refresh(); }); }));
+                    row.ContextMenu.Items.Add(MakeMenuItem("Apply", (_, _) => { Do(() => { _git.Run($"stash apply {stashIdx}"); ToastService.Show($"Applied stash@{{{stashIdx}}}", ToastType.Success, 3500); Refresh(); }); }));
+                    row.ContextMenu.Items.Add(MakeMenuItem("Pop (apply + drop)", (_, _) => { Do(() => { _git.Run($"stash pop {stashIdx}"); ToastService.Show($"Popped stash@{{{stashIdx}}}", ToastType.Success, 3500); Refresh(); }); }));
                     row.ContextMenu.Items.Add(new Separator());
                     // The drop runs only after confirmation; apply and pop run without one.
-                    row.ContextMenu.Items.Add(mi2("Drop", (_, _) => { if (NeuroGit.Views.Controls.ThemedDialog.Confirm($"Drop stash@{{{stashIdx}}}?", "Drop", "question", null)) Do(() => { _git.Run($"stash drop {stashIdx}"); ToastService.Show($"Dropped stash@{{{stashIdx}}}", ToastType.Info, 3000); Refresh(); }); }));
+                    row.ContextMenu.Items.Add(MakeMenuItem("Drop", (_, _) => { if (NeuroGit.Views.Controls.ThemedDialog.Confirm($"Drop stash@{{{stashIdx}}}?", "Drop", "question", null)) Do(() => { _git.Run($"stash drop {stashIdx}"); ToastService.Show($"Dropped stash@{{{stashIdx}}}", ToastType.Info, 3000); Refresh(); }); }));
                     row.MouseLeftButtonDown += (_, _) =>
                     {
                         // Left-click: show the stash diff
@@ -270,11 +270,11 @@ public partial class MainWindow
                         var row = MakeLeafRow($"{branchText}", FindBrush(w.IsCurrent ? "Accent" : "TextPrimary"), 20);
                         row.MouseLeftButtonDown += (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); ExternalTools.ExploreTo(wd.Path); } catch {} };
                         row.ContextMenu = new ContextMenu();
-                        row.ContextMenu.Items.Add(mi2("Open in Explorer", (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); ExternalTools.ExploreTo(wd.Path); } catch {} }));
-                        row.ContextMenu.Items.Add(mi2("Open in IDE", (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); ExternalTools.OpenInIde(wd.Path); } catch {} }));
+                        row.ContextMenu.Items.Add(MakeMenuItem("Open in Explorer", (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); ExternalTools.ExploreTo(wd.Path); } catch {} }));
+                        row.ContextMenu.Items.Add(MakeMenuItem("Open in IDE", (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); ExternalTools.OpenInIde(wd.Path); } catch {} }));
                         row.ContextMenu.Items.Add(new Separator());
-                        row.ContextMenu.Items.Add(mi2($"Remove worktree @ {wd.Path}", (_, _) => { try { _audioEngine?.Play(SoundEvent.Panel); } catch {} if (NeuroGit.Views.Controls.ThemedDialog.Confirm($"Remove worktree '{wd.Path}'?", "Remove", "question", null)) Do(() => { _git.RunGitCmd($"worktree remove \"{wd.Path}\""); Refresh(); }); }));
-                        row.ContextMenu.Items.Add(mi2("Prune worktree metadata", (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); Do(() => { _git.Run("worktree prune"); ToastService.Show("Pruned stale worktree metadata", ToastType.Success, 3500); Refresh(); }); } catch {} }));
+                        row.ContextMenu.Items.Add(MakeMenuItem($"Remove worktree @ {wd.Path}", (_, _) => { try { _audioEngine?.Play(SoundEvent.Panel); } catch {} if (NeuroGit.Views.Controls.ThemedDialog.Confirm($"Remove worktree '{wd.Path}'?", "Remove", "question", null)) Do(() => { _git.RunGitCmd($"worktree remove \"{wd.Path}\""); Refresh(); }); }));
+                        row.ContextMenu.Items.Add(MakeMenuItem("Prune worktree metadata", (_, _) => { try { _audioEngine?.Play(SoundEvent.Click); Do(() => { _git.Run("worktree prune"); ToastService.Show("Pruned stale worktree metadata", ToastType.Success, 3500); Refresh(); }); } catch {} }));
                         pnlSidebar.Children.Add(row);
                     }
                 }, worktrees.Count);
@@ -333,7 +333,7 @@ public partial class MainWindow
         var stack = new StackPanel { Orientation = Orientation.Horizontal };
         // The dot colour comes from the branch type, and the current branch also gets a glow in
         // that same colour.
-        var dotColor = BranchCol(b.BranchType);
+        var dotColor = BranchColor(b.BranchType);
         var dot = new System.Windows.Shapes.Ellipse
         {
             Width = 7, Height = 7, Fill = new System.Windows.Media.SolidColorBrush(dotColor),
@@ -398,23 +398,23 @@ public partial class MainWindow
         };
 
         var menu = new ContextMenu();
-        menu.Items.Add(mi2($"Checkout '{branchName}'", (_, _) => { Do(() => { _git.Checkout(branchName); Load(_git.RepoPath); }); }));
+        menu.Items.Add(MakeMenuItem($"Checkout '{branchName}'", (_, _) => { Do(() => { _git.Checkout(branchName); Load(_git.RepoPath); }); }));
         // Rename, delete, merge and rebase are offered only for local branches, and delete is also
         // withheld from the current branch.
         if (!isRemote)
         {
-            menu.Items.Add(mi2($"Rename...", (_, _) => { var nn = Ask("New name:", "Rename Branch", branchName); if (nn != null) Do(() => { _git.RenameBranch(branchName, nn); Refresh(); }); }));
+            menu.Items.Add(MakeMenuItem($"Rename...", (_, _) => { var nn = Ask("New name:", "Rename Branch", branchName); if (nn != null) Do(() => { _git.RenameBranch(branchName, nn); Refresh(); }); }));
             if (!isCurrent)
-                menu.Items.Add(mi2($"Delete...", (_, _) => { if (NeuroGit.Views.Controls.ThemedDialog.Confirm($"Delete branch '{branchName}'?", "Delete", "question", null)) Do(() => { _git.DeleteBranch(branchName); Refresh(); }); }));
+                menu.Items.Add(MakeMenuItem($"Delete...", (_, _) => { if (NeuroGit.Views.Controls.ThemedDialog.Confirm($"Delete branch '{branchName}'?", "Delete", "question", null)) Do(() => { _git.DeleteBranch(branchName); Refresh(); }); }));
             menu.Items.Add(new Separator());
-            menu.Items.Add(mi2("Merge into current", (_, _) => Merge_Click(branchName)));
-            menu.Items.Add(mi2("Rebase current onto this", (_, _) => { Do(() => { _git.Rebase(branchName); Refresh(); }); }));
+            menu.Items.Add(MakeMenuItem("Merge into current", (_, _) => Merge_Click(branchName)));
+            menu.Items.Add(MakeMenuItem("Rebase current onto this", (_, _) => { Do(() => { _git.Rebase(branchName); Refresh(); }); }));
         }
         menu.Items.Add(new Separator());
         // The branch list is read again when clicked, and "HEAD" is used when no branch is marked
         // current.
-        menu.Items.Add(mi2("Compare with current...", (_, _) => { ShowBranchCompare(branchName, _git.GetBranches().FirstOrDefault(br => br.IsCurrent)?.Name ?? "HEAD"); }));
-        menu.Items.Add(mi2("Copy branch name", (_, _) => { System.Windows.Clipboard.SetText(branchName); ToastService.Show("Copied", ToastType.Info, 3500); }));
+        menu.Items.Add(MakeMenuItem("Compare with current...", (_, _) => { ShowBranchCompare(branchName, _git.GetBranches().FirstOrDefault(br => br.IsCurrent)?.Name ?? "HEAD"); }));
+        menu.Items.Add(MakeMenuItem("Copy branch name", (_, _) => { System.Windows.Clipboard.SetText(branchName); ToastService.Show("Copied", ToastType.Info, 3500); }));
         row.ContextMenu = menu;
 
         container.Children.Add(row);

@@ -160,5 +160,5 @@ public partial class MainWindow : Window
     /// Creates a menu item with the given header, attaches the click handler and returns the item
     /// for the caller to place in a menu.
     /// </summary>
-    private static MenuItem mi2(string header, RoutedEventHandler click) { var m=new MenuItem{Header=header}; m.Click+=click; return m; }
+    private static MenuItem MakeMenuItem(string header, RoutedEventHandler click) { var m=new MenuItem{Header=header}; m.Click+=click; return m; }
 }

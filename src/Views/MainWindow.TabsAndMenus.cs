@@ -406,7 +406,7 @@ public partial class MainWindow : Window
     /// Matches the whole string exactly. Any other value, including null, falls through to the
     /// default colour.
     /// </summary>
-    private static Color BranchCol(string t) => t switch { "main" => Color.FromRgb(0, 180, 216), "feature" => Color.FromRgb(232, 85, 160), "fix" => Color.FromRgb(6, 214, 160), "hotfix" => Color.FromRgb(239, 71, 111), "release" => Color.FromRgb(255, 190, 11), _ => Color.FromRgb(184, 184, 255) };
+    private static Color BranchColor(string t) => t switch { "main" => Color.FromRgb(0, 180, 216), "feature" => Color.FromRgb(232, 85, 160), "fix" => Color.FromRgb(6, 214, 160), "hotfix" => Color.FromRgb(239, 71, 111), "release" => Color.FromRgb(255, 190, 11), _ => Color.FromRgb(184, 184, 255) };
 
     internal void ResetOnError(string msg)
     {

@@ -176,8 +176,8 @@ public partial class MainWindow : Window
         });
     }
 
-    private void TermBtn2_Click(object s, RoutedEventArgs e) { Safe(() => OpenTerminalTab(), nameof(TermBtn2_Click)); }
-    private void AiBtn2_Click(object s, RoutedEventArgs e) { Safe(() => AiInlineReview(), nameof(AiBtn2_Click)); }
+    private void TerminalBtn_Click(object s, RoutedEventArgs e) { Safe(() => OpenTerminalTab(), nameof(TerminalBtn_Click)); }
+    private void AiReviewBtn_Click(object s, RoutedEventArgs e) { Safe(() => AiInlineReview(), nameof(AiReviewBtn_Click)); }
     private void AiExplainBtn_Click(object s, RoutedEventArgs e) { Safe(() => AiExplainRepo(), nameof(AiExplainBtn_Click)); }
     private void AiPrBtn_Click(object s, RoutedEventArgs e) { Safe(() => AiGeneratePrDescription(), nameof(AiPrBtn_Click)); }
 
@@ -349,12 +349,12 @@ public partial class MainWindow : Window
 
         var bar = new Border { CornerRadius = new CornerRadius(NR, NR, 0, 0), Padding = new Thickness(12, 0, 8, 0) };
         bar.SetResourceReference(Border.BackgroundProperty, "Surface");
-        // tw2 keeps this window instance for the drag handler, because _terminalWindow is set to
-        // null later on redock.
-        var tw2 = _terminalWindow;
+        // floating keeps this window instance for the drag handler, because _terminalWindow is set
+        // to null later on redock.
+        var floating = _terminalWindow;
         // DragMove is called only while the left button is down, which is the state WPF requires
         // for it.
-        bar.MouseLeftButtonDown += (_, ev) => { if (ev.LeftButton == System.Windows.Input.MouseButtonState.Pressed) tw2.DragMove(); };
+        bar.MouseLeftButtonDown += (_, ev) => { if (ev.LeftButton == System.Windows.Input.MouseButtonState.Pressed) floating.DragMove(); };
 
         var barGrid = new Grid();
         var title = new TextBlock { Text = "⌨ Terminal (detached)", FontSize = 11, FontWeight = System.Windows.FontWeights.SemiBold,

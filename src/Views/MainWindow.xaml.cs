@@ -42,7 +42,7 @@ public partial class MainWindow : Window
     private System.IO.FileSystemWatcher? _fsWatcher;
     private DispatcherTimer? _stagingDebounce;
     private System.Windows.Forms.NotifyIcon? _trayIcon;
-    private const double LW = 22;
+    private const double LaneWidth = 22;
     private readonly List<RepoTab> _tabs = [];
     private readonly GitService _defaultGit = new();
     private string _currentDiffFile = "";
