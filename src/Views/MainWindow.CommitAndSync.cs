@@ -201,8 +201,8 @@ public partial class MainWindow : Window
             // `FindBrush` and cast to `SolidColorBrush`, which requires those resources to be
             // solid brushes. `ShowDialog` blocks, so the progress overlay stays until this window
             // closes.
-            var win = new Window { Title = "AI Code Review", Width = 600, Height = 450, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, Background = (SolidColorBrush)FindBrush("Surface") };
-            win.Content = new ScrollViewer { Padding = new Thickness(16), VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = new TextBlock { Text = review, FontSize = 12, Foreground = (SolidColorBrush)FindBrush("TextPrimary"), TextWrapping = TextWrapping.Wrap, FontFamily = new FontFamily("Segoe UI") } };
+            var win = new Window { Title = "AI Code Review", Width = 600, Height = 450, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, Background = FindBrush("Surface") };
+            win.Content = new ScrollViewer { Padding = new Thickness(16), VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = new TextBlock { Text = review, FontSize = 12, Foreground = FindBrush("TextPrimary"), TextWrapping = TextWrapping.Wrap, FontFamily = new FontFamily("Segoe UI") } };
             win.ShowDialog(); txtStatus.Text = "AI review complete";
         }
         catch (Exception ex) { ThemedDialog.Alert("AI error: " + ex.Message, "NeuroGit"); }
@@ -228,8 +228,8 @@ public partial class MainWindow : Window
                 foreach (var h in diff.Hunks) foreach (var l in h.Lines) sb.AppendLine($"{(l.Type == DiffLineType.Add ? "+" : l.Type == DiffLineType.Delete ? "-" : " ")}{l.Content}");
             }
             var explanation = await AiService.ExplainCommit(sb.ToString(), _sel.Message, _settings.AiApiKey!, _settings.AiProvider);
-            var win = new Window { Title = "AI Commit Explanation", Width = 560, Height = 400, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, Background = (SolidColorBrush)FindBrush("Surface") };
-            win.Content = new ScrollViewer { Padding = new Thickness(16), VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = new TextBlock { Text = explanation, FontSize = 12, Foreground = (SolidColorBrush)FindBrush("TextPrimary"), TextWrapping = TextWrapping.Wrap } };
+            var win = new Window { Title = "AI Commit Explanation", Width = 560, Height = 400, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, Background = FindBrush("Surface") };
+            win.Content = new ScrollViewer { Padding = new Thickness(16), VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = new TextBlock { Text = explanation, FontSize = 12, Foreground = FindBrush("TextPrimary"), TextWrapping = TextWrapping.Wrap } };
             win.ShowDialog();
         }
         catch (Exception ex) { ThemedDialog.Alert("AI error: " + ex.Message, "NeuroGit"); }

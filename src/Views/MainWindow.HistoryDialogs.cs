@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         // The Surface brush is looked up once with FindResource, so it stays fixed while the
         // dialog is open. The other brushes use SetResourceReference and follow later changes to
         // their resources.
-        var border = new Border { CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), Background = (Brush)FindResource("Surface"), Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 20, ShadowDepth = 0, Opacity = 0.5 } };
+        var border = new Border { CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), Background = FindBrush("Surface"), Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 20, ShadowDepth = 0, Opacity = 0.5 } };
         border.SetResourceReference(Border.BorderBrushProperty, "Border");
         var sp = new StackPanel { Margin = new Thickness(16) };
         var header = new DockPanel { Margin = new Thickness(0, 0, 0, 12) };
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
         if (!_git.IsOpen) return;
         var entries = _git.GetReflog(40);
         var w = new Window { Title = "Undo History (Reflog)", Width = 550, Height = 420, WindowStartupLocation = WindowStartupLocation.CenterOwner, WindowStyle = WindowStyle.None, AllowsTransparency = true, Background = Brushes.Transparent, Owner = this };
-        var border = new Border { CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), Background = (Brush)FindResource("Surface"), Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 20, ShadowDepth = 0, Opacity = 0.5 } };
+        var border = new Border { CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), Background = FindBrush("Surface"), Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 20, ShadowDepth = 0, Opacity = 0.5 } };
         border.SetResourceReference(Border.BorderBrushProperty, "Border");
         var dp = new DockPanel { Margin = new Thickness(16) };
         var header = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
@@ -250,7 +250,7 @@ public partial class MainWindow : Window
     {
         if (!_git.IsOpen || _commits.Count < 2) return;
         var w = new Window { Title = "Git Bisect", Width = 480, Height = 340, WindowStartupLocation = WindowStartupLocation.CenterOwner, WindowStyle = WindowStyle.None, AllowsTransparency = true, Background = Brushes.Transparent, Owner = this };
-        var border = new Border { CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), Background = (Brush)FindResource("Surface"), Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 20, ShadowDepth = 0, Opacity = 0.5 } };
+        var border = new Border { CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), Background = FindBrush("Surface"), Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 20, ShadowDepth = 0, Opacity = 0.5 } };
         border.SetResourceReference(Border.BorderBrushProperty, "Border");
         var sp = new StackPanel { Margin = new Thickness(20) };
         var title = new TextBlock { Text = "🐛 Git Bisect — Find Bug-Introducing Commit", FontSize = 14, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, NR) };

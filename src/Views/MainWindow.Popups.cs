@@ -227,7 +227,7 @@ public partial class MainWindow : Window
         {
             CornerRadius = new CornerRadius(8),
             BorderThickness = new Thickness(1),
-            Background = (Brush)FindResource("Surface"),
+            Background = FindBrush("Surface"),
             Effect = new System.Windows.Media.Effects.DropShadowEffect
             {
                 BlurRadius = 20, ShadowDepth = 0, Opacity = 0.5

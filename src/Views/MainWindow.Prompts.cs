@@ -109,19 +109,19 @@ namespace NeuroGit.Views
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Owner = this,
                 WindowStyle = WindowStyle.ToolWindow,
-                Background = (SolidColorBrush)FindBrush("Surface"),
+                Background = FindBrush("Surface"),
                 ResizeMode = ResizeMode.NoResize
             };
             var sp = new StackPanel { Margin = new Thickness(16) };
-            sp.Children.Add(new TextBlock { Text = prompt, Foreground = (SolidColorBrush)FindBrush("TextPrimary"), FontSize = 11, Margin = new Thickness(0, 0, 0, 8) });
+            sp.Children.Add(new TextBlock { Text = prompt, Foreground = FindBrush("TextPrimary"), FontSize = 11, Margin = new Thickness(0, 0, 0, 8) });
             // The box starts with def; with def "2" the prompt opens showing 2.
-            var tb = new TextBox { Text = def, Padding = new Thickness(6, 4, 6, 4), FontSize = 11, Background = (SolidColorBrush)FindBrush("Card"), Foreground = (SolidColorBrush)FindBrush("TextPrimary"), BorderBrush = (SolidColorBrush)FindBrush("Border"), CaretBrush = (SolidColorBrush)FindBrush("Accent") };
+            var tb = new TextBox { Text = def, Padding = new Thickness(6, 4, 6, 4), FontSize = 11, Background = FindBrush("Card"), Foreground = FindBrush("TextPrimary"), BorderBrush = FindBrush("Border"), CaretBrush = FindBrush("Accent") };
             sp.Children.Add(tb);
             var panel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) };
             // Captured by the OK handler's closure; it stays null unless that handler runs.
             string? result = null;
-            var ok = new Button { Content = "OK", Width = 75, Padding = new Thickness(0, 4, 0, 4), IsDefault = true, Background = (SolidColorBrush)FindBrush("Accent"), Foreground = Brushes.White, FontWeight = System.Windows.FontWeights.Bold };
-            var cancel = new Button { Content = "Cancel", Width = 75, Padding = new Thickness(0, 4, 0, 4), Margin = new Thickness(6, 0, 0, 0), IsCancel = true, Background = (SolidColorBrush)FindBrush("Card"), Foreground = (SolidColorBrush)FindBrush("TextPrimary"), BorderBrush = (SolidColorBrush)FindBrush("Border") };
+            var ok = new Button { Content = "OK", Width = 75, Padding = new Thickness(0, 4, 0, 4), IsDefault = true, Background = FindBrush("Accent"), Foreground = Brushes.White, FontWeight = System.Windows.FontWeights.Bold };
+            var cancel = new Button { Content = "Cancel", Width = 75, Padding = new Thickness(0, 4, 0, 4), Margin = new Thickness(6, 0, 0, 0), IsCancel = true, Background = FindBrush("Card"), Foreground = FindBrush("TextPrimary"), BorderBrush = FindBrush("Border") };
             // The handler stores the text before closing, so the value is in place by the time
             // ShowDialog returns.
             ok.Click += (_, _) => { result = tb.Text; win.Close(); };
@@ -196,7 +196,7 @@ namespace NeuroGit.Views
             {
                 CornerRadius = new CornerRadius(NR),
                 BorderThickness = new Thickness(1),
-                Background = (System.Windows.Media.Brush)FindResource("Surface"),
+                Background = FindBrush("Surface"),
                 Padding = new System.Windows.Thickness(20),
             };
             // SetResourceReference keeps these brushes tied to the named resources, so they follow
@@ -437,10 +437,10 @@ namespace NeuroGit.Views
                 Text = _settings.GitUser ?? _settings.GitHubUser ?? "",
                 Padding = new Thickness(6, 3, 6, 3),
                 FontSize = NR,
-                Background = (SolidColorBrush)FindBrush("Card"),
-                Foreground = (SolidColorBrush)FindBrush("TextPrimary"),
-                BorderBrush = (SolidColorBrush)FindBrush("Border"),
-                CaretBrush = (SolidColorBrush)FindBrush("Accent"),
+                Background = FindBrush("Card"),
+                Foreground = FindBrush("TextPrimary"),
+                BorderBrush = FindBrush("Border"),
+                CaretBrush = FindBrush("Accent"),
             };
             sp.Children.Add(tbUser);
 
@@ -454,9 +454,9 @@ namespace NeuroGit.Views
                 Password = _settings.GitToken ?? _settings.GitHubToken ?? "",
                 Padding = new Thickness(6, 3, 6, 3),
                 FontSize = NR,
-                Background = (SolidColorBrush)FindBrush("Card"),
-                Foreground = (SolidColorBrush)FindBrush("TextPrimary"),
-                BorderBrush = (SolidColorBrush)FindBrush("Border"),
+                Background = FindBrush("Card"),
+                Foreground = FindBrush("TextPrimary"),
+                BorderBrush = FindBrush("Border"),
             };
             sp.Children.Add(tbPass);
 
@@ -468,7 +468,7 @@ namespace NeuroGit.Views
             chk.SetResourceReference(Control.ForegroundProperty, "TextPrimary");
             btnPanel.Children.Add(chk);
 
-            var ok = new Button { Content = "OK", Width = 75, Padding = new Thickness(0, 5, 0, 5), IsDefault = true, Background = (SolidColorBrush)FindBrush("Accent"), Foreground = Brushes.White, FontWeight = System.Windows.FontWeights.Bold };
+            var ok = new Button { Content = "OK", Width = 75, Padding = new Thickness(0, 5, 0, 5), IsDefault = true, Background = FindBrush("Accent"), Foreground = Brushes.White, FontWeight = System.Windows.FontWeights.Bold };
             var cancel = new Button { Content = "Cancel", Width = 75, Padding = new Thickness(0, 5, 0, 5), Margin = new Thickness(6, 0, 0, 0), IsCancel = true };
             cancel.SetResourceReference(Control.BackgroundProperty, "Card");
             cancel.SetResourceReference(Control.ForegroundProperty, "TextPrimary");

@@ -134,11 +134,11 @@ public partial class MainWindow : Window
         // The window has no chrome and a transparent background, so the rounded Border is its only
         // visible frame; Owner lets CenterOwner place it over this window.
         var w = new Window { Width = 500, Height = 420, WindowStartupLocation = WindowStartupLocation.CenterOwner, WindowStyle = WindowStyle.None, AllowsTransparency = true, Owner = this, Background = System.Windows.Media.Brushes.Transparent };
-        var border = new Border { Background = (System.Windows.Media.Brush)FindResource("Surface"), CornerRadius = new CornerRadius(8), BorderBrush = (System.Windows.Media.Brush)FindResource("Accent"), BorderThickness = new Thickness(1), Padding = new Thickness(12) };
+        var border = new Border { Background = FindBrush("Surface"), CornerRadius = new CornerRadius(8), BorderBrush = FindBrush("Accent"), BorderThickness = new Thickness(1), Padding = new Thickness(12) };
         var panel = new StackPanel();
-        var txtSearch = new TextBox { FontSize = 14, FontFamily = new System.Windows.Media.FontFamily("Consolas"), Background = (System.Windows.Media.Brush)FindResource("Bg"), Foreground = (System.Windows.Media.Brush)FindResource("TextPrimary"), CaretBrush = (System.Windows.Media.Brush)FindResource("Accent"), BorderThickness = new Thickness(0), Padding = new Thickness(8, 6, 8, 6) };
-        var lblHint = new TextBlock { Text = "Type to search commits, branches, or commands...", FontSize = 9, Foreground = (System.Windows.Media.Brush)FindResource("TextSecondary"), Margin = new Thickness(2, 4, 0, 4) };
-        var lstResults = new ListBox { MaxHeight = 300, Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0), Foreground = (System.Windows.Media.Brush)FindResource("TextPrimary") };
+        var txtSearch = new TextBox { FontSize = 14, FontFamily = new System.Windows.Media.FontFamily("Consolas"), Background = FindBrush("Bg"), Foreground = FindBrush("TextPrimary"), CaretBrush = FindBrush("Accent"), BorderThickness = new Thickness(0), Padding = new Thickness(8, 6, 8, 6) };
+        var lblHint = new TextBlock { Text = "Type to search commits, branches, or commands...", FontSize = 9, Foreground = FindBrush("TextSecondary"), Margin = new Thickness(2, 4, 0, 4) };
+        var lstResults = new ListBox { MaxHeight = 300, Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0), Foreground = FindBrush("TextPrimary") };
 
         // Command palette commands
         var commands = new List<(string Name, string Category, Action Action)>
@@ -178,8 +178,8 @@ public partial class MainWindow : Window
                     if (string.IsNullOrEmpty(cmdQ) || cmd.Name.ToLower().Contains(cmdQ))
                     {
                         var sp = new StackPanel { Orientation = Orientation.Horizontal };
-                        sp.Children.Add(new TextBlock { Text = "⚡ ", FontSize = 10, Foreground = (System.Windows.Media.Brush)FindResource("Orange") });
-                        sp.Children.Add(new TextBlock { Text = cmd.Name, FontSize = 11, Foreground = (System.Windows.Media.Brush)FindResource("TextPrimary"), FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center });
+                        sp.Children.Add(new TextBlock { Text = "⚡ ", FontSize = 10, Foreground = FindBrush("Orange") });
+                        sp.Children.Add(new TextBlock { Text = cmd.Name, FontSize = 11, Foreground = FindBrush("TextPrimary"), FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center });
                         // The "CMD:" prefix on Tag lets the double-click handler tell a command
                         // row apart from commit and branch rows, whose Tags hold the model
                         // objects.
@@ -219,12 +219,12 @@ public partial class MainWindow : Window
                 {
                     var bsp = new StackPanel { Orientation = Orientation.Horizontal };
                     bsp.Children.Add(new TextBlock { Text = b.IsCurrent ? "★ " : "🔀 ", FontSize = 9 });
-                    bsp.Children.Add(new TextBlock { Text = b.FriendlyName, FontSize = 10, Foreground = (System.Windows.Media.Brush)FindResource(b.IsCurrent ? "Orange" : "TextPrimary"), FontWeight = FontWeights.SemiBold });
+                    bsp.Children.Add(new TextBlock { Text = b.FriendlyName, FontSize = 10, Foreground = FindBrush(b.IsCurrent ? "Orange" : "TextPrimary"), FontWeight = FontWeights.SemiBold });
                     var bdr = new Border { Padding = new Thickness(6, 3, 6, 3) };
                     bdr.Child = bsp;
                     var item = new ListBoxItem { Content = bdr, Tag = b };
                     // Hover to select
-                    item.MouseEnter += (_, _) => { bdr.Background = (System.Windows.Media.Brush)FindResource("Surface2"); };
+                    item.MouseEnter += (_, _) => { bdr.Background = FindBrush("Surface2"); };
                     item.MouseLeave += (_, _) => { bdr.Background = System.Windows.Media.Brushes.Transparent; };
                     lstResults.Items.Add(item);
                 }

@@ -153,8 +153,8 @@ public partial class MainWindow
         {
             ListBoxItem cmdItem = new ListBoxItem { Tag = action };
             DockPanel cmdRow = new DockPanel();
-            cmdRow.Children.Add(new TextBlock { Text = "⚡ " + name, FontSize = 11, Foreground = (Brush)FindResource("Accent") });
-            cmdRow.Children.Add(new TextBlock { Text = category, FontSize = 9, Foreground = (Brush)FindResource("TextSecondary"), HorizontalAlignment = HorizontalAlignment.Right });
+            cmdRow.Children.Add(new TextBlock { Text = "⚡ " + name, FontSize = 11, Foreground = FindBrush("Accent") });
+            cmdRow.Children.Add(new TextBlock { Text = category, FontSize = 9, Foreground = FindBrush("TextSecondary"), HorizontalAlignment = HorizontalAlignment.Right });
             cmdItem.Content = cmdRow;
             lstResults.Items.Add(cmdItem);
         }
@@ -175,8 +175,8 @@ public partial class MainWindow
                     })
                 };
                 DockPanel row = new DockPanel();
-                row.Children.Add(new TextBlock { Text = "⑂ " + b.Name, FontSize = 11, Foreground = (Brush)FindResource("Green") });
-                row.Children.Add(new TextBlock { Text = "Branch", FontSize = 9, Foreground = (Brush)FindResource("TextSecondary"), HorizontalAlignment = HorizontalAlignment.Right });
+                row.Children.Add(new TextBlock { Text = "⑂ " + b.Name, FontSize = 11, Foreground = FindBrush("Green") });
+                row.Children.Add(new TextBlock { Text = "Branch", FontSize = 9, Foreground = FindBrush("TextSecondary"), HorizontalAlignment = HorizontalAlignment.Right });
                 branchItem.Content = row;
                 lstResults.Items.Add(branchItem);
             }
@@ -202,8 +202,8 @@ public partial class MainWindow
                     })
                 };
                 DockPanel commitRow = new DockPanel();
-                commitRow.Children.Add(new TextBlock { Text = "● " + c.ShortSha + " " + c.MessageShort, FontSize = 11, Foreground = (Brush)FindResource("TextPrimary"), TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 380 });
-                commitRow.Children.Add(new TextBlock { Text = c.AuthorName, FontSize = 9, Foreground = (Brush)FindResource("TextSecondary"), HorizontalAlignment = HorizontalAlignment.Right });
+                commitRow.Children.Add(new TextBlock { Text = "● " + c.ShortSha + " " + c.MessageShort, FontSize = 11, Foreground = FindBrush("TextPrimary"), TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 380 });
+                commitRow.Children.Add(new TextBlock { Text = c.AuthorName, FontSize = 9, Foreground = FindBrush("TextSecondary"), HorizontalAlignment = HorizontalAlignment.Right });
                 commitItem.Content = commitRow;
                 lstResults.Items.Add(commitItem);
             }

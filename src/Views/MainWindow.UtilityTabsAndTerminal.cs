@@ -31,10 +31,10 @@ public partial class MainWindow : Window
     /// </summary>
     private void ShowShortcutOverlay()
     {
-        var win = new Window { Title = "Keyboard Shortcuts", Width = 520, Height = 560, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, Background = (SolidColorBrush)FindBrush("Surface"), WindowStyle = System.Windows.WindowStyle.ToolWindow, ResizeMode = ResizeMode.NoResize };
+        var win = new Window { Title = "Keyboard Shortcuts", Width = 520, Height = 560, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, Background = FindBrush("Surface"), WindowStyle = System.Windows.WindowStyle.ToolWindow, ResizeMode = ResizeMode.NoResize };
         var scroll = new ScrollViewer { Padding = new Thickness(24), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         var panel = new StackPanel();
-        panel.Children.Add(new TextBlock { Text = "⌨  Keyboard Shortcuts", FontSize = 18, FontWeight = System.Windows.FontWeights.Bold, Foreground = (SolidColorBrush)FindBrush("TextPrimary"), Margin = new Thickness(0, 0, 0, 16) });
+        panel.Children.Add(new TextBlock { Text = "⌨  Keyboard Shortcuts", FontSize = 18, FontWeight = System.Windows.FontWeights.Bold, Foreground = FindBrush("TextPrimary"), Margin = new Thickness(0, 0, 0, 16) });
         // Each tuple is a category heading and its (key, description) pairs, so adding a shortcut
         // to the list only needs a new pair here.
         foreach (var (cat, shortcuts) in new[]
@@ -45,19 +45,19 @@ public partial class MainWindow : Window
             ("View", new[] { ("Ctrl+D", "Toggle dark/light theme"), ("Ctrl+,", "Settings") }),
         })
         {
-            panel.Children.Add(new TextBlock { Text = cat, FontSize = 12, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = (SolidColorBrush)FindBrush("Accent"), Margin = new Thickness(0, 12, 0, 6) });
+            panel.Children.Add(new TextBlock { Text = cat, FontSize = 12, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = FindBrush("Accent"), Margin = new Thickness(0, 12, 0, 6) });
             foreach (var (key, desc) in shortcuts)
             {
                 var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
                 // The key sits in a left-aligned bordered chip with MinWidth 100 and a monospaced
                 // font, so the descriptions start at about the same x position when keys are
                 // short.
-                row.Children.Add(new Border { Background = (SolidColorBrush)FindBrush("Card"), CornerRadius = new CornerRadius(4), Padding = new Thickness(8, 3, 8, 3), BorderBrush = (SolidColorBrush)FindBrush("Border"), BorderThickness = new Thickness(1), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, MinWidth = 100, Child = new TextBlock { Text = key, FontSize = 11, FontFamily = new System.Windows.Media.FontFamily("Consolas"), Foreground = (SolidColorBrush)FindBrush("TextPrimary"), FontWeight = System.Windows.FontWeights.SemiBold } });
-                row.Children.Add(new TextBlock { Text = desc, FontSize = 11, Foreground = (SolidColorBrush)FindBrush("TextSecondary"), VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) });
+                row.Children.Add(new Border { Background = FindBrush("Card"), CornerRadius = new CornerRadius(4), Padding = new Thickness(8, 3, 8, 3), BorderBrush = FindBrush("Border"), BorderThickness = new Thickness(1), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, MinWidth = 100, Child = new TextBlock { Text = key, FontSize = 11, FontFamily = new System.Windows.Media.FontFamily("Consolas"), Foreground = FindBrush("TextPrimary"), FontWeight = System.Windows.FontWeights.SemiBold } });
+                row.Children.Add(new TextBlock { Text = desc, FontSize = 11, Foreground = FindBrush("TextSecondary"), VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) });
                 panel.Children.Add(row);
             }
         }
-        panel.Children.Add(new TextBlock { Text = "Press Esc to close", FontSize = 9, Foreground = (SolidColorBrush)FindBrush("TextDim"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 20, 0, 0) });
+        panel.Children.Add(new TextBlock { Text = "Press Esc to close", FontSize = 9, Foreground = FindBrush("TextDim"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 20, 0, 0) });
         scroll.Content = panel; win.Content = scroll;
         // Only Escape closes the dialog by key, which matches the footer text above.
         win.KeyDown += (_, e) => { if (e.Key == Key.Escape) win.Close(); };

@@ -313,8 +313,8 @@ public partial class MainWindow : Window
                 // A repository is marked open when any tab path matches it case-insensitively.
                 bool isOpen = _tabs.Any(t => t.Path.Equals(rp, StringComparison.OrdinalIgnoreCase));
                 var rPanel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(18, 0, 0, 0) };
-                rPanel.Children.Add(new TextBlock { Text = isOpen ? "● " : "   ", FontSize = 8, VerticalAlignment = VerticalAlignment.Center, Foreground = (System.Windows.Media.Brush)FindResource("Accent") });
-                rPanel.Children.Add(new TextBlock { Text = repoName, VerticalAlignment = VerticalAlignment.Center, Foreground = (System.Windows.Media.Brush)FindResource("TextSecondary") });
+                rPanel.Children.Add(new TextBlock { Text = isOpen ? "● " : "   ", FontSize = 8, VerticalAlignment = VerticalAlignment.Center, Foreground = FindBrush("Accent") });
+                rPanel.Children.Add(new TextBlock { Text = repoName, VerticalAlignment = VerticalAlignment.Center, Foreground = FindBrush("TextSecondary") });
                 var rItem = new System.Windows.Controls.MenuItem { Header = rPanel, FontSize = 10 };
                 // Picking a repository from another workspace switches without restoring that
                 // workspace's saved tabs, then loads the chosen path. Within the active workspace
