@@ -14,11 +14,7 @@ using System.Linq;
 
 namespace NeuroGit.Views {
     
-    
-    /// <summary>
-    /// MainWindow
-    /// </summary>
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+    public partial class MainWindow : System.Windows.Window {
         
         /// <summary>
         /// Rebuilds every commit row from scratch on each call. AssignLanes must run before the

@@ -181,10 +181,10 @@ namespace NeuroGit.Views
             txtStatus.Text="Cloning...";
             try{
                 // Copies values into locals so the worker lambda captures plain strings rather
-                // than the dialog or tuple.
-                var url=win.CloneUrl;var dest=win.CloneDest;var uu=u;var pp=p;var depth=win.chkShallow.IsChecked==true?_settings.ShallowCloneDepth:0;
+                // than the dialog.
+                var url=win.CloneUrl;var dest=win.CloneDest;var depth=win.chkShallow.IsChecked==true?_settings.ShallowCloneDepth:0;
                 var tempGit=new GitService();
-                await System.Threading.Tasks.Task.Run(()=>tempGit.Clone(url,dest,uu,pp,depth,branch));
+                await System.Threading.Tasks.Task.Run(()=>tempGit.Clone(url,dest,u,p,depth,branch));
                 tempGit.Dispose();
                 HideProgress(); txtStatus.Text="Clone complete"; ToastService.Show("Clone complete", ToastType.Success);
                 // The new tab is opened only after a successful clone. Any exception lands in the

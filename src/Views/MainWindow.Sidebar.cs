@@ -156,9 +156,6 @@ public partial class MainWindow
             {
                 foreach (var m in subs)
                 {
-                    // Since C# 5 a foreach variable is fresh on every iteration, so m and mod hold
-                    // the same value in these closures.
-                    var mod = m;
                     var row = MakeLeafRow($"{m.Name} @{m.Sha[..Math.Min(7, m.Sha.Length)]}", FindBrush("Cyan"), 20);
                     _refUpdater?.Register($"sub-{m.Name}", row);
                     // Sound and flash failures are swallowed separately so one cannot stop the
@@ -169,9 +166,9 @@ public partial class MainWindow
                     // "libs/core" opens RepoPath\libs\core, while rooted paths are used as they
                     // are.
                     row.ContextMenu.Items.Add(MakeMenuItem("Open in Explorer", (_, _) => { var p = Path.IsPathRooted(m.Path) ? m.Path : Path.Combine(_git.RepoPath, m.Path); ExternalTools.ExploreTo(p); }));
-                    row.ContextMenu.Items.Add(MakeMenuItem("Checkout commit", (_, _) => { Do(() => _git.Run($"submodule update --remote --checkout {mod.Path}")); }));
+                    row.ContextMenu.Items.Add(MakeMenuItem("Checkout commit", (_, _) => { Do(() => _git.Run($"submodule update --remote --checkout {m.Path}")); }));
                     // The deinit runs for any button result other than Cancel.
-                    row.ContextMenu.Items.Add(MakeMenuItem("Force delete", (_, _) => { if (MessageBox.Show($"Force-delete submodule '{m.Name}'?", "Delete", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.Cancel) Do(() => _git.Run($"submodule deinit --force {mod.Path}")); }));
+                    row.ContextMenu.Items.Add(MakeMenuItem("Force delete", (_, _) => { if (MessageBox.Show($"Force-delete submodule '{m.Name}'?", "Delete", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.Cancel) Do(() => _git.Run($"submodule deinit --force {m.Path}")); }));
                     pnlSidebar.Children.Add(row);
                 }
             }, subs.Count);

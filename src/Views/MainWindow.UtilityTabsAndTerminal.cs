@@ -17,7 +17,6 @@ using System.Windows.Threading;
 using LibGit2Sharp;
 using NeuroGit.Models;
 using NeuroGit.Services;
-using NeuroGit.Views;
 using WpfBrushes = System.Windows.Media.Brushes;
 
 namespace NeuroGit.Views;

@@ -60,16 +60,12 @@ public partial class MainWindow : Window
     private string _fileFilter = "";
     private TerminalPanel? _terminal;
     private System.Windows.Window? _terminalWindow;
-    private bool _updatingWsCombo;
     /// <summary>
     /// Filled at startup from the GitUser/GitToken pair when both are set, otherwise from the
     /// GitHub pair; both stay null when neither pair is complete.
     /// </summary>
     private string? _savedUser, _savedPass;
     private readonly Dictionary<string, (Border header, UIElement content)> _utilityTabs = [];	
-    private bool _bisecting;
-    private int _bisectLow, _bisectHigh, _bisectMid;
-    private string _bisectGoodSha = "", _bisectBadSha = "";
 
     public MainWindow()
     {
