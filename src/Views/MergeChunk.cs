@@ -3,10 +3,6 @@
  * start empty rather than null, while Resolution alone may be null.
  */
 using System;
-using System.Windows;
-using System.Windows.Controls;
-using LGRepo = LibGit2Sharp.Repository;
-using NeuroGit.Services;
 
 namespace NeuroGit.Views
 {
