@@ -283,7 +283,7 @@ public partial class MainWindow : Window
             EnsureTerminal();
             // The working directory is reset only when it differs from the open repository, for
             // example after another repository was opened while the pane was hidden.
-            if (_git.RepoPath != null && _terminal._workDir != _git.RepoPath)
+            if (_git.RepoPath != null && _terminal.WorkDir != _git.RepoPath)
                 _terminal.SetWorkingDirectory(_git.RepoPath);
             // The row height and Collapsed are changed together. A fixed 200px shows the pane, and
             // 0 with Collapsed takes it out of the layout completely.

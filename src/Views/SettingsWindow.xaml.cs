@@ -53,7 +53,7 @@ namespace NeuroGit.Views
         /// attempted only while the left button is down.
         /// </summary>
         private void Drag(object s, MouseButtonEventArgs e) { if (e.LeftButton == MouseButtonState.Pressed) DragMove(); }
-        private void CloseBtn(object s, RoutedEventArgs e) => Close();
+        private void Close_Click(object s, RoutedEventArgs e) => Close();
 
         private void LoadSettings()
         {

@@ -132,15 +132,15 @@ namespace NeuroGit.Views
         {
             try
             {
-                var assembly = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Resources/neuro.mp3"));
-                if (assembly != null)
+                var resource = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Resources/neuro.mp3"));
+                if (resource != null)
                 {
                     // Written to a fixed name in the temp folder, replacing any earlier copy, and
                     // played from that file.
                     string tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "neurogit-startup.mp3");
                     using (var fileStream = System.IO.File.Create(tempPath))
                     {
-                        assembly.Stream.CopyTo(fileStream);
+                        resource.Stream.CopyTo(fileStream);
                     }
 
                     _player = new System.Windows.Media.MediaPlayer();

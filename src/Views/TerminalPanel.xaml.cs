@@ -38,7 +38,7 @@ public partial class TerminalPanel : System.Windows.Controls.UserControl
     /// the 'path' built-in prints it.
     /// </summary>
     private string _fullPath = "";
-    internal string _workDir = "";
+    internal string WorkDir = "";
     private string? _resolvedGitPath;
 
     public TerminalPanel()
@@ -119,7 +119,7 @@ public partial class TerminalPanel : System.Windows.Controls.UserControl
 
     public void SetWorkingDirectory(string path)
     {
-        _workDir = path;
+        WorkDir = path;
         txtCwd.Text = path;
         AppendLine($"  Working directory: {path}", "#06d6a0");
         if (_resolvedGitPath != null)
@@ -181,12 +181,12 @@ public partial class TerminalPanel : System.Windows.Controls.UserControl
             // from C:\repo, "cd ..\src" becomes C:\repo\..\src and then C:\src. Only the tracked
             // folder changes, and no process starts.
             var target = cmd[3..].Trim().Trim('"');
-            var newDir = Path.IsPathRooted(target) ? target : Path.Combine(_workDir, target);
+            var newDir = Path.IsPathRooted(target) ? target : Path.Combine(WorkDir, target);
             if (Directory.Exists(newDir))
             {
-                _workDir = Path.GetFullPath(newDir);
-                txtCwd.Text = _workDir;
-                AppendLine($"  → {_workDir}", "#06d6a0");
+                WorkDir = Path.GetFullPath(newDir);
+                txtCwd.Text = WorkDir;
+                AppendLine($"  → {WorkDir}", "#06d6a0");
             }
             else
             {
@@ -238,7 +238,7 @@ public partial class TerminalPanel : System.Windows.Controls.UserControl
             {
                 FileName = exe,
                 Arguments = args,
-                WorkingDirectory = _workDir,
+                WorkingDirectory = WorkDir,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,

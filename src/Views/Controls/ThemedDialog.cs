@@ -175,10 +175,10 @@ public static class ThemedDialog
         // wait for Loaded; with no host, the title stays empty and the glyph gets no close
         // handler.
         border.Loaded += (_, _) => {
-            var owner2 = Window.GetWindow(border);
-            if (owner2 != null) {
-                titleText.Text = owner2.Title;
-                closeTb.MouseLeftButtonDown += (_, _) => owner2.Close();
+            var host = Window.GetWindow(border);
+            if (host != null) {
+                titleText.Text = host.Title;
+                closeTb.MouseLeftButtonDown += (_, _) => host.Close();
             }
         };
         return border;
