@@ -30,9 +30,6 @@ using UserControl = System.Windows.Controls.UserControl;
 using Button = System.Windows.Controls.Button;
 
 namespace NeuroGit.Views;
-/// <summary>
-/// Interaction logic for MainWindow.xaml
-/// </summary>
 public partial class MainWindow : Window
 {
     #region Git Ops
